@@ -42,6 +42,7 @@ namespace Hufsa
             gameObject.AddComponent<HufsaDread>();
             gameObject.AddComponent<HufsaDebug>();
             gameObject.AddComponent<HufsaAudio>();
+            gameObject.AddComponent<HufsaStare>();
 
             CommandManager.Instance.AddConsoleCommand(new HufsaCommand());
 
@@ -105,6 +106,7 @@ namespace Hufsa
                 CreateMaterials();
                 CreateHunter();
                 CreateWatcher();
+                HufsaFrozenVictim.CreatePrefabs();
             }
             catch (System.Exception e)
             {

@@ -17,6 +17,9 @@ namespace Hufsa
     //   hufsa_creak1.wav    ... creak3.wav  stretched creaking while moving
     //   hufsa_breath1.wav   ... breath3.wav sounds from a hunting Watcher behind you
     //   hufsa_despawn1.wav  ... despawn5.wav the wispy noise when the Watcher vanishes
+    //   hufsa_drone1.wav    ...             the low drone while you stare
+    //   hufsa_breathloop1.wav ...           the breathing loop as it winds up
+    //   hufsa_sting1.wav    ...             the sting when it turns into a Hunter
     //
     // Use WAV, OGG or MP3.
     // Every group also accepts the groke_* style names.
@@ -28,6 +31,9 @@ namespace Hufsa
         public static readonly List<AudioClip> Creaks = new List<AudioClip>();
         public static readonly List<AudioClip> Breaths = new List<AudioClip>();
         public static readonly List<AudioClip> Despawns = new List<AudioClip>();
+        public static readonly List<AudioClip> Drones = new List<AudioClip>();
+        public static readonly List<AudioClip> BreathLoops = new List<AudioClip>();
+        public static readonly List<AudioClip> Stings = new List<AudioClip>();
 
         // Where to put sound files: <Hufsa.dll's folder>/sounds
         public static string Folder
@@ -72,8 +78,11 @@ namespace Hufsa
                 List<AudioClip> group = stem.StartsWith("voice") ? Voice :
                                         stem.StartsWith("step") ? Steps :
                                         stem.StartsWith("creak") ? Creaks :
+                                        stem.StartsWith("breathloop") ? BreathLoops :
                                         stem.StartsWith("breath") ? Breaths :
-                                        stem.StartsWith("despawn") ? Despawns : null;
+                                        stem.StartsWith("despawn") ? Despawns :
+                                        stem.StartsWith("drone") ? Drones :
+                                        stem.StartsWith("sting") ? Stings : null;
                 AudioType type = AudioTypeFor(name);
                 if (group == null || type == UnityEngine.AudioType.UNKNOWN)
                     continue;
@@ -92,7 +101,8 @@ namespace Hufsa
                 }
             }
             HufsaPlugin.Log.LogInfo("Hufsa sounds: " + Voice.Count + " voice, " + Steps.Count + " step, " + Creaks.Count + " creak, "
-                + Breaths.Count + " breath, " + Despawns.Count + " despawn");
+                + Breaths.Count + " breath, " + Despawns.Count + " despawn, " + Drones.Count + " drone, "
+                + BreathLoops.Count + " breathloop, " + Stings.Count + " sting");
         }
 
         private static AudioType AudioTypeFor(string name)
@@ -249,7 +259,7 @@ namespace Hufsa
         private static float NextBreath()
         {
             int seen = HufsaDread.Instance ? HufsaDread.Instance.Count : 0;
-            float closeness = Mathf.Clamp01(seen / (float)Mathf.Max(1, HufsaConfig.SightingsForHunt.Value));
+            float closeness = Mathf.Clamp01(seen / (float)Mathf.Max(1, HufsaDread.FamiliarityCap));
             return UnityEngine.Random.Range(9f, 18f) / (1f + 2f * closeness);
         }
 
