@@ -1,0 +1,177 @@
+// Stand-in for BepInEx's config entries and acceptable-value limits: one bound setting, its typed
+// value (clamped by its limits), its default and its text form in the file.
+using System;
+using System.Globalization;
+using System.IO;
+using BepInEx.Logging;
+
+namespace BepInEx.Configuration
+{
+    public abstract class ConfigEntryBase
+    {
+        private static readonly ManualLogSource log = new ManualLogSource("BepInEx");
+
+        protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription configDescription)
+        {
+            ConfigFile = configFile;
+            Definition = definition;
+            SettingType = settingType;
+            DefaultValue = defaultValue;
+            Description = configDescription ?? new ConfigDescription("");
+            if (Description.AcceptableValues != null && !settingType.IsAssignableFrom(Description.AcceptableValues.ValueType))
+            {
+                throw new ArgumentException("Acceptable values of " + definition + " are for " + Description.AcceptableValues.ValueType.Name
+                    + ", not " + settingType.Name);
+            }
+        }
+
+        public ConfigFile ConfigFile { get; }
+
+        public ConfigDefinition Definition { get; }
+
+        public ConfigDescription Description { get; }
+
+        public Type SettingType { get; }
+
+        public object DefaultValue { get; }
+
+        public abstract object BoxedValue { get; set; }
+
+        public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
+
+        /// <summary>Sets the value from its file text; text that does not parse is ignored with a warning.</summary>
+        public void SetSerializedValue(string value)
+        {
+            object parsed;
+            try
+            {
+                parsed = TomlTypeConverter.ConvertToValue(value, SettingType);
+            }
+            catch (Exception e)
+            {
+                log.LogWarning("Config value of setting \"" + Definition + "\" could not be parsed and will be ignored. Reason: "
+                    + e.Message + "; Value: " + value);
+                return;
+            }
+            BoxedValue = parsed;
+        }
+
+        protected T ClampValue<T>(T value)
+        {
+            return Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
+        }
+
+        internal void WriteDescription(TextWriter writer)
+        {
+            if (!string.IsNullOrEmpty(Description.Description))
+            {
+                writer.WriteLine("## " + Description.Description.Replace("\n", "\n## "));
+            }
+            writer.WriteLine("# Setting type: " + SettingType.Name);
+            writer.WriteLine("# Default value: " + TomlTypeConverter.ConvertToString(DefaultValue, SettingType));
+            if (Description.AcceptableValues != null)
+            {
+                writer.WriteLine(Description.AcceptableValues.ToDescriptionString());
+            }
+            else if (SettingType.IsEnum)
+            {
+                writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
+                if (SettingType.IsDefined(typeof(FlagsAttribute), false))
+                {
+                    writer.WriteLine("# Multiple values can be set at the same time by separating them with , (e.g. Debug, Warning)");
+                }
+            }
+        }
+    }
+
+    public sealed class ConfigEntry<T> : ConfigEntryBase
+    {
+        private T typedValue;
+
+        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
+            : base(configFile, definition, typeof(T), defaultValue, configDescription)
+        {
+            typedValue = ClampValue(defaultValue);
+        }
+
+        /// <summary>Raised after Value changed (by code or by a reload).</summary>
+        public event EventHandler SettingChanged;
+
+        public T Value
+        {
+            get => typedValue;
+            set
+            {
+                value = ClampValue(value);
+                if (Equals(typedValue, value))
+                {
+                    return;
+                }
+                typedValue = value;
+                SettingChanged?.Invoke(this, EventArgs.Empty);
+                ConfigFile.EntryChanged();
+            }
+        }
+
+        public override object BoxedValue
+        {
+            get => Value;
+            set => Value = (T)value;
+        }
+    }
+
+    public abstract class AcceptableValueBase
+    {
+        protected AcceptableValueBase(Type valueType)
+        {
+            ValueType = valueType;
+        }
+
+        public Type ValueType { get; }
+
+        public abstract object Clamp(object value);
+
+        public abstract bool IsValid(object value);
+
+        public abstract string ToDescriptionString();
+    }
+
+    /// <summary>Keeps a value between MinValue and MaxValue.</summary>
+    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    {
+        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        {
+            if (maxValue.CompareTo(minValue) < 0)
+            {
+                throw new ArgumentException("maxValue must be at least minValue");
+            }
+            MinValue = minValue;
+            MaxValue = maxValue;
+        }
+
+        public T MinValue { get; }
+
+        public T MaxValue { get; }
+
+        public override object Clamp(object value)
+        {
+            if (MinValue.CompareTo(value) > 0)
+            {
+                return MinValue;
+            }
+            if (MaxValue.CompareTo(value) < 0)
+            {
+                return MaxValue;
+            }
+            return value;
+        }
+
+        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
+
+        public override string ToDescriptionString()
+        {
+            return "# Acceptable value range: From " + Convert.ToString(MinValue, CultureInfo.InvariantCulture)
+                + " to " + Convert.ToString(MaxValue, CultureInfo.InvariantCulture);
+        }
+    }
+}

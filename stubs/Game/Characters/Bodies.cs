@@ -1,0 +1,124 @@
+// Stand-in for what a character leaves or carries besides itself: Ragdoll (the body left at death,
+// set up from its owner's speed and looks, removed after its time), TombStone (marks where a
+// player died, with their name and id in its ZDO), Tameable (tames its character), the creature
+// parts the mod only removes (Procreation, Growup, LevelEffects) and Ship (a vehicle a player can
+// stand on or sit in).
+using System;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+public class Ragdoll : MonoBehaviour
+{
+    public float m_ttl = 8f;
+    public EffectList m_removeEffect = new EffectList();
+
+    [NonSerialized] public Vector3 m_velocity;
+    [NonSerialized] public string m_ownerName = "";
+    private ZNetView m_nview;
+    private float m_time;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    // The body keeps its owner's last speed and wears their look.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup(Vector3 velocity, Character owner)
+    {
+        m_velocity = velocity;
+        foreach (Rigidbody body in GetComponentsInChildren<Rigidbody>()) body.velocity = velocity;
+        if (!owner) return;
+        m_ownerName = owner is Player p ? p.GetPlayerName() : owner.m_name;
+        VisEquipment mine = GetComponent<VisEquipment>();
+        VisEquipment theirs = owner.GetComponent<VisEquipment>();
+        if (mine && theirs) mine.CopyLook(theirs);
+    }
+
+    private void Update()
+    {
+        if (m_nview && m_nview.IsValid() && !m_nview.IsOwner()) return;
+        m_time += Time.deltaTime;
+        if (m_time < m_ttl) return;
+        m_removeEffect?.Create(transform.position, transform.rotation);
+        if (m_nview && m_nview.IsValid()) m_nview.Destroy();
+        else Object.Destroy(gameObject);
+        enabled = false;
+    }
+}
+
+public class TombStone : MonoBehaviour, Hoverable
+{
+    private static readonly int s_ownerNameKey = "ownerName".GetStableHashCode();
+    private static readonly int s_ownerKey = "owner".GetStableHashCode();
+
+    public string m_text = "Tombstone";
+
+    private ZNetView m_nview;
+    private string m_ownerName = "";
+    private long m_owner;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public void Setup(string ownerName, long ownerUID)
+    {
+        m_ownerName = ownerName ?? "";
+        m_owner = ownerUID;
+        if (!m_nview || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set(s_ownerNameKey, m_ownerName);
+        m_nview.GetZDO().Set(s_ownerKey, ownerUID);
+    }
+
+    public string GetOwnerName() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString(s_ownerNameKey, m_ownerName) : m_ownerName;
+
+    public long GetOwner() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong(s_ownerKey, m_owner) : m_owner;
+
+    public string GetHoverName() => GetOwnerName();
+
+    public string GetHoverText() => m_text + " of " + GetOwnerName();
+}
+
+public class Tameable : MonoBehaviour
+{
+    public float m_tamingTime = 1800f;
+
+    public void Tame()
+    {
+        Character c = GetComponent<Character>();
+        if (c && !c.IsTamed()) c.SetTamed(true);
+    }
+
+    public bool IsTamed()
+    {
+        Character c = GetComponent<Character>();
+        return c && c.IsTamed();
+    }
+}
+
+// Breeding of tamed creatures (not simulated).
+public class Procreation : MonoBehaviour
+{
+    public float m_pregnancyDuration = 10f;
+    public GameObject m_offspring;
+}
+
+// A young creature growing into its adult prefab (not simulated).
+public class Growup : MonoBehaviour
+{
+    public float m_growTime = 60f;
+    public GameObject m_grownPrefab;
+}
+
+// The look of a creature's higher levels (not simulated).
+public class LevelEffects : MonoBehaviour
+{
+}
+
+public class Ship : MonoBehaviour
+{
+    public string m_name = "Ship";
+}
