@@ -155,8 +155,10 @@ public static class StandInWorld
         ZNetPeer peer = new ZNetPeer(uid, name) { m_refPos = refPos };
         if (prefab)
         {
-            // the remote player's character as this server holds it
+            // the remote player's character as this server holds it (its client owns it)
             GameObject go = Object.Instantiate(prefab, refPos, Quaternion.identity);
+            Player player = go.GetComponent<Player>();
+            if (player) player.SetPlayerID(uid, name);
             ZNetView nv = go.GetComponent<ZNetView>();
             if (nv && nv.IsValid())
             {
@@ -166,5 +168,24 @@ public static class StandInWorld
         }
         ZNet.instance.AddPeer(peer);
         return peer;
+    }
+
+    // A remote player walked: its reference position and its character (through its ZDO).
+    public static void MoveRemotePeer(ZNetPeer peer, Vector3 pos)
+    {
+        if (peer == null) return;
+        peer.m_refPos = pos;
+        ZDO zdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
+        if (zdo != null) zdo.SetPosition(pos);
+    }
+
+    public static void RemoveRemotePeer(ZNetPeer peer)
+    {
+        if (peer == null || !ZNet.instance) return;
+        ZNet.instance.RemovePeer(peer);
+        ZDO zdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
+        GameObject go = zdo != null && ZNetScene.instance ? ZNetScene.instance.FindInstance(zdo) : null;
+        if (go) Object.Destroy(go);
+        if (zdo != null) ZDOMan.instance.DestroyZDO(zdo);
     }
 }

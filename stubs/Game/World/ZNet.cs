@@ -45,8 +45,8 @@ public class ZNet : MonoBehaviour
 
     public bool m_isServer = true;
     public bool m_dedicated;
-    // the session clock in seconds; EnvMan reads the time of day from it
-    public double m_netTime = 2100.0;
+    // the session clock in seconds; EnvMan reads the time of day from it (day 1, morning)
+    public double m_netTime = 2340.0;
 
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
