@@ -34,6 +34,9 @@ namespace Hufsa.Tests
             foreach (var v in Object.FindObjectsOfType<HufsaFrozenVictim>()) ZNetScene.instance.Destroy(v.gameObject);
             if (Player.m_localPlayer) ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
             HufsaStare.WindingUp = null;
+            // A new session on the server: no hunt running, no cooldowns.
+            Object.DestroyImmediate(Plugin.GetComponent<HufsaSpawner>());
+            Plugin.gameObject.AddComponent<HufsaSpawner>();
             StandInWorld.SetBiome(Heightmap.Biome.Meadows);
             StandInWorld.SetEnvironment("Clear");
             StandInWorld.SetTimeOfDay(timeOfDay);
