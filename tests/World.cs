@@ -29,6 +29,7 @@ namespace Hufsa.Tests
                 Plugin = (HufsaPlugin)Chainloader.LoadPlugins(typeof(HufsaPlugin).Assembly).Single();
                 StandInWorld.Start();
                 EngineLoop.Step(Frame);
+                StandInWorld.Type("devcommands");
             }
             foreach (var e in HufsaEntity.Instances.ToList()) ZNetScene.instance.Destroy(e.gameObject);
             foreach (var v in Object.FindObjectsOfType<HufsaFrozenVictim>()) ZNetScene.instance.Destroy(v.gameObject);
