@@ -28,7 +28,7 @@ public class Ragdoll : MonoBehaviour
     public void Setup(Vector3 velocity, Character owner)
     {
         m_velocity = velocity;
-        foreach (Rigidbody body in GetComponentsInChildren<Rigidbody>()) body.velocity = velocity;
+        foreach (Rigidbody body in GetComponentsInChildren<Rigidbody>()) body.linearVelocity = velocity;
         if (!owner) return;
         m_ownerName = owner is Player p ? p.GetPlayerName() : owner.m_name;
         VisEquipment mine = GetComponent<VisEquipment>();

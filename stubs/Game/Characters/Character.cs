@@ -291,7 +291,7 @@ public class Character : MonoBehaviour, Hoverable
         }
         m_currentVel = (next - pos) / dt;
         transform.position = next;
-        if (m_body) m_body.velocity = m_currentVel;
+        if (m_body) m_body.linearVelocity = m_currentVel;
 
         Vector3 face = m_lookDir.sqrMagnitude > 0.0001f ? m_lookDir : dir;
         face.y = 0f;
