@@ -51,6 +51,21 @@ namespace Hufsa.Tests
         public static int Mark => Log.GetStringBuilder().Length;
         public static string LogSince(int mark) => Log.ToString().Substring(mark);
 
+        /// <summary>Sets a config value until the returned scope ends.</summary>
+        public static System.IDisposable Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
+        {
+            T was = entry.Value;
+            entry.Value = value;
+            return new Undo(() => entry.Value = was);
+        }
+
+        private sealed class Undo : System.IDisposable
+        {
+            private readonly System.Action undo;
+            public Undo(System.Action undo) => this.undo = undo;
+            public void Dispose() => undo();
+        }
+
         public static void Run(float seconds) => EngineLoop.Run(seconds, Frame);
 
         public static HufsaEntity[] Hufsas(bool hunter) => HufsaEntity.Instances.Where(e => e.IsHunter == hunter).ToArray();
