@@ -41,5 +41,32 @@ namespace Hufsa.Tests
             World.Run(5f);
             Assert.True(GlowAlphas(watcher).Max() < clear.Max() / 2);
         }
+
+        [Fact]
+        public void AMovingHunterIsHeardFrostsTheWoodsSwaysAndLeavesATrail()
+        {
+            Player me = World.Fresh();
+            me.transform.position = new Vector3(0f, 34f, -5f);
+            HufsaEntity hunter = World.Place(hunter: true, new Vector3(0f, 0f, 45f));
+            Transform body = hunter.transform.Find("HufsaVisual/Body");
+            Vector3[] rest = body.GetComponent<MeshFilter>().mesh.vertices;
+            bool stepsHeard = false;
+            for (int i = 0; i < 20; i++)
+            {
+                World.Run(0.1f);
+                stepsHeard |= hunter.GetComponents<AudioSource>().Any(a => a.isPlaying);
+            }
+            Assert.True(stepsHeard);
+
+            Assert.True(hunter.HasMoved);
+            Assert.NotEqual(rest, body.GetComponent<MeshFilter>().mesh.vertices);
+            Assert.NotEmpty(Object.FindObjectsOfType<Transform>().Where(t => t.name == "HufsaFrostDecal"));
+            Renderer leaves = Object.FindObjectsOfType<TreeBase>().SelectMany(t => t.GetComponentsInChildren<Renderer>()).First();
+            Assert.True(leaves.HasPropertyBlock());
+
+            hunter.Vanish();
+            World.Run(0.2f);
+            Assert.NotEmpty(Object.FindObjectsOfType<Transform>().Where(t => t.name == "HufsaVanishPuff"));
+        }
     }
 }
