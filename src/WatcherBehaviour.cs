@@ -80,7 +80,9 @@ namespace Hufsa
                 return;
             }
 
-            bool seen = entity.LookRate > 0f || entity.SightVisible >= HufsaConfig.SightMinVisible.Value;
+            // Seen: stared at, or its body and face both showing enough (the stare's own bar).
+            bool seen = entity.LookRate > 0f
+                || Mathf.Min(entity.SightVisible, entity.SightFace) >= HufsaConfig.SightMinVisible.Value;
             if (seen) { seenHere = everSeen = true; lookAway = 0f; }
 
             // Cover: a tree, rock or building coming between you while close enough counts once
