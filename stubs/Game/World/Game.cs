@@ -360,46 +360,20 @@ public class Minimap : MonoBehaviour
     public List<PinData> GetPins() => m_pins;
 }
 
-public class InventoryGui : MonoBehaviour
+// The game's screens that pause the stare while one is up: each only knows whether it is shown.
+public abstract class GameScreen<T> : MonoBehaviour where T : GameScreen<T>
 {
-    public static InventoryGui instance { get; private set; }
+    public static T instance { get; private set; }
     public bool m_visible;
-    private void Awake() => instance = this;
+    private void Awake() => instance = (T)this;
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance && instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
 }
 
-public class Menu : MonoBehaviour
-{
-    public static Menu instance { get; private set; }
-    public bool m_visible;
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
-    public static bool IsVisible() => instance && instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
-}
+public class InventoryGui : GameScreen<InventoryGui> { }
 
-public class StoreGui : MonoBehaviour
-{
-    public static StoreGui instance { get; private set; }
-    public bool m_visible;
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
-    public static bool IsVisible() => instance && instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
-}
+public class Menu : GameScreen<Menu> { }
 
-public class TextInput : MonoBehaviour
-{
-    public static TextInput instance { get; private set; }
-    public bool m_visible;
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
-    public static bool IsVisible() => instance && instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
-}
+public class StoreGui : GameScreen<StoreGui> { }
+
+public class TextInput : GameScreen<TextInput> { }
