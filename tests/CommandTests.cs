@@ -43,10 +43,10 @@ namespace Hufsa.Tests
 
             World.Console("hufsa availableSpots");
             Assert.Matches(@"[1-9]\d* possible Watcher spots", World.LogSince(mark));
-            Assert.NotEmpty(Object.FindObjectsOfType<Transform>().Where(t => t.name == "HufsaSpotPreview"));
+            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "HufsaSpotPreview");
             World.Console("hufsa availableSpots");
             World.Run(0.1f);
-            Assert.Empty(Object.FindObjectsOfType<Transform>().Where(t => t.name == "HufsaSpotPreview"));
+            Assert.DoesNotContain(Object.FindObjectsOfType<Transform>(), t => t.name == "HufsaSpotPreview");
 
             string shot = Path.Combine(Paths.BepInExRootPath, "hufsa_probe_scene", "alone.png");
             if (File.Exists(shot)) File.Delete(shot);

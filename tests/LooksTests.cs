@@ -60,13 +60,13 @@ namespace Hufsa.Tests
 
             Assert.True(hunter.HasMoved);
             Assert.NotEqual(rest, body.GetComponent<MeshFilter>().mesh.vertices);
-            Assert.NotEmpty(Object.FindObjectsOfType<Transform>().Where(t => t.name == "HufsaFrostDecal"));
+            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "HufsaFrostDecal");
             Renderer leaves = Object.FindObjectsOfType<TreeBase>().SelectMany(t => t.GetComponentsInChildren<Renderer>()).First();
             Assert.True(leaves.HasPropertyBlock());
 
             hunter.Vanish();
             World.Run(0.2f);
-            Assert.NotEmpty(Object.FindObjectsOfType<Transform>().Where(t => t.name == "HufsaVanishPuff"));
+            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "HufsaVanishPuff");
         }
     }
 }
