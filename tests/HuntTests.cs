@@ -121,5 +121,17 @@ namespace Hufsa.Tests
             ItemDrop ice = Object.FindObjectsOfType<ItemDrop>().Single(i => i.name.StartsWith("Ice"));
             Assert.InRange(ice.m_itemData.m_stack, 2, 5);
         }
+
+        [Fact]
+        public void ABuildingInTheWayIsGotThroughOrOver()
+        {
+            Player me = World.Fresh();
+            me.transform.position = Hut + new Vector3(0f, 34f, 3.5f);
+            int mark = World.Mark;
+            World.Place(hunter: true, Hut - Vector3.forward * 30f);
+            for (int i = 0; i < 120 && !me.IsDead(); i++) World.Run(0.5f);
+            Assert.Matches("Hufsa is (going for the door|passing through the building|going over what's in its way)", World.LogSince(mark));
+            Assert.True(me.IsDead());
+        }
     }
 }
