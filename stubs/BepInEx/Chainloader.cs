@@ -16,9 +16,6 @@ namespace BepInEx.Bootstrap
 
         public static GameObject ManagerObject { get; private set; }
 
-        /// <summary>Loaded plugins by GUID.</summary>
-        public static IReadOnlyDictionary<string, BaseUnityPlugin> Plugins => loaded;
-
         /// <summary>
         /// Adds every concrete BaseUnityPlugin type with [BepInPlugin] in the assembly to the
         /// "BepInEx_Manager" object (made once, again after it was destroyed) and returns the new

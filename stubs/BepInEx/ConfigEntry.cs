@@ -1,7 +1,6 @@
 // Stand-in for BepInEx's config entries and acceptable-value limits: one bound setting, its typed
 // value (clamped by its limits), its default and its text form in the file.
 using System;
-using System.Globalization;
 using System.IO;
 using BepInEx.Logging;
 
@@ -122,56 +121,10 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
         public Type ValueType { get; }
 
         public abstract object Clamp(object value);
 
-        public abstract bool IsValid(object value);
-
         public abstract string ToDescriptionString();
-    }
-
-    /// <summary>Keeps a value between MinValue and MaxValue.</summary>
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            if (maxValue.CompareTo(minValue) < 0)
-            {
-                throw new ArgumentException("maxValue must be at least minValue");
-            }
-            MinValue = minValue;
-            MaxValue = maxValue;
-        }
-
-        public T MinValue { get; }
-
-        public T MaxValue { get; }
-
-        public override object Clamp(object value)
-        {
-            if (MinValue.CompareTo(value) > 0)
-            {
-                return MinValue;
-            }
-            if (MaxValue.CompareTo(value) < 0)
-            {
-                return MaxValue;
-            }
-            return value;
-        }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
-        public override string ToDescriptionString()
-        {
-            return "# Acceptable value range: From " + Convert.ToString(MinValue, CultureInfo.InvariantCulture)
-                + " to " + Convert.ToString(MaxValue, CultureInfo.InvariantCulture);
-        }
     }
 }

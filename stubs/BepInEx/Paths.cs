@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's Paths: where the BepInEx folder, its config folder and its plugins folder
+// Stand-in for BepInEx's Paths: where the BepInEx folder and its config folder
 // are. The root defaults to "BepInEx" under the current directory; the host may move it.
 using System.IO;
 
@@ -11,8 +11,6 @@ namespace BepInEx
         public static string BepInExRootPath => root ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
 
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         /// <summary>Moves the BepInEx folder; null goes back to the default.</summary>
         public static void SetRoot(string path)

@@ -13,7 +13,6 @@ namespace UnityEngine.Audio
     public class AudioMixer : Object
     {
         private readonly List<AudioMixerGroup> m_Groups = new List<AudioMixerGroup>();
-        private readonly Dictionary<string, float> m_Exposed = new Dictionary<string, float>();
 
         /// <summary>Stand-in constructor (Unity's mixers are assets): makes the mixer and its "Master" group.</summary>
         public AudioMixer(string mixerName)
@@ -21,8 +20,6 @@ namespace UnityEngine.Audio
             name = mixerName;
             m_Groups.Add(new AudioMixerGroup(this, "Master", null));
         }
-
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         /// <summary>The mixer's "Master" group.</summary>
         public AudioMixerGroup master => m_Groups[0];
@@ -46,23 +43,6 @@ namespace UnityEngine.Audio
             }
             return found.ToArray();
         }
-
-        /// <summary>Sets an exposed parameter (any name is accepted here).</summary>
-        public bool SetFloat(string name, float value)
-        {
-            m_Exposed[name] = value;
-            return true;
-        }
-
-        public bool GetFloat(string name, out float value)
-        {
-            return m_Exposed.TryGetValue(name, out value);
-        }
-
-        public bool ClearFloat(string name)
-        {
-            return m_Exposed.Remove(name);
-        }
     }
 
     public class AudioMixerGroup : Object
@@ -76,8 +56,6 @@ namespace UnityEngine.Audio
             name = groupName;
             Path = parent != null ? parent.Path + "/" + groupName : groupName;
         }
-
-        public AudioMixer audioMixer => m_Mixer;
     }
 }
 
@@ -107,14 +85,6 @@ namespace UnityEngine
         Custom = 2,
     }
 
-    public enum AudioDataLoadState
-    {
-        Unloaded = 0,
-        Loading = 1,
-        Loaded = 2,
-        Failed = 3,
-    }
-
     public sealed class AudioClip : Object
     {
         private float[] m_Data;      // interleaved samples
@@ -125,16 +95,11 @@ namespace UnityEngine
         {
         }
 
-        public int channels => m_Channels;
-        public int frequency => m_Frequency;
-
         /// <summary>Sample frames per channel.</summary>
         public int samples => m_Channels > 0 ? m_Data.Length / m_Channels : 0;
 
         /// <summary>Length in seconds.</summary>
         public float length => m_Frequency > 0 ? (float)samples / m_Frequency : 0f;
-
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
 
         /// <summary>An empty (silent) clip, as AudioClip.Create without callbacks makes.</summary>
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
@@ -148,23 +113,6 @@ namespace UnityEngine
         internal static AudioClip FromSamples(string name, float[] interleaved, int channels, int frequency)
         {
             return new AudioClip { name = name ?? "", m_Data = interleaved, m_Channels = channels, m_Frequency = frequency };
-        }
-
-        /// <summary>Copies interleaved samples from sample frame offsetSamples on (wrapping round the clip).</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || m_Data.Length == 0) return false;
-            int start = ((offsetSamples % samples) + samples) % samples * m_Channels;
-            for (int i = 0; i < data.Length; i++) data[i] = m_Data[(start + i) % m_Data.Length];
-            return true;
-        }
-
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null || m_Data.Length == 0) return false;
-            int start = ((offsetSamples % samples) + samples) % samples * m_Channels;
-            for (int i = 0; i < data.Length; i++) m_Data[(start + i) % m_Data.Length] = data[i];
-            return true;
         }
     }
 
@@ -335,16 +283,12 @@ namespace UnityEngine
         [SerializeField] private float m_Volume = 1f;
         [SerializeField] private float m_Pitch = 1f;
         [SerializeField] private bool m_Loop;
-        [SerializeField] private bool m_Mute;
         [SerializeField] private bool m_PlayOnAwake = true;
         [SerializeField] private float m_SpatialBlend;
         [SerializeField] private AudioRolloffMode m_RolloffMode = AudioRolloffMode.Logarithmic;
         [SerializeField] private float m_MinDistance = 1f;
         [SerializeField] private float m_MaxDistance = 500f;
         [SerializeField] private float m_DopplerLevel = 1f;
-        [SerializeField] private float m_Spread;
-        [SerializeField] private int m_Priority = 128;
-        [SerializeField] private bool m_BypassEffects;
 
         private bool m_Playing;
         private bool m_Paused;
@@ -376,32 +320,15 @@ namespace UnityEngine
         public float volume { get { return m_Volume; } set { m_Volume = Mathf.Clamp01(value); } }
         public float pitch { get { return m_Pitch; } set { m_Pitch = Mathf.Clamp(value, -3f, 3f); } }
         public bool loop { get { return m_Loop; } set { m_Loop = value; } }
-        public bool mute { get { return m_Mute; } set { m_Mute = value; } }
         public bool playOnAwake { get { return m_PlayOnAwake; } set { m_PlayOnAwake = value; } }
         public float spatialBlend { get { return m_SpatialBlend; } set { m_SpatialBlend = Mathf.Clamp01(value); } }
         public AudioRolloffMode rolloffMode { get { return m_RolloffMode; } set { m_RolloffMode = value; } }
         public float minDistance { get { return m_MinDistance; } set { m_MinDistance = Mathf.Max(0f, value); } }
         public float maxDistance { get { return m_MaxDistance; } set { m_MaxDistance = Mathf.Max(m_MinDistance, value); } }
         public float dopplerLevel { get { return m_DopplerLevel; } set { m_DopplerLevel = Mathf.Clamp(value, 0f, 5f); } }
-        public float spread { get { return m_Spread; } set { m_Spread = Mathf.Clamp(value, 0f, 360f); } }
-        public int priority { get { return m_Priority; } set { m_Priority = Mathf.Clamp(value, 0, 256); } }
-        public bool bypassEffects { get { return m_BypassEffects; } set { m_BypassEffects = value; } }
 
         /// <summary>True while the clip or any one-shot is playing (not while paused).</summary>
         public bool isPlaying => !m_Paused && (m_Playing || m_OneShots.Count > 0);
-
-        /// <summary>Playback position of the clip in seconds.</summary>
-        public float time
-        {
-            get { return m_Time; }
-            set { m_Time = m_Clip != null ? Mathf.Clamp(value, 0f, m_Clip.length) : 0f; }
-        }
-
-        public int timeSamples
-        {
-            get { return m_Clip != null ? (int)(m_Time * m_Clip.frequency) : 0; }
-            set { time = m_Clip != null ? (float)value / m_Clip.frequency : 0f; }
-        }
 
         public void Play()
         {
@@ -421,21 +348,6 @@ namespace UnityEngine
             m_OneShots.Clear();
         }
 
-        public void Pause()
-        {
-            if (m_Playing || m_OneShots.Count > 0) m_Paused = true;
-        }
-
-        public void UnPause()
-        {
-            m_Paused = false;
-        }
-
-        public void PlayOneShot(AudioClip clip)
-        {
-            PlayOneShot(clip, 1f);
-        }
-
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null)
@@ -446,20 +358,6 @@ namespace UnityEngine
             if (!CanPlay("PlayOneShot")) return;
             m_OneShots.Add(new OneShot { Clip = clip, Remaining = clip.length, Volume = volumeScale });
             Record(clip);
-        }
-
-        /// <summary>Plays the clip from a temporary object at position, destroyed when it ends.</summary>
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
-        {
-            if (clip == null) return;
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var source = go.AddComponent<AudioSource>();
-            source.clip = clip;
-            source.spatialBlend = 1f;
-            source.volume = volume;
-            source.Play();
-            Object.Destroy(go, clip.length * Mathf.Max(Time.timeScale, 0.01f));
         }
 
         private bool CanPlay(string what)

@@ -23,20 +23,6 @@ namespace UnityEngine
             set { m_IsTrigger = value; }
         }
 
-        /// <summary>The Rigidbody on this object or the nearest parent, if any.</summary>
-        public Rigidbody attachedRigidbody
-        {
-            get
-            {
-                for (Transform t = transform; t != null; t = t.parent)
-                {
-                    Rigidbody body = t.GetComponent<Rigidbody>();
-                    if (body != null) return body;
-                }
-                return null;
-            }
-        }
-
         /// <summary>World-space axis-aligned box around the collider's shape.</summary>
         public Bounds bounds
         {
@@ -196,13 +182,6 @@ namespace UnityEngine
         {
             get { return m_Height; }
             set { m_Height = value; }
-        }
-
-        /// <summary>Axis of the capsule: 0 = X, 1 = Y, 2 = Z.</summary>
-        public int direction
-        {
-            get { return m_Direction; }
-            set { m_Direction = value; }
         }
 
         /// <summary>World end points of the capsule's core segment and its world radius.</summary>
@@ -380,18 +359,11 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         [SerializeField] private Mesh m_Mesh;
-        [SerializeField] private bool m_Convex;
 
         public Mesh sharedMesh
         {
             get { return m_Mesh; }
             set { m_Mesh = value; }
-        }
-
-        public bool convex
-        {
-            get { return m_Convex; }
-            set { m_Convex = value; }
         }
 
         internal override bool CastRay(Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal)
@@ -566,53 +538,16 @@ namespace UnityEngine
         }
     }
 
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezePosition = 14,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezeRotation = 112,
-        FreezeAll = 126,
-    }
-
-    public enum RigidbodyInterpolation
-    {
-        None = 0,
-        Interpolate = 1,
-        Extrapolate = 2,
-    }
-
     /// <summary>Values are stored and read back; nothing is simulated.</summary>
     public class Rigidbody : Component
     {
-        [SerializeField] private float m_Mass = 1f;
-        [SerializeField] private float m_Drag;
-        [SerializeField] private float m_AngularDrag = 0.05f;
         [SerializeField] private bool m_UseGravity = true;
         [SerializeField] private bool m_IsKinematic;
-        [SerializeField] private bool m_DetectCollisions = true;
-        [SerializeField] private RigidbodyConstraints m_Constraints;
-        [SerializeField] private RigidbodyInterpolation m_Interpolate;
         private Vector3 m_Velocity;
-        private Vector3 m_AngularVelocity;
 
-        public float mass { get { return m_Mass; } set { m_Mass = value; } }
-        public float drag { get { return m_Drag; } set { m_Drag = value; } }
-        public float angularDrag { get { return m_AngularDrag; } set { m_AngularDrag = value; } }
         public bool useGravity { get { return m_UseGravity; } set { m_UseGravity = value; } }
         public bool isKinematic { get { return m_IsKinematic; } set { m_IsKinematic = value; } }
-        public bool detectCollisions { get { return m_DetectCollisions; } set { m_DetectCollisions = value; } }
-        public RigidbodyConstraints constraints { get { return m_Constraints; } set { m_Constraints = value; } }
-        public RigidbodyInterpolation interpolation { get { return m_Interpolate; } set { m_Interpolate = value; } }
-        public Vector3 velocity { get { return m_Velocity; } set { m_Velocity = value; } }
         public Vector3 linearVelocity { get { return m_Velocity; } set { m_Velocity = value; } }
-        public Vector3 angularVelocity { get { return m_AngularVelocity; } set { m_AngularVelocity = value; } }
 
         public Vector3 position
         {
@@ -625,34 +560,16 @@ namespace UnityEngine
             get { return transform.rotation; }
             set { transform.rotation = value; }
         }
-
-        public void MovePosition(Vector3 position)
-        {
-            transform.position = position;
-        }
-
-        public void MoveRotation(Quaternion rot)
-        {
-            transform.rotation = rot;
-        }
     }
 
     /// <summary>Base of Unity's joints: stored connection only.</summary>
     [RequireComponent(typeof(Rigidbody))]
     public class Joint : Component
     {
-        [SerializeField] private Rigidbody m_ConnectedBody;
-        [SerializeField] private float m_BreakForce = float.PositiveInfinity;
-
-        public Rigidbody connectedBody { get { return m_ConnectedBody; } set { m_ConnectedBody = value; } }
-        public float breakForce { get { return m_BreakForce; } set { m_BreakForce = value; } }
     }
 
     /// <summary>Cloth simulation component: present so it can be found and removed; not simulated.</summary>
     public class Cloth : Component
     {
-        [SerializeField] private bool m_Enabled = true;
-
-        public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
     }
 }

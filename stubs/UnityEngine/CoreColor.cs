@@ -27,15 +27,6 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
-        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         /// <summary>Perceived brightness of the RGB part.</summary>
         public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
@@ -44,9 +35,6 @@ namespace UnityEngine
 
         /// <summary>This (linear) colour converted to gamma (sRGB) space; alpha unchanged.</summary>
         public Color gamma => new Color(LinearToGamma(r), LinearToGamma(g), LinearToGamma(b), a);
-
-        /// <summary>This (gamma) colour converted to linear space; alpha unchanged.</summary>
-        public Color linear => new Color(GammaToLinear(r), GammaToLinear(g), GammaToLinear(b), a);
 
         private static float LinearToGamma(float v)
         {
@@ -61,15 +49,6 @@ namespace UnityEngine
             return 1.055f * (float)Math.Pow(v, 1.0 / 2.4) - 0.055f;
         }
 
-        private static float GammaToLinear(float v)
-        {
-            if (v <= 0.04045f)
-            {
-                return v / 12.92f;
-            }
-            return (float)Math.Pow((v + 0.055f) / 1.055f, 2.4);
-        }
-
         public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
 
         public static Color LerpUnclamped(Color a, Color b, float t)
@@ -78,15 +57,9 @@ namespace UnityEngine
         }
 
         public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
         public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float k) => new Color(a.r * k, a.g * k, a.b * k, a.a * k);
-        public static Color operator *(float k, Color a) => a * k;
-        public static Color operator /(Color a, float k) => new Color(a.r / k, a.g / k, a.b / k, a.a / k);
-        public static bool operator ==(Color a, Color b) => (Vector4)a == (Vector4)b;
-        public static bool operator !=(Color a, Color b) => !(a == b);
 
-        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
         public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
         public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);

@@ -18,23 +18,14 @@ namespace UnityEngine
 
         public Transform transform => m_coreGameObject?.transform;
 
-        public string tag
-        {
-            get => m_coreGameObject.tag;
-            set => m_coreGameObject.tag = value;
-        }
-
         public bool CompareTag(string tag) => m_coreGameObject.CompareTag(tag);
 
         public T GetComponent<T>() => m_coreGameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_coreGameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_coreGameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => m_coreGameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_coreGameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_coreGameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_coreGameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_coreGameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_coreGameObject.GetComponentInParent<T>(includeInactive);
 
         // Whether per-frame and enable messages apply (Behaviours can be switched off).
         internal virtual bool CoreMessagesEnabled => true;
@@ -91,24 +82,6 @@ namespace UnityEngine
                 return null;
             }
             return CoroutineRunner.Start(this, routine);
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.m_owner == this)
-            {
-                routine.Stop();
-            }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            CoroutineRunner.StopByEnumerator(this, routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            CoroutineRunner.StopAll(this);
         }
     }
 

@@ -38,11 +38,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_Seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            m_Seconds = seconds;
-        }
     }
 
     /// <summary>Yield one of these to wait while keepWaiting is true (checked once per frame).</summary>
@@ -66,13 +61,6 @@ namespace UnityEngine
         private float m_progress;
 
         public bool isDone => m_isDone;
-
-        public float progress => m_isDone ? 1f : m_progress;
-
-        internal void SetProgress(float value)
-        {
-            m_progress = Mathf.Clamp01(value);
-        }
 
         internal void Complete()
         {
@@ -107,26 +95,6 @@ namespace UnityEngine
                     co.Stop();
                 }
             }
-        }
-
-        internal static void StopByEnumerator(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_running.ToArray())
-            {
-                if (ReferenceEquals(co.m_owner, owner) && ReferenceEquals(co.m_root, routine))
-                {
-                    co.Stop();
-                }
-            }
-        }
-
-        internal static void Clear()
-        {
-            foreach (Coroutine co in s_running)
-            {
-                co.m_done = true;
-            }
-            s_running.Clear();
         }
 
         /// <summary>Resumes every coroutine whose wait is over (called once per frame after Update).</summary>

@@ -51,10 +51,6 @@ namespace UnityEngine
             }
         }
 
-        public int length => m_Keys.Count;
-
-        public Keyframe this[int index] => m_Keys[index];
-
         /// <summary>A straight line from (timeStart, valueStart) to (timeEnd, valueEnd).</summary>
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
@@ -151,18 +147,6 @@ namespace UnityEngine
             new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f)
         };
 
-        public GradientColorKey[] colorKeys
-        {
-            get => (GradientColorKey[])m_ColorKeys.Clone();
-            set => m_ColorKeys = SortColors(value);
-        }
-
-        public GradientAlphaKey[] alphaKeys
-        {
-            get => (GradientAlphaKey[])m_AlphaKeys.Clone();
-            set => m_AlphaKeys = SortAlphas(value);
-        }
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             m_ColorKeys = SortColors(colorKeys);
@@ -181,63 +165,6 @@ namespace UnityEngine
             var copy = (GradientAlphaKey[])(keys ?? new GradientAlphaKey[0]).Clone();
             Array.Sort(copy, (a, b) => a.time.CompareTo(b.time));
             return copy;
-        }
-
-        /// <summary>Colour at <paramref name="time"/>: RGB and alpha each blended linearly between their keys.</summary>
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            int n = m_ColorKeys.Length;
-            if (n > 0)
-            {
-                if (time <= m_ColorKeys[0].time)
-                {
-                    c = m_ColorKeys[0].color;
-                }
-                else if (time >= m_ColorKeys[n - 1].time)
-                {
-                    c = m_ColorKeys[n - 1].color;
-                }
-                else
-                {
-                    int i = 1;
-                    while (m_ColorKeys[i].time < time)
-                    {
-                        i++;
-                    }
-                    GradientColorKey k0 = m_ColorKeys[i - 1];
-                    GradientColorKey k1 = m_ColorKeys[i];
-                    float span = k1.time - k0.time;
-                    c = span > 0f ? Color.LerpUnclamped(k0.color, k1.color, (time - k0.time) / span) : k1.color;
-                }
-            }
-            float alpha = 1f;
-            int m = m_AlphaKeys.Length;
-            if (m > 0)
-            {
-                if (time <= m_AlphaKeys[0].time)
-                {
-                    alpha = m_AlphaKeys[0].alpha;
-                }
-                else if (time >= m_AlphaKeys[m - 1].time)
-                {
-                    alpha = m_AlphaKeys[m - 1].alpha;
-                }
-                else
-                {
-                    int i = 1;
-                    while (m_AlphaKeys[i].time < time)
-                    {
-                        i++;
-                    }
-                    GradientAlphaKey k0 = m_AlphaKeys[i - 1];
-                    GradientAlphaKey k1 = m_AlphaKeys[i];
-                    float span = k1.time - k0.time;
-                    alpha = span > 0f ? Mathf.LerpUnclamped(k0.alpha, k1.alpha, (time - k0.time) / span) : k1.alpha;
-                }
-            }
-            c.a = alpha;
-            return c;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Debug (console logging), UnityException and the attributes SerializeField and RequireComponent.
+// Stand-in for Unity's Debug (console logging) and the attributes SerializeField and RequireComponent.
 using System;
 using System.Collections.Generic;
 
@@ -6,38 +6,19 @@ namespace UnityEngine
 {
     public static class Debug
     {
-        public static void Log(object message)
-        {
-            System.Console.WriteLine(message);
-        }
-
-        public static void Log(object message, Object context) => Log(message);
-
         public static void LogWarning(object message)
         {
             System.Console.WriteLine("[Warning] " + message);
         }
-
-        public static void LogWarning(object message, Object context) => LogWarning(message);
 
         public static void LogError(object message)
         {
             System.Console.Error.WriteLine("[Error] " + message);
         }
 
-        public static void LogError(object message, Object context) => LogError(message);
-
         public static void LogException(Exception exception)
         {
             System.Console.Error.WriteLine("[Exception] " + exception);
-        }
-    }
-
-    public class UnityException : Exception
-    {
-        public UnityException(string message)
-            : base(message)
-        {
         }
     }
 
@@ -58,19 +39,6 @@ namespace UnityEngine
         public RequireComponent(Type requiredComponent)
         {
             m_Type0 = requiredComponent;
-        }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-        }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-            m_Type2 = requiredComponent3;
         }
 
         internal static IEnumerable<Type> RequiredBy(Type type)

@@ -25,18 +25,7 @@ namespace UnityEngine
             m_coreComponents.Add(m_coreTransform);
         }
 
-        public GameObject(string name, params Type[] components)
-            : this(name)
-        {
-            foreach (Type t in components)
-            {
-                AddComponent(t);
-            }
-        }
-
         public Transform transform => m_coreTransform;
-
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -202,8 +191,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -244,7 +231,5 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
     }
 }

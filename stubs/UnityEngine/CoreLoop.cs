@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop and Time: EngineLoop is driven by the host (Step/Run/Reset) and sends the
+// Stand-in for Unity's player loop and Time: EngineLoop is driven by the host (Step/Run) and sends the
 // script messages (Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy).
 using System;
 using System.Collections;
@@ -25,16 +25,11 @@ namespace UnityEngine
         /// <summary>Scaled length of this frame (fixedDeltaTime inside FixedUpdate).</summary>
         public static float deltaTime => s_inFixedStep ? s_fixedDeltaTime : s_deltaTime;
 
-        public static float fixedTime => (float)s_fixedTime;
-
         public static float fixedDeltaTime
         {
             get => s_fixedDeltaTime;
             set => s_fixedDeltaTime = Math.Max(0.0001f, value);
         }
-
-        public static float unscaledTime => (float)s_unscaledTime;
-        public static float unscaledDeltaTime => s_unscaledDeltaTime;
 
         public static int frameCount => s_frameCount;
 
@@ -42,19 +37,6 @@ namespace UnityEngine
         {
             get => s_timeScale;
             set => s_timeScale = Math.Max(0f, value);
-        }
-
-        internal static void Reset()
-        {
-            s_time = 0;
-            s_fixedTime = 0;
-            s_unscaledTime = 0;
-            s_deltaTime = 0f;
-            s_unscaledDeltaTime = 0f;
-            s_frameCount = 0;
-            s_inFixedStep = false;
-            s_timeScale = 1f;
-            s_fixedDeltaTime = 0.02f;
         }
     }
 
@@ -70,9 +52,6 @@ namespace UnityEngine
 
         /// <summary>Raised each frame after FixedUpdate and before the Update messages.</summary>
         public static event Action BeforeUpdate;
-
-        /// <summary>Exceptions thrown by messages, coroutines and BeforeUpdate handlers (logged, then kept here until Reset).</summary>
-        public static IReadOnlyList<Exception> Exceptions => s_exceptions;
 
         /// <summary>
         /// One frame: advance Time; pending Awake/OnEnable already ran on activation, so run pending Start; FixedUpdate
@@ -163,48 +142,6 @@ namespace UnityEngine
             {
                 Step(dt);
             }
-        }
-
-        /// <summary>Destroys every object at once (OnDisable/OnDestroy run) and resets Time. BeforeUpdate handlers stay.</summary>
-        public static void Reset()
-        {
-            if (s_inStep)
-            {
-                throw new InvalidOperationException("EngineLoop.Reset cannot be called from inside a frame.");
-            }
-            // OnDestroy handlers may create objects, so sweep a few times.
-            for (int round = 0; round < 5; round++)
-            {
-                bool any = false;
-                foreach (Object o in Object.CoreLiveObjects())
-                {
-                    if (o is GameObject go && !go.m_coreDestroyed && go.transform.m_coreParent is null)
-                    {
-                        any = true;
-                        Lifecycle.DestroyNow(go);
-                    }
-                }
-                foreach (Object o in Object.CoreLiveObjects())
-                {
-                    if (!o.m_coreDestroyed && !(o is Transform))
-                    {
-                        any = true;
-                        Lifecycle.DestroyNow(o);
-                    }
-                }
-                if (!any)
-                {
-                    break;
-                }
-            }
-            Object.CoreResetRegistry();
-            s_components.Clear();
-            s_deadComponents = 0;
-            s_pendingStart.Clear();
-            s_destroyQueue.Clear();
-            CoroutineRunner.Clear();
-            s_exceptions.Clear();
-            Time.Reset();
         }
 
         internal static void RegisterComponent(Component c)

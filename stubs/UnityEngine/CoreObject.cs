@@ -84,12 +84,6 @@ namespace UnityEngine
 
         // ---- lookup ----
 
-        internal static IEnumerable<Object> CoreLiveObjects()
-        {
-            CoreCompactLive();
-            return s_live.ToArray();
-        }
-
         private static void CoreCompactLive()
         {
             if (s_deadInLive > 64 && s_deadInLive * 2 > s_live.Count)
@@ -127,21 +121,6 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            CoreCompactLive();
-            for (int i = 0; i < s_live.Count; i++)
-            {
-                if (s_live[i] is T t && !t.m_coreDestroyed && (includeInactive || IsActiveForFind(t)))
-                {
-                    return t;
-                }
-            }
-            return null;
-        }
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
 
         private static bool IsActiveForFind(Object o)
         {
@@ -196,11 +175,6 @@ namespace UnityEngine
             return Cloner.Clone(original, null, true, (position, rotation));
         }
 
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            return Cloner.Clone(original, parent, true, (position, rotation));
-        }
-
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
@@ -213,17 +187,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return (T)Instantiate((Object)original, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Instantiate((Object)original, position, rotation, parent);
-        }
-
-        internal static void CoreResetRegistry()
-        {
-            s_live.Clear();
-            s_deadInLive = 0;
         }
     }
 }

@@ -31,13 +31,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Euler angles in degrees, each in [0, 360).</summary>
-        public Vector3 eulerAngles
-        {
-            get => ToEuler(this);
-            set => this = Euler(value);
-        }
-
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
@@ -56,43 +49,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z)
         {
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        }
-
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-        private static Vector3 ToEuler(Quaternion q)
-        {
-            q = q.normalized;
-            // Matrix entries of R = Ry * Rx * Rz.
-            float m12 = 2f * (q.y * q.z - q.w * q.x);
-            float sinX = Mathf.Clamp(-m12, -1f, 1f);
-            float ex;
-            float ey;
-            float ez;
-            if (Math.Abs(sinX) < 0.99999f)
-            {
-                ex = (float)Math.Asin(sinX);
-                ey = (float)Math.Atan2(2f * (q.x * q.z + q.w * q.y), 1f - 2f * (q.x * q.x + q.y * q.y));
-                ez = (float)Math.Atan2(2f * (q.x * q.y + q.w * q.z), 1f - 2f * (q.x * q.x + q.z * q.z));
-            }
-            else
-            {
-                // Looking straight up or down: roll folds into yaw.
-                ex = sinX > 0f ? Mathf.PI * 0.5f : -Mathf.PI * 0.5f;
-                ey = (float)Math.Atan2(-2f * (q.x * q.z - q.w * q.y), 1f - 2f * (q.y * q.y + q.z * q.z));
-                ez = 0f;
-            }
-            return new Vector3(Wrap360(ex * Mathf.Rad2Deg), Wrap360(ey * Mathf.Rad2Deg), Wrap360(ez * Mathf.Rad2Deg));
-        }
-
-        private static float Wrap360(float degrees)
-        {
-            float r = degrees % 360f;
-            if (r < 0f)
-            {
-                r += 360f;
-            }
-            return r >= 360f ? 0f : r;
         }
 
         /// <summary>Rotation whose forward (z) is <paramref name="forward"/> and whose up is as close to <paramref name="upwards"/> as possible.</summary>
@@ -217,17 +173,6 @@ namespace UnityEngine
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).normalized;
         }
 
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float sign = Dot(a, b) < 0f ? -1f : 1f;
-            return new Quaternion(
-                a.x + (b.x * sign - a.x) * t,
-                a.y + (b.y * sign - a.y) * t,
-                a.z + (b.z * sign - a.z) * t,
-                a.w + (b.w * sign - a.w) * t).normalized;
-        }
-
         public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
         {
             float angle = Angle(from, to);
@@ -254,9 +199,6 @@ namespace UnityEngine
             Vector3 t = Vector3.Cross(u, v) * 2f;
             return v + t * q.w + Vector3.Cross(u, t);
         }
-
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - 1e-6f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
         public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
         public override bool Equals(object other) => other is Quaternion q && Equals(q);

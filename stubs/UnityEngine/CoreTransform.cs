@@ -5,12 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World = 0,
-        Self = 1
-    }
-
     public partial class Transform : Component, IEnumerable
     {
         internal Transform m_coreParent;
@@ -43,12 +37,6 @@ namespace UnityEngine
             set => m_localScale = value;
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => m_localRotation.eulerAngles;
-            set => m_localRotation = Quaternion.Euler(value);
-        }
-
         // ---- world ----
 
         public Vector3 position
@@ -61,12 +49,6 @@ namespace UnityEngine
         {
             get => m_coreParent is null ? m_localRotation : m_coreParent.rotation * m_localRotation;
             set => m_localRotation = (m_coreParent is null ? value : Quaternion.Inverse(m_coreParent.rotation) * value).normalized;
-        }
-
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
         }
 
         /// <summary>World scale as the product of the local scales up the chain (exact without skew).</summary>
@@ -90,12 +72,6 @@ namespace UnityEngine
             set => rotation = Quaternion.FromToRotation(Vector3.up, value);
         }
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
         // ---- conversions ----
 
         /// <summary>Local point to world: scale, rotate, translate, then the same for each parent.</summary>
@@ -115,61 +91,9 @@ namespace UnityEngine
         /// <summary>Direction to world: rotation only.</summary>
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        /// <summary>Vector to world: scale and rotation, no translation.</summary>
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            Vector3 v = m_localRotation * Vector3.Scale(m_localScale, vector);
-            return m_coreParent is null ? v : m_coreParent.TransformVector(v);
-        }
-
         private static Vector3 DivideByScale(Vector3 v, Vector3 s)
         {
             return new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
-        }
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 dir = worldPosition - position;
-            if (dir.sqrMagnitude > 1e-12f)
-            {
-                rotation = Quaternion.LookRotation(dir, worldUp);
-            }
-        }
-
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self)
-            {
-                localRotation = m_localRotation * q;
-            }
-            else
-            {
-                rotation = q * rotation;
-            }
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self)
-        {
-            Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-        }
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self)
-            {
-                localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis);
-            }
-            else
-            {
-                rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-            }
         }
 
         // ---- hierarchy ----
@@ -193,17 +117,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => m_coreChildren.Count;
-
-        public Transform GetChild(int index)
-        {
-            if (index < 0 || index >= m_coreChildren.Count)
-            {
-                throw new UnityException("Transform child out of bounds");
-            }
-            return m_coreChildren[index];
-        }
-
         public bool IsChildOf(Transform parent)
         {
             for (Transform t = this; !(t is null); t = t.m_coreParent)
@@ -215,8 +128,6 @@ namespace UnityEngine
             }
             return false;
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         /// <summary>
         /// Moves this transform under <paramref name="p"/> (null: the scene root). With worldPositionStays the world

@@ -34,10 +34,6 @@ namespace UnityEngine
             foreach (PropDef p in props) m_Ids.Add(PropertyToID(p.Name));
         }
 
-        public int renderQueue => m_Queue;
-
-        public bool isSupported => true;
-
         internal bool Has(int id) => m_Ids.Contains(id);
 
         /// <summary>A stable id per property name, shared by materials and property blocks.</summary>
@@ -52,8 +48,6 @@ namespace UnityEngine
             }
             return id;
         }
-
-        internal static string IdToName(int id) => id >= 1 && id <= s_IdNames.Count ? s_IdNames[id - 1] : null;
 
         /// <summary>The shader of that name, or null when no such shader exists.</summary>
         public static Shader Find(string name)
@@ -155,29 +149,10 @@ namespace UnityEngine
             set { SetTexture("_MainTex", value); }
         }
 
-        /// <summary>The render queue; -1 (the default) means the shader's own queue.</summary>
-        public int renderQueue
-        {
-            get { return m_RenderQueue >= 0 ? m_RenderQueue : m_Shader.renderQueue; }
-            set { m_RenderQueue = value; }
-        }
-
-        public string[] shaderKeywords
-        {
-            get { return new List<string>(m_Keywords).ToArray(); }
-            set
-            {
-                m_Keywords.Clear();
-                if (value != null) foreach (string k in value) m_Keywords.Add(k);
-            }
-        }
-
         public bool HasProperty(string name) => m_Shader != null && m_Shader.Has(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => m_Shader != null && m_Shader.Has(nameID);
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Vectors[nameID] = new Vector4(value.r, value.g, value.b, value.a);
@@ -189,29 +164,15 @@ namespace UnityEngine
             return new Color(v.x, v.y, v.z, v.w);
         }
 
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => m_Vectors[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => m_Vectors.TryGetValue(nameID, out Vector4 v) ? v : Vector4.zero;
-
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_Vectors[nameID] = new Vector4(value, 0f, 0f, 0f);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => m_Vectors.TryGetValue(nameID, out Vector4 v) ? v.x : 0f;
 
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_Textures[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => m_Textures.TryGetValue(nameID, out Texture t) ? t : null;
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat == null) throw new ArgumentNullException(nameof(mat));
-            CopyPropertiesFrom(mat);
-        }
 
         private void CopyPropertiesFrom(Material source)
         {

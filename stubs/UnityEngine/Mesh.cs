@@ -54,9 +54,6 @@ namespace UnityEngine
             set { m_Bounds = value; }
         }
 
-        /// <summary>True once MarkDynamic was called (a hint only).</summary>
-        internal bool IsDynamic => m_Dynamic;
-
         public Vector3[] vertices
         {
             get { return (Vector3[])m_Vertices.Clone(); }
@@ -67,18 +64,6 @@ namespace UnityEngine
         {
             get { return (Vector3[])m_Normals.Clone(); }
             set { m_Normals = CheckedCopy(value, "normals"); }
-        }
-
-        public Vector4[] tangents
-        {
-            get { return (Vector4[])m_Tangents.Clone(); }
-            set { m_Tangents = CheckedCopy(value, "tangents"); }
-        }
-
-        public Color[] colors
-        {
-            get { return (Color[])m_Colors.Clone(); }
-            set { m_Colors = CheckedCopy(value, "colors"); }
         }
 
         public Color32[] colors32
@@ -102,9 +87,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector2[] uv { get { return GetUVArray(0); } set { SetUVArray(0, value); } }
-        public Vector2[] uv2 { get { return GetUVArray(1); } set { SetUVArray(1, value); } }
-
         /// <summary>All sub-meshes' triangles; setting it makes one sub-mesh and recalculates bounds.</summary>
         public int[] triangles
         {
@@ -116,20 +98,9 @@ namespace UnityEngine
             }
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            CheckSubMesh(submesh);
-            return (int[])m_SubMeshes[submesh].Clone();
-        }
-
         public void SetVertices(List<Vector3> inVertices)
         {
             m_Vertices = inVertices != null ? inVertices.ToArray() : new Vector3[0];
-        }
-
-        public void SetVertices(Vector3[] inVertices)
-        {
-            vertices = inVertices;
         }
 
         public void SetNormals(List<Vector3> inNormals)
@@ -137,25 +108,9 @@ namespace UnityEngine
             normals = inNormals?.ToArray();
         }
 
-        public void SetColors(List<Color> inColors)
-        {
-            colors = inColors?.ToArray();
-        }
-
-        public void SetColors(List<Color32> inColors)
-        {
-            colors32 = inColors?.ToArray();
-        }
-
         public void SetUVs(int channel, List<Vector2> uvs)
         {
             SetUVArray(channel, uvs?.ToArray());
-        }
-
-        public void GetVertices(List<Vector3> vertices)
-        {
-            vertices.Clear();
-            vertices.AddRange(m_Vertices);
         }
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
@@ -169,17 +124,6 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true)
         {
             SetTriangles(triangles?.ToArray(), submesh, calculateBounds);
-        }
-
-        public void Clear()
-        {
-            m_Vertices = new Vector3[0];
-            m_Normals = new Vector3[0];
-            m_Tangents = new Vector4[0];
-            m_Colors = new Color[0];
-            for (int i = 0; i < m_UVs.Length; i++) m_UVs[i] = new Vector2[0];
-            m_SubMeshes = new List<int[]> { new int[0] };
-            m_Bounds = default;
         }
 
         public void MarkDynamic()
@@ -242,11 +186,6 @@ namespace UnityEngine
             return m;
         }
 
-        private Vector2[] GetUVArray(int channel)
-        {
-            return (Vector2[])m_UVs[channel].Clone();
-        }
-
         private void SetUVArray(int channel, Vector2[] value)
         {
             if (channel < 0 || channel >= m_UVs.Length) throw new ArgumentOutOfRangeException(nameof(channel));
@@ -277,11 +216,6 @@ namespace UnityEngine
                     throw new ArgumentException("Triangle index " + i + " is out of bounds (" + m_Vertices.Length + " vertices).");
             }
             return (int[])tris.Clone();
-        }
-
-        private void CheckSubMesh(int submesh)
-        {
-            if (submesh < 0 || submesh >= m_SubMeshes.Count) throw new IndexOutOfRangeException("submesh " + submesh);
         }
     }
 

@@ -99,29 +99,6 @@ namespace UnityEngine
                 m_CurveMax = curve;
             }
 
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max)
-            {
-                this = default;
-                m_Mode = ParticleSystemCurveMode.TwoCurves;
-                m_CurveMultiplier = multiplier;
-                m_CurveMin = min;
-                m_CurveMax = max;
-            }
-
-            public ParticleSystemCurveMode mode { get { return m_Mode; } set { m_Mode = value; } }
-            public float curveMultiplier { get { return m_CurveMultiplier; } set { m_CurveMultiplier = value; } }
-            public AnimationCurve curveMax { get { return m_CurveMax; } set { m_CurveMax = value; } }
-            public AnimationCurve curveMin { get { return m_CurveMin; } set { m_CurveMin = value; } }
-            public float constantMax { get { return m_ConstantMax; } set { m_ConstantMax = value; } }
-            public float constantMin { get { return m_ConstantMin; } set { m_ConstantMin = value; } }
-            public float constant { get { return m_ConstantMax; } set { m_ConstantMax = value; } }
-            public AnimationCurve curve { get { return m_CurveMax; } set { m_CurveMax = value; } }
-
-            public float Evaluate(float time)
-            {
-                return Evaluate(time, 1f);
-            }
-
             /// <summary>The value at normalised time; lerpFactor picks between the min and max.</summary>
             public float Evaluate(float time, float lerpFactor)
             {
@@ -150,9 +127,7 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             [SerializeField] private ParticleSystemGradientMode m_Mode;
-            [SerializeField] private Gradient m_GradientMin;
             [SerializeField] private Gradient m_GradientMax;
-            [SerializeField] private Color m_ColorMin;
             [SerializeField] private Color m_ColorMax;
 
             public MinMaxGradient(Color color)
@@ -167,53 +142,6 @@ namespace UnityEngine
                 this = default;
                 m_Mode = ParticleSystemGradientMode.Gradient;
                 m_GradientMax = gradient;
-            }
-
-            public MinMaxGradient(Color min, Color max)
-            {
-                this = default;
-                m_Mode = ParticleSystemGradientMode.TwoColors;
-                m_ColorMin = min;
-                m_ColorMax = max;
-            }
-
-            public MinMaxGradient(Gradient min, Gradient max)
-            {
-                this = default;
-                m_Mode = ParticleSystemGradientMode.TwoGradients;
-                m_GradientMin = min;
-                m_GradientMax = max;
-            }
-
-            public ParticleSystemGradientMode mode { get { return m_Mode; } set { m_Mode = value; } }
-            public Color color { get { return m_ColorMax; } set { m_ColorMax = value; } }
-            public Color colorMin { get { return m_ColorMin; } set { m_ColorMin = value; } }
-            public Color colorMax { get { return m_ColorMax; } set { m_ColorMax = value; } }
-            public Gradient gradient { get { return m_GradientMax; } set { m_GradientMax = value; } }
-            public Gradient gradientMin { get { return m_GradientMin; } set { m_GradientMin = value; } }
-            public Gradient gradientMax { get { return m_GradientMax; } set { m_GradientMax = value; } }
-
-            public Color Evaluate(float time)
-            {
-                return Evaluate(time, 1f);
-            }
-
-            public Color Evaluate(float time, float lerpFactor)
-            {
-                switch (m_Mode)
-                {
-                    case ParticleSystemGradientMode.Gradient:
-                    case ParticleSystemGradientMode.RandomColor:
-                        return m_GradientMax != null ? m_GradientMax.Evaluate(time) : Color.white;
-                    case ParticleSystemGradientMode.TwoColors:
-                        return Color.Lerp(m_ColorMin, m_ColorMax, lerpFactor);
-                    case ParticleSystemGradientMode.TwoGradients:
-                        Color lo = m_GradientMin != null ? m_GradientMin.Evaluate(time) : Color.white;
-                        Color hi = m_GradientMax != null ? m_GradientMax.Evaluate(time) : Color.white;
-                        return Color.Lerp(lo, hi, lerpFactor);
-                    default:
-                        return m_ColorMax;
-                }
             }
 
             public static implicit operator MinMaxGradient(Color color)
@@ -241,21 +169,6 @@ namespace UnityEngine
             {
             }
 
-            public Burst(float _time, short _minCount, short _maxCount)
-                : this(_time, new MinMaxCurve(_minCount, _maxCount), 1, 0.01f)
-            {
-            }
-
-            public Burst(float _time, short _minCount, short _maxCount, int _cycleCount, float _repeatInterval)
-                : this(_time, new MinMaxCurve(_minCount, _maxCount), _cycleCount, _repeatInterval)
-            {
-            }
-
-            public Burst(float _time, MinMaxCurve _count)
-                : this(_time, _count, 1, 0.01f)
-            {
-            }
-
             public Burst(float _time, MinMaxCurve _count, int _cycleCount, float _repeatInterval)
             {
                 m_Time = _time;
@@ -267,8 +180,6 @@ namespace UnityEngine
 
             public float time { get { return m_Time; } set { m_Time = value; } }
             public MinMaxCurve count { get { return m_Count; } set { m_Count = value; } }
-            public short minCount { get { return (short)m_Count.constantMin; } set { m_Count.constantMin = value; } }
-            public short maxCount { get { return (short)m_Count.constantMax; } set { m_Count.constantMax = value; } }
             public int cycleCount { get { return m_RepeatCount; } set { m_RepeatCount = value; } }
             public float repeatInterval { get { return m_RepeatInterval; } set { m_RepeatInterval = value; } }
             public float probability { get { return m_Probability; } set { m_Probability = value; } }
@@ -296,16 +207,12 @@ namespace UnityEngine
             }
 
             public bool loop { get { return m_System.m_Looping; } set { m_System.m_Looping = value; } }
-            public bool prewarm { get { return m_System.m_Prewarm; } set { m_System.m_Prewarm = value; } }
-            public MinMaxCurve startDelay { get { return m_System.m_StartDelay; } set { m_System.m_StartDelay = value; } }
             public MinMaxCurve startLifetime { get { return m_System.m_StartLifetime; } set { m_System.m_StartLifetime = value; } }
             public MinMaxCurve startSpeed { get { return m_System.m_StartSpeed; } set { m_System.m_StartSpeed = value; } }
             public MinMaxCurve startSize { get { return m_System.m_StartSize; } set { m_System.m_StartSize = value; } }
-            public MinMaxCurve startRotation { get { return m_System.m_StartRotation; } set { m_System.m_StartRotation = value; } }
             public MinMaxGradient startColor { get { return m_System.m_StartColor; } set { m_System.m_StartColor = value; } }
             public MinMaxCurve gravityModifier { get { return m_System.m_GravityModifier; } set { m_System.m_GravityModifier = value; } }
             public ParticleSystemSimulationSpace simulationSpace { get { return m_System.m_SimulationSpace; } set { m_System.m_SimulationSpace = value; } }
-            public float simulationSpeed { get { return m_System.m_SimulationSpeed; } set { m_System.m_SimulationSpeed = value; } }
             public bool playOnAwake { get { return m_System.m_PlayOnAwake; } set { m_System.m_PlayOnAwake = value; } }
             public int maxParticles { get { return m_System.m_MaxParticles; } set { m_System.m_MaxParticles = Math.Max(0, value); } }
         }
@@ -317,8 +224,6 @@ namespace UnityEngine
 
             public bool enabled { get { return m_System.m_EmissionEnabled; } set { m_System.m_EmissionEnabled = value; } }
             public MinMaxCurve rateOverTime { get { return m_System.m_RateOverTime; } set { m_System.m_RateOverTime = value; } }
-            public MinMaxCurve rateOverDistance { get { return m_System.m_RateOverDistance; } set { m_System.m_RateOverDistance = value; } }
-            public int burstCount { get { return m_System.m_Bursts.Length; } set { Array.Resize(ref m_System.m_Bursts, Math.Max(0, value)); } }
 
             public void SetBursts(Burst[] bursts)
             {
@@ -331,16 +236,6 @@ namespace UnityEngine
                 if (bursts != null) Array.Copy(bursts, copy, Math.Min(size, bursts.Length));
                 m_System.m_Bursts = copy;
             }
-
-            public int GetBursts(Burst[] bursts)
-            {
-                int n = Math.Min(bursts.Length, m_System.m_Bursts.Length);
-                Array.Copy(m_System.m_Bursts, bursts, n);
-                return n;
-            }
-
-            public Burst GetBurst(int index) => m_System.m_Bursts[index];
-            public void SetBurst(int index, Burst burst) => m_System.m_Bursts[index] = burst;
         }
 
         public struct ShapeModule
@@ -348,15 +243,8 @@ namespace UnityEngine
             private readonly ParticleSystem m_System;
             internal ShapeModule(ParticleSystem system) { m_System = system; }
 
-            public bool enabled { get { return m_System.m_ShapeEnabled; } set { m_System.m_ShapeEnabled = value; } }
             public ParticleSystemShapeType shapeType { get { return m_System.m_ShapeType; } set { m_System.m_ShapeType = value; } }
             public float radius { get { return m_System.m_ShapeRadius; } set { m_System.m_ShapeRadius = value; } }
-            public float radiusThickness { get { return m_System.m_ShapeRadiusThickness; } set { m_System.m_ShapeRadiusThickness = value; } }
-            public float angle { get { return m_System.m_ShapeAngle; } set { m_System.m_ShapeAngle = value; } }
-            public float arc { get { return m_System.m_ShapeArc; } set { m_System.m_ShapeArc = value; } }
-            public Vector3 position { get { return m_System.m_ShapePosition; } set { m_System.m_ShapePosition = value; } }
-            public Vector3 rotation { get { return m_System.m_ShapeRotation; } set { m_System.m_ShapeRotation = value; } }
-            public Vector3 scale { get { return m_System.m_ShapeScale; } set { m_System.m_ShapeScale = value; } }
         }
 
         public struct ColorOverLifetimeModule
@@ -383,21 +271,17 @@ namespace UnityEngine
             internal LimitVelocityOverLifetimeModule(ParticleSystem system) { m_System = system; }
 
             public bool enabled { get { return m_System.m_LimitEnabled; } set { m_System.m_LimitEnabled = value; } }
-            public MinMaxCurve limit { get { return m_System.m_LimitSpeed; } set { m_System.m_LimitSpeed = value; } }
             public MinMaxCurve drag { get { return m_System.m_LimitDrag; } set { m_System.m_LimitDrag = value; } }
-            public float dampen { get { return m_System.m_LimitDampen; } set { m_System.m_LimitDampen = value; } }
         }
 
         // ---- stored values (serialized so Instantiate copies them) ----
 
         [SerializeField] private float m_Duration = 5f;
         [SerializeField] private bool m_Looping = true;
-        [SerializeField] private bool m_Prewarm;
         [SerializeField] private MinMaxCurve m_StartDelay = 0f;
         [SerializeField] private MinMaxCurve m_StartLifetime = 5f;
         [SerializeField] private MinMaxCurve m_StartSpeed = 5f;
         [SerializeField] private MinMaxCurve m_StartSize = 1f;
-        [SerializeField] private MinMaxCurve m_StartRotation = 0f;
         [SerializeField] private MinMaxGradient m_StartColor = Color.white;
         [SerializeField] private MinMaxCurve m_GravityModifier = 0f;
         [SerializeField] private ParticleSystemSimulationSpace m_SimulationSpace = ParticleSystemSimulationSpace.Local;
@@ -407,27 +291,17 @@ namespace UnityEngine
 
         [SerializeField] private bool m_EmissionEnabled = true;
         [SerializeField] private MinMaxCurve m_RateOverTime = 10f;
-        [SerializeField] private MinMaxCurve m_RateOverDistance = 0f;
         [SerializeField] private Burst[] m_Bursts = new Burst[0];
 
-        [SerializeField] private bool m_ShapeEnabled = true;
         [SerializeField] private ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
         [SerializeField] private float m_ShapeRadius = 1f;
-        [SerializeField] private float m_ShapeRadiusThickness = 1f;
-        [SerializeField] private float m_ShapeAngle = 25f;
-        [SerializeField] private float m_ShapeArc = 360f;
-        [SerializeField] private Vector3 m_ShapePosition;
-        [SerializeField] private Vector3 m_ShapeRotation;
-        [SerializeField] private Vector3 m_ShapeScale = Vector3.one;
 
         [SerializeField] private bool m_ColorEnabled;
         [SerializeField] private MinMaxGradient m_ColorOverLifetime = Color.white;
         [SerializeField] private bool m_SizeEnabled;
         [SerializeField] private MinMaxCurve m_SizeOverLifetime = 1f;
         [SerializeField] private bool m_LimitEnabled;
-        [SerializeField] private MinMaxCurve m_LimitSpeed = 1f;
         [SerializeField] private MinMaxCurve m_LimitDrag = 0f;
-        [SerializeField] private float m_LimitDampen;
 
         // ---- playback state (not copied) ----
 
@@ -471,24 +345,6 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
 
         public bool isPlaying => m_State == State.Playing;
-        public bool isPaused => m_State == State.Paused;
-        public bool isStopped => m_State == State.Stopped && m_Particles.Count == 0;
-        public bool isEmitting => m_State == State.Playing && m_Emitting;
-        public int particleCount => m_Particles.Count;
-
-        /// <summary>Playback position in seconds within the current loop.</summary>
-        public float time
-        {
-            get { return m_Time; }
-            set { m_Time = Mathf.Max(0f, value); }
-        }
-
-        public bool IsAlive(bool withChildren = true)
-        {
-            foreach (ParticleSystem ps in Targets(withChildren))
-                if (ps.m_Particles.Count > 0 || ps.isEmitting) return true;
-            return false;
-        }
 
         public void Play(bool withChildren = true)
         {
@@ -505,42 +361,6 @@ namespace UnityEngine
                 ps.m_Time = 0f;
                 ps.m_EmitAccumulator = 0f;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.m_Particles.Clear();
-            }
-        }
-
-        public void Pause(bool withChildren = true)
-        {
-            foreach (ParticleSystem ps in Targets(withChildren))
-            {
-                ps.m_Touched = true;
-                if (ps.m_State == State.Playing) ps.m_State = State.Paused;
-            }
-        }
-
-        public void Clear(bool withChildren = true)
-        {
-            foreach (ParticleSystem ps in Targets(withChildren)) ps.m_Particles.Clear();
-        }
-
-        /// <summary>Emits count particles at once (up to maxParticles).</summary>
-        public void Emit(int count)
-        {
-            Spawn(count);
-        }
-
-        /// <summary>Advances the system by t seconds (restarting first when restart is set).</summary>
-        public void Simulate(float t, bool withChildren = true, bool restart = true)
-        {
-            foreach (ParticleSystem ps in Targets(withChildren))
-            {
-                if (restart)
-                {
-                    ps.m_Particles.Clear();
-                    ps.m_Time = 0f;
-                }
-                if (ps.m_State != State.Playing) ps.PlaySelf();
-                ps.Step(t);
-                ps.m_State = State.Paused;
             }
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for Unity's physics queries: LayerMask (the game's layer table), RaycastHit,
 // QueryTriggerInteraction and the Physics class (Raycast, RaycastAll, RaycastNonAlloc, Linecast,
-// OverlapSphere(NonAlloc), IgnoreCollision). Queries test every live, enabled collider on an
+// OverlapSphereNonAlloc, IgnoreCollision). Queries test every live, enabled collider on an
 // active object (found with Object.FindObjectsOfType<Collider>()) with real ray/shape maths.
 // No simulation: nothing moves or collides by itself.
 using System;
@@ -19,26 +19,6 @@ namespace UnityEngine
     {
         // The game's layer names by index; unnamed slots are empty.
         private static readonly string[] s_Names = BuildNames();
-
-        private int m_Mask;
-
-        public int value
-        {
-            get { return m_Mask; }
-            set { m_Mask = value; }
-        }
-
-        public static implicit operator int(LayerMask mask)
-        {
-            return mask.m_Mask;
-        }
-
-        public static implicit operator LayerMask(int intVal)
-        {
-            LayerMask mask;
-            mask.m_Mask = intVal;
-            return mask;
-        }
 
         private static string[] BuildNames()
         {
@@ -82,11 +62,6 @@ namespace UnityEngine
             return -1;
         }
 
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < s_Names.Length ? s_Names[layer] : "";
-        }
-
         public static int GetMask(params string[] layerNames)
         {
             if (layerNames == null) throw new ArgumentNullException(nameof(layerNames));
@@ -119,30 +94,9 @@ namespace UnityEngine
             set { m_Normal = value; }
         }
 
-        public float distance
-        {
-            get { return m_Distance; }
-            set { m_Distance = value; }
-        }
-
         public Collider collider
         {
             get { return m_Collider; }
-        }
-
-        public Transform transform
-        {
-            get
-            {
-                if (m_Collider == null) return null;
-                Rigidbody body = m_Collider.attachedRigidbody;
-                return body != null ? body.transform : m_Collider.transform;
-            }
-        }
-
-        public Rigidbody rigidbody
-        {
-            get { return m_Collider != null ? m_Collider.attachedRigidbody : null; }
         }
     }
 
@@ -154,8 +108,6 @@ namespace UnityEngine
 
         /// <summary>Whether queries with UseGlobal hit triggers (Unity's default: true).</summary>
         public static bool queriesHitTriggers { get; set; } = true;
-
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         // Pairs of colliders whose collisions are switched off, keyed by instance id.
         private static readonly HashSet<(int, int)> s_Ignored = new HashSet<(int, int)>();
@@ -182,12 +134,6 @@ namespace UnityEngine
         }
 
         // ---- raycasts ----
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo,
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
@@ -239,12 +185,6 @@ namespace UnityEngine
         }
 
         // ---- overlaps ----
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return OverlapAll(position, radius, layerMask, queryTriggerInteraction).ToArray();
-        }
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

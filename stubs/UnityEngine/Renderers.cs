@@ -1,7 +1,7 @@
 // Stand-in for Unity's renderers (Renderer, MeshRenderer, SkinnedMeshRenderer,
 // ParticleSystemRenderer), LODGroup, MaterialPropertyBlock and UnityEngine.Rendering's enums.
-// A renderer keeps its materials and per-material property blocks; .material/.materials give the
-// renderer its own copies once; bounds come from the mesh and the transform. Nothing is drawn.
+// A renderer keeps its materials and per-material property blocks; .material gives the
+// renderer its own copy once. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 
@@ -36,30 +36,9 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Vectors[nameID] = new Vector4(value.r, value.g, value.b, value.a);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID)
-        {
-            Vector4 v = GetVector(nameID);
-            return new Color(v.x, v.y, v.z, v.w);
-        }
 
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => m_Vectors[nameID] = value;
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => m_Vectors.TryGetValue(nameID, out Vector4 v) ? v : Vector4.zero;
-
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => m_Vectors[nameID] = new Vector4(value, 0f, 0f, 0f);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => GetVector(nameID).x;
-
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => m_Textures[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => m_Textures.TryGetValue(nameID, out Texture t) ? t : null;
-
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => m_Vectors.ContainsKey(nameID) || m_Textures.ContainsKey(nameID);
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
@@ -75,9 +54,8 @@ namespace UnityEngine
         [SerializeField] private Material[] m_Materials = new Material[0];
         [SerializeField] private ShadowCastingMode m_CastShadows = ShadowCastingMode.On;
         [SerializeField] private bool m_ReceiveShadows = true;
-        [SerializeField] private int m_SortingOrder;
 
-        // Materials this renderer copied for itself through .material/.materials.
+        // Materials this renderer copied for itself through .material.
         private readonly HashSet<Material> m_Owned = new HashSet<Material>();
         // Property blocks by material index; -1 is the block for the whole renderer.
         private readonly Dictionary<int, MaterialPropertyBlock> m_Blocks = new Dictionary<int, MaterialPropertyBlock>();
@@ -99,15 +77,6 @@ namespace UnityEngine
             get { return m_ReceiveShadows; }
             set { m_ReceiveShadows = value; }
         }
-
-        public int sortingOrder
-        {
-            get { return m_SortingOrder; }
-            set { m_SortingOrder = value; }
-        }
-
-        /// <summary>Whether the renderer would be drawn: enabled on an active object.</summary>
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -141,21 +110,6 @@ namespace UnityEngine
             }
         }
 
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < m_Materials.Length; i++)
-                    if (m_Materials[i] != null) m_Materials[i] = Own(m_Materials[i]);
-                return (Material[])m_Materials.Clone();
-            }
-            set
-            {
-                sharedMaterials = value;
-                foreach (Material m in m_Materials) if (m != null) m_Owned.Add(m);
-            }
-        }
-
         private Material Own(Material m)
         {
             if (m_Owned.Contains(m)) return m;
@@ -177,11 +131,6 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             GetBlock(-1, dest);
-        }
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex)
-        {
-            GetBlock(materialIndex, dest);
         }
 
         public bool HasPropertyBlock()
@@ -208,24 +157,6 @@ namespace UnityEngine
             if (m_Blocks.TryGetValue(index, out MaterialPropertyBlock b)) dest.CopyFrom(b);
             else dest.Clear();
         }
-
-        /// <summary>World-space box of what the renderer draws.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                Mesh mesh = BoundsMesh();
-                if (mesh == null) return new Bounds(transform.position, Vector3.zero);
-                Bounds b = mesh.bounds;
-                return BoxCollider.TransformedBox(transform, b.center, b.extents);
-            }
-        }
-
-        internal virtual Mesh BoundsMesh()
-        {
-            MeshFilter filter = GetComponent<MeshFilter>();
-            return filter != null ? filter.sharedMesh : null;
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -237,58 +168,18 @@ namespace UnityEngine
         [SerializeField] private Mesh m_Mesh;
         [SerializeField] private Transform[] m_Bones = new Transform[0];
         [SerializeField] private Transform m_RootBone;
-        [SerializeField] private bool m_UpdateWhenOffscreen;
 
         public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; } }
         public Transform[] bones { get { return (Transform[])m_Bones.Clone(); } set { m_Bones = value ?? new Transform[0]; } }
         public Transform rootBone { get { return m_RootBone; } set { m_RootBone = value; } }
-        public bool updateWhenOffscreen { get { return m_UpdateWhenOffscreen; } set { m_UpdateWhenOffscreen = value; } }
-
-        internal override Mesh BoundsMesh() => m_Mesh;
-    }
-
-    public enum ParticleSystemRenderMode
-    {
-        Billboard = 0,
-        Stretch = 1,
-        HorizontalBillboard = 2,
-        VerticalBillboard = 3,
-        Mesh = 4,
-        None = 5,
     }
 
     /// <summary>Added together with every ParticleSystem.</summary>
     public class ParticleSystemRenderer : Renderer
     {
-        [SerializeField] private ParticleSystemRenderMode m_RenderMode = ParticleSystemRenderMode.Billboard;
-        [SerializeField] private Mesh m_Mesh;
-
-        public ParticleSystemRenderMode renderMode { get { return m_RenderMode; } set { m_RenderMode = value; } }
-        public Mesh mesh { get { return m_Mesh; } set { m_Mesh = value; } }
-
-        internal override Mesh BoundsMesh() => null;
-    }
-
-    public struct LOD
-    {
-        public float screenRelativeTransitionHeight;
-        public Renderer[] renderers;
-
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
     }
 
     public class LODGroup : Component
     {
-        [SerializeField] private LOD[] m_LODs = new LOD[0];
-        [SerializeField] private bool m_Enabled = true;
-
-        public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
-        public int lodCount => m_LODs.Length;
-        public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
-        public void SetLODs(LOD[] lods) => m_LODs = lods != null ? (LOD[])lods.Clone() : new LOD[0];
     }
 }

@@ -46,7 +46,6 @@ namespace UnityEngine
     {
         [SerializeField] private TextureWrapMode m_WrapMode = TextureWrapMode.Repeat;
         [SerializeField] private FilterMode m_FilterMode = FilterMode.Bilinear;
-        [SerializeField] private int m_AnisoLevel = 1;
 
         public virtual int width { get; set; }
         public virtual int height { get; set; }
@@ -62,17 +61,11 @@ namespace UnityEngine
             get { return m_FilterMode; }
             set { m_FilterMode = value; }
         }
-
-        public int anisoLevel
-        {
-            get { return m_AnisoLevel; }
-            set { m_AnisoLevel = value; }
-        }
     }
 
     public sealed class Texture2D : Texture
     {
-        private static Texture2D s_White, s_Black;
+        private static Texture2D s_White;
 
         private readonly int m_Width, m_Height;
         private readonly TextureFormat m_Format;
@@ -102,18 +95,8 @@ namespace UnityEngine
         public override int width { get { return m_Width; } set { throw new NotSupportedException("Texture2D width is fixed"); } }
         public override int height { get { return m_Height; } set { throw new NotSupportedException("Texture2D height is fixed"); } }
 
-        public TextureFormat format => m_Format;
-        public int mipmapCount => m_MipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(m_Width, m_Height), 2)) : 1;
-        public bool isReadable => true;
-
-        /// <summary>How many times Apply was called (the pixels were "uploaded").</summary>
-        internal int ApplyCount => m_ApplyCount;
-
         /// <summary>A 4x4 opaque white texture.</summary>
         public static Texture2D whiteTexture => s_White != null ? s_White : (s_White = Solid("UnityWhite", Color.white));
-
-        /// <summary>A 4x4 opaque black texture.</summary>
-        public static Texture2D blackTexture => s_Black != null ? s_Black : (s_Black = Solid("UnityBlack", Color.black));
 
         private static Texture2D Solid(string texName, Color c)
         {
@@ -127,50 +110,6 @@ namespace UnityEngine
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;   // outside: ignored, as in Unity
             m_Pixels[y * m_Width + x] = Store(color);
-        }
-
-        /// <summary>The pixel at (x, y); coordinates outside follow the wrap mode.</summary>
-        public Color GetPixel(int x, int y)
-        {
-            return m_Pixels[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)];
-        }
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float fx = u * m_Width - 0.5f, fy = v * m_Height - 0.5f;
-            int x0 = Mathf.FloorToInt(fx), y0 = Mathf.FloorToInt(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx);
-            Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
-            return Color.Lerp(a, b, ty);
-        }
-
-        public Color[] GetPixels()
-        {
-            return (Color[])m_Pixels.Clone();
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            if (colors.Length != m_Pixels.Length)
-                throw new ArgumentException("SetPixels needs " + m_Pixels.Length + " colours, got " + colors.Length);
-            for (int i = 0; i < colors.Length; i++) m_Pixels[i] = Store(colors[i]);
-        }
-
-        public Color32[] GetPixels32()
-        {
-            var result = new Color32[m_Pixels.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = m_Pixels[i];
-            return result;
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            if (colors.Length != m_Pixels.Length)
-                throw new ArgumentException("SetPixels32 needs " + m_Pixels.Length + " colours, got " + colors.Length);
-            for (int i = 0; i < colors.Length; i++) m_Pixels[i] = Store(colors[i]);
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
@@ -220,28 +159,6 @@ namespace UnityEngine
                     return c;
             }
         }
-
-        private int Wrap(int v, int size)
-        {
-            switch (wrapMode)
-            {
-                case TextureWrapMode.Clamp:
-                    return Mathf.Clamp(v, 0, size - 1);
-                case TextureWrapMode.Mirror:
-                {
-                    int period = 2 * size;
-                    int m = ((v % period) + period) % period;
-                    return m < size ? m : period - 1 - m;
-                }
-                case TextureWrapMode.MirrorOnce:
-                {
-                    int m = v < 0 ? -v - 1 : v;
-                    return Mathf.Clamp(m, 0, size - 1);
-                }
-                default:
-                    return ((v % size) + size) % size;
-            }
-        }
     }
 
     /// <summary>A rectangle of a texture with a pivot (used for icons); stored values only.</summary>
@@ -254,10 +171,6 @@ namespace UnityEngine
         private Sprite()
         {
         }
-
-        public Texture2D texture => m_Texture;
-        public Rect rect => m_Rect;
-        public Vector2 pivot => m_Pivot;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {

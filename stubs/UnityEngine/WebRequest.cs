@@ -4,7 +4,6 @@
 // file, a network URL (no network here) or a file that does not decode fails the request.
 using System;
 using System.IO;
-using System.Text;
 
 namespace UnityEngine.Networking
 {
@@ -37,22 +36,13 @@ namespace UnityEngine.Networking
         }
 
         public string url { get; set; }
-        public Uri uri => new Uri(url);
         public string method { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
-        public bool isDone => result != Result.InProgress;
         public ulong downloadedBytes { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public int timeout { get; set; }
-
-        public static UnityWebRequest Get(string uri)
-        {
-            return new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer());
-        }
 
         /// <summary>Performs the request now; the returned operation is already done.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -64,11 +54,6 @@ namespace UnityEngine.Networking
             var op = new UnityWebRequestAsyncOperation { webRequest = this };
             op.Complete();
             return op;
-        }
-
-        public void Abort()
-        {
-            if (result == Result.InProgress) Fail(Result.ConnectionError, "Request aborted");
         }
 
         public void Dispose()
@@ -140,8 +125,6 @@ namespace UnityEngine.Networking
     {
         private byte[] m_Data;
 
-        public byte[] data => m_Data;
-        public string text => m_Data != null ? Encoding.UTF8.GetString(m_Data) : null;
         public bool isDone { get; private set; }
         public string error { get; private set; }
 
@@ -164,10 +147,6 @@ namespace UnityEngine.Networking
         }
     }
 
-    public sealed class DownloadHandlerBuffer : DownloadHandler
-    {
-    }
-
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
         private readonly AudioType m_Type;
@@ -177,14 +156,6 @@ namespace UnityEngine.Networking
         {
             m_Type = audioType;
         }
-
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType)
-            : this(uri?.AbsoluteUri, audioType)
-        {
-        }
-
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
 
         /// <summary>The decoded clip (null until a request succeeded).</summary>
         public AudioClip audioClip => m_Clip;
@@ -210,11 +181,6 @@ namespace UnityEngine.Networking
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
         {
             return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType));
-        }
-
-        public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType)
-        {
-            return GetAudioClip(uri?.AbsoluteUri, audioType);
         }
     }
 }

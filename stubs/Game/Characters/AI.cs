@@ -51,8 +51,6 @@ public class BaseAI : MonoBehaviour
 
     public Character GetTargetCreature() => m_targetCreature ? m_targetCreature : null;
 
-    public bool HaveTarget() => GetTargetCreature() != null;
-
     // Steers straight at the point; true once within dist of it (flat distance).
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
@@ -131,8 +129,6 @@ public class MonsterAI : BaseAI
         if (m_targetCreature && !CanSense(m_targetCreature)) m_targetCreature = null;
         if (!m_targetCreature) m_targetCreature = FindEnemy();
     }
-
-    public void SetTarget(Character target) => m_targetCreature = target;
 
     private Character FindEnemy()
     {

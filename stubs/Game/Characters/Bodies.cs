@@ -1,7 +1,7 @@
 // Stand-in for what a character leaves or carries besides itself: Ragdoll (the body left at death,
 // set up from its owner's speed and looks, removed after its time), TombStone (marks where a
-// player died, with their name and id in its ZDO), Tameable (tames its character), the creature
-// parts the mod only removes (Procreation, Growup, LevelEffects) and Ship (a vehicle a player can
+// player died, with their name and id in its ZDO), the creature
+// parts the mod only removes (Tameable, Procreation, Growup, LevelEffects) and Ship (a vehicle a player can
 // stand on or sit in).
 using System;
 using System.Runtime.CompilerServices;
@@ -75,8 +75,6 @@ public class TombStone : MonoBehaviour, Hoverable
 
     public string GetOwnerName() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString(s_ownerNameKey, m_ownerName) : m_ownerName;
 
-    public long GetOwner() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong(s_ownerKey, m_owner) : m_owner;
-
     public string GetHoverName() => GetOwnerName();
 
     public string GetHoverText() => m_text + " of " + GetOwnerName();
@@ -84,33 +82,16 @@ public class TombStone : MonoBehaviour, Hoverable
 
 public class Tameable : MonoBehaviour
 {
-    public float m_tamingTime = 1800f;
-
-    public void Tame()
-    {
-        Character c = GetComponent<Character>();
-        if (c && !c.IsTamed()) c.SetTamed(true);
-    }
-
-    public bool IsTamed()
-    {
-        Character c = GetComponent<Character>();
-        return c && c.IsTamed();
-    }
 }
 
 // Breeding of tamed creatures (not simulated).
 public class Procreation : MonoBehaviour
 {
-    public float m_pregnancyDuration = 10f;
-    public GameObject m_offspring;
 }
 
 // A young creature growing into its adult prefab (not simulated).
 public class Growup : MonoBehaviour
 {
-    public float m_growTime = 60f;
-    public GameObject m_grownPrefab;
 }
 
 // The look of a creature's higher levels (not simulated).
@@ -120,5 +101,4 @@ public class LevelEffects : MonoBehaviour
 
 public class Ship : MonoBehaviour
 {
-    public string m_name = "Ship";
 }

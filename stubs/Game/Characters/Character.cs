@@ -37,7 +37,6 @@ public class Character : MonoBehaviour, Hoverable
 
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
-    public bool m_boss;
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
     public float m_staggerDamageFactor;
@@ -131,12 +130,6 @@ public class Character : MonoBehaviour, Hoverable
 
     public bool IsTamed() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetBool(s_tamedKey, false) : m_localTamed;
 
-    public void SetTamed(bool tamed)
-    {
-        m_localTamed = tamed;
-        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(s_tamedKey, tamed);
-    }
-
     public SEMan GetSEMan() => m_seman;
 
     public virtual string GetHoverName() => m_name;
@@ -146,13 +139,6 @@ public class Character : MonoBehaviour, Hoverable
     // ---- health and damage ----
 
     public float GetMaxHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, m_health) : m_health;
-
-    public void SetMaxHealth(float health)
-    {
-        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_maxHealth, health);
-        else m_health = health;
-        if (GetHealth() > health) SetHealth(health);
-    }
 
     public float GetHealth()
     {
@@ -222,23 +208,11 @@ public class Character : MonoBehaviour, Hoverable
 
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
 
-    public Vector3 GetMoveDir() => m_moveDir;
-
     public void SetRun(bool run) => m_run = run;
-
-    public void SetWalk(bool walk) => m_walk = walk;
-
-    public bool IsRunning() => m_run && CanRun() && m_moveDir.sqrMagnitude > 0.01f;
 
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) => m_lookDir = dir;
 
-    public Vector3 GetLookDir() => m_lookDir.sqrMagnitude > 0.0001f ? m_lookDir : transform.forward;
-
     public Vector3 GetVelocity() => m_currentVel;
-
-    public bool IsSwimming() => m_swimming;
-
-    public bool InWater() => ZoneSystem.instance && transform.position.y < ZoneSystem.instance.m_waterLevel;
 
     public Vector3 GetCenterPoint() => m_collider ? m_collider.bounds.center : transform.position + Vector3.up;
 

@@ -66,25 +66,6 @@ public class HitData
         {
             return m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         }
-
-        public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
-
-        public void Modify(float multiplier)
-        {
-            m_damage *= multiplier;
-            m_blunt *= multiplier;
-            m_slash *= multiplier;
-            m_pierce *= multiplier;
-            m_chop *= multiplier;
-            m_pickaxe *= multiplier;
-            m_fire *= multiplier;
-            m_frost *= multiplier;
-            m_lightning *= multiplier;
-            m_poison *= multiplier;
-            m_spirit *= multiplier;
-        }
     }
 
     [Serializable]
@@ -153,7 +134,6 @@ public class HitData
     public Vector3 m_dir;
     public HitType m_hitType;
     public short m_toolTier;
-    public float m_pushForce;
     public ZDOID m_attacker = ZDOID.None;
 
     // The attacker when it has no ZDO to be found by (a character outside a session).

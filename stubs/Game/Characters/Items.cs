@@ -105,15 +105,11 @@ public class ItemDrop : MonoBehaviour
             public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_variants;
         }
 
         public int m_stack = 1;
         public int m_quality = 1;
-        public int m_variant;
-        public float m_durability = 100f;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
     }
@@ -178,7 +174,6 @@ public class DropTable
         public int m_stackMin;
         public int m_stackMax;
         public float m_weight;
-        public bool m_dontScale;
     }
 
     public List<DropData> m_drops = new List<DropData>();

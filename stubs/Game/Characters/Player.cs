@@ -15,7 +15,6 @@ public class Humanoid : Character
     [Serializable]
     public class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 
@@ -34,7 +33,6 @@ public class Humanoid : Character
     public GameObject[] m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
     public RandomItem[] m_randomItems = new RandomItem[0];
-    public float m_attackDuration = 0.8f;
 
     [NonSerialized] protected readonly List<GameObject> m_items = new List<GameObject>();
     private float m_attackTimer;
@@ -53,9 +51,6 @@ public class Humanoid : Character
         base.Update();
         if (m_attackTimer > 0f) m_attackTimer -= Time.deltaTime;
     }
-
-    // The items it carries, prefabs from its default and random gear.
-    public List<GameObject> GetItems() => m_items;
 
     public void GiveDefaultItems()
     {
@@ -79,13 +74,6 @@ public class Humanoid : Character
         if (choices.Length == 0) return;
         GameObject item = choices[Random.Range(0, choices.Length)];
         if (item) m_items.Add(item);
-    }
-
-    public bool StartAttack(Character target, bool secondaryAttack)
-    {
-        if (IsDead() || InAttack()) return false;
-        m_attackTimer = m_attackDuration;
-        return true;
     }
 
     public bool InAttack() => m_attackTimer > 0f;
@@ -216,18 +204,12 @@ public class Player : Humanoid
 
     public float GetStamina() => m_stamina;
 
-    public float GetMaxStamina() => m_maxStamina;
-
-    public bool HaveStamina(float amount = 0f) => m_stamina > amount;
-
     public void UseStamina(float v)
     {
         if (v <= 0f) return;
         SetStamina(m_stamina - v);
         m_staminaRegenTimer = m_staminaRegenDelay;
     }
-
-    public void AddStamina(float v) => SetStamina(m_stamina + v);
 
     private void SetStamina(float v)
     {
@@ -272,36 +254,9 @@ public class Player : Humanoid
 
     public bool IsTeleporting() => m_teleporting;
 
-    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
-    {
-        if (m_teleporting || IsDead()) return false;
-        AttachStop();
-        transform.position = pos;
-        transform.rotation = rot;
-        m_teleporting = true;
-        m_teleportTimeLeft = distantTeleport ? 2f : 0.5f; // the area around the arrival loads
-        return true;
-    }
-
     public bool InIntro() => m_intro;
 
-    public void SetIntro(bool intro) => m_intro = intro;
-
     public bool InPlaceMode() => m_placeMode;
-
-    public void SetPlaceMode(bool placing) => m_placeMode = placing;
-
-    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip,
-        string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
-    {
-        if (!attachPoint || IsDead()) return;
-        m_attachPoint = attachPoint;
-        m_attachedToShip = onShip;
-        m_detachOffset = detachOffset;
-        SetInBed(isBed);
-        transform.position = attachPoint.position;
-        transform.rotation = attachPoint.rotation;
-    }
 
     public void AttachStop()
     {
@@ -311,8 +266,6 @@ public class Player : Humanoid
         SetInBed(false);
         transform.position += m_detachOffset;
     }
-
-    public bool IsAttached() => m_attachPoint;
 
     public bool IsAttachedToShip() => m_attachPoint && m_attachedToShip;
 
@@ -346,12 +299,6 @@ public class Player : Humanoid
     {
         UpdateCover();
         return m_coverPercentage >= 0.8f && m_underRoof;
-    }
-
-    public float GetCoverPercentage()
-    {
-        UpdateCover();
-        return m_coverPercentage;
     }
 
     private void UpdateCover()

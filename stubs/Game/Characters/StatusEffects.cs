@@ -38,11 +38,7 @@ public class StatusEffect : ScriptableObject
 
     public void ResetTime() => m_time = 0f;
 
-    public float GetRemaningTime() => m_ttl - m_time;
-
     public int NameHash() => name.GetStableHashCode();
-
-    public Character GetCharacter() => m_character;
 
     public virtual void Stop()
     {
@@ -118,11 +114,7 @@ public class SEMan
         return null;
     }
 
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false) => RemoveStatusEffect(GetStatusEffect(nameHash), quiet);
 
     public bool RemoveStatusEffect(StatusEffect se, bool quiet = false)
     {
@@ -203,8 +195,6 @@ public class ObjectDB : MonoBehaviour
         }
         return null;
     }
-
-    public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
 
     public GameObject GetItemPrefab(int hash)
     {

@@ -190,26 +190,6 @@ public class VisEquipment : MonoBehaviour
         UpdateVisuals();
     }
 
-    private void Changed()
-    {
-        if (m_nview && m_nview.IsOwner() && !m_nViewOverride) WriteLook();
-    }
-
-    public void SetModel(int index) { m_modelIndex = index; Changed(); }
-    public void SetSkinColor(Vector3 color) { m_skinColor = color; Changed(); }
-    public void SetHairColor(Vector3 color) { m_hairColor = color; Changed(); }
-    public void SetHairItem(string name) { m_hairItem = name ?? ""; Changed(); }
-    public void SetBeardItem(string name) { m_beardItem = name ?? ""; Changed(); }
-    public void SetHelmetItem(string name) { m_helmetItem = name ?? ""; Changed(); }
-    public void SetChestItem(string name) { m_chestItem = name ?? ""; Changed(); }
-    public void SetLegItem(string name) { m_legItem = name ?? ""; Changed(); }
-    public void SetShoulderItem(string name, int variant) { m_shoulderItem = name ?? ""; m_shoulderItemVariant = variant; Changed(); }
-    public void SetUtilityItem(string name) { m_utilityItem = name ?? ""; Changed(); }
-    public void SetRightItem(string name) { m_rightItem = name ?? ""; Changed(); }
-    public void SetLeftItem(string name, int variant) { m_leftItem = name ?? ""; m_leftItemVariant = variant; Changed(); }
-    public void SetRightBackItem(string name) { m_rightBackItem = name ?? ""; Changed(); }
-    public void SetLeftBackItem(string name, int variant) { m_leftBackItem = name ?? ""; m_leftBackItemVariant = variant; Changed(); }
-
     // ---- dressing ----
 
     // Dresses from the ZDO when there is one (else from the wearer's own look); only what
@@ -339,15 +319,5 @@ public class VisEquipment : MonoBehaviour
         r.GetPropertyBlock(block);
         block.SetColor("_SkinColor", new Color(color.x, color.y, color.z, 1f));
         r.SetPropertyBlock(block);
-    }
-
-    public GameObject[] GetItemInstances()
-    {
-        var all = new List<GameObject>();
-        foreach (List<GameObject> list in m_instances)
-        {
-            if (list != null) foreach (GameObject go in list) if (go) all.Add(go);
-        }
-        return all.ToArray();
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game's sound managers: AudioMan (the master mixer with its Music, Ambient and
 // SFX groups) and MusicMan (one music source whose volume each frame is the current music's
-// volume, faded in and out, times the master music volume; combat is a timer that attacks reset).
+// volume, faded in and out, times the master music volume; nothing in this world starts combat music).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -46,7 +46,6 @@ public class MusicMan : MonoBehaviour
     // the playing music's own volume and how fast it fades to a new one
     public float m_musicVolume = 0.6f;
     public float m_fadeTime = 3f;
-    public float m_combatLinger = 5f;
 
     private float m_currentVolume;
     private float m_combatTimer;
@@ -76,9 +75,6 @@ public class MusicMan : MonoBehaviour
     }
 
     public bool InCombat() => m_combatTimer > 0f;
-
-    // Something hostile is after the local player; combat lasts a while after the last reset.
-    public void ResetCombatTimer() => m_combatTimer = m_combatLinger;
 
     // Starts a music clip (null keeps the source's clip) at its own volume.
     public void Play(AudioClip clip, float volume)

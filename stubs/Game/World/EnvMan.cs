@@ -86,7 +86,6 @@ public class EnvMan : MonoBehaviour
 
     public int GetDay() => GetDay(Now());
     public int GetDay(double time) => (int)(time / Math.Max(1L, m_dayLengthSec));
-    public int GetCurrentDay() => GetDay();
 
     public static bool IsNight()
     {
@@ -95,9 +94,6 @@ public class EnvMan : MonoBehaviour
         float half = Mathf.Clamp01(s_instance.m_nightShare) * 0.5f;
         return f < half || f >= 1f - half;
     }
-
-    public static bool IsDay() => s_instance && !IsNight();
-    public static bool IsDaylight() => IsDay() && !(s_instance.GetCurrentEnvironment()?.m_alwaysDark ?? false);
 
     // Moves the clock to a time of day (0 midnight, 0.5 noon), on the current day.
     public void SetTimeOfDay(float fraction)
@@ -127,18 +123,11 @@ public class EnvMan : MonoBehaviour
             m_environments.Add(new EnvSetup { m_name = m_forceEnv });
     }
 
-    public string GetForceEnvironment() => m_forceEnv;
-
     public EnvSetup GetCurrentEnvironment()
     {
         if (m_forceEnv.Length > 0) return GetEnv(m_forceEnv) ?? m_currentEnv;
         return m_currentEnv;
     }
-
-    public bool IsEnvironment(string name) => GetCurrentEnvironment()?.m_name == name;
-
-    // 0 at night, 1 at full day; the sun rises and sets at the edges of the night share.
-    public float GetDaylight() => m_daylight;
 
     private void UpdateLight()
     {

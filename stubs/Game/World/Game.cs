@@ -89,16 +89,6 @@ public abstract class Terminal : MonoBehaviour
             this.action = action;
         }
 
-        public ConsoleCommand(string command, string description, ConsoleEventFailable action, bool isCheat = false,
-            bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false,
-            ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false,
-            bool remoteCommand = false, bool onlyAdmin = false)
-            : this(command, description, isCheat, isNetwork, onlyServer, isSecret, allowInDevBuild, optionsFetcher,
-                alwaysRefreshTabOptions, remoteCommand, onlyAdmin)
-        {
-            actionFailable = action;
-        }
-
         private ConsoleCommand(string command, string description, bool isCheat, bool isNetwork, bool onlyServer,
             bool isSecret, bool allowInDevBuild, ConsoleOptionsFetcher optionsFetcher, bool alwaysRefreshTabOptions,
             bool remoteCommand, bool onlyAdmin)
@@ -217,8 +207,6 @@ public class Console : Terminal
 
     public static bool IsVisible() => s_instance && s_instance.m_visible;
 
-    public void SetVisible(bool visible) => m_visible = visible;
-
     public void Print(string text) => AddString(text);
 
     // A line typed into the console, echoed as the game shows it, then run.
@@ -324,8 +312,6 @@ public class Minimap : MonoBehaviour
 
     public static bool IsOpen() => s_instance && s_instance.m_mode == MapMode.Large;
 
-    public void SetMapMode(MapMode mode) => m_mode = mode;
-
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, string author = "")
     {
         PinData pin = new PinData
@@ -343,21 +329,6 @@ public class Minimap : MonoBehaviour
     }
 
     public void RemovePin(PinData pin) => m_pins.Remove(pin);
-
-    // Removes the pin nearest to pos within radius.
-    public bool RemovePin(Vector3 pos, float radius)
-    {
-        PinData best = null;
-        float bestDist = radius;
-        foreach (PinData p in m_pins)
-        {
-            float d = Utils.DistanceXZ(p.m_pos, pos);
-            if (d <= bestDist) { bestDist = d; best = p; }
-        }
-        return best != null && m_pins.Remove(best);
-    }
-
-    public List<PinData> GetPins() => m_pins;
 }
 
 // The game's screens that pause the stare while one is up: each only knows whether it is shown.

@@ -1,6 +1,6 @@
 // Stand-in for the game's GameCamera: a Camera on the same object, tagged MainCamera, that sits at
 // the local player's eye each LateUpdate and looks where the player faces, or where the host aims
-// it (a point to look at, or a yaw and pitch); free-fly leaves it wherever it is put.
+// it (a point to look at); free-fly leaves it wherever it is put.
 using UnityEngine;
 
 public class GameCamera : MonoBehaviour
@@ -37,8 +37,6 @@ public class GameCamera : MonoBehaviour
 
     public static bool InFreeFly() => s_instance && s_instance.m_freeFly;
 
-    public void SetFreeFly(bool on) => m_freeFly = on;
-
     // Looks at a world point from the player's eye until released.
     public void AimAt(Vector3 point)
     {
@@ -46,17 +44,7 @@ public class GameCamera : MonoBehaviour
         m_aimPoint = point;
     }
 
-    // Yaw in degrees around up (0 = +z), pitch in degrees (positive looks down), until released.
-    public void SetAim(float yaw, float pitch)
-    {
-        m_aim = AimMode.Angles;
-        m_aimYaw = yaw;
-        m_aimPitch = Mathf.Clamp(pitch, -89f, 89f);
-    }
-
     public void ReleaseAim() => m_aim = AimMode.None;
-
-    public bool IsAimed => m_aim != AimMode.None;
 
     public static Vector3 EyePoint(Player player)
     {

@@ -11,19 +11,6 @@ public static class StandInWorld
     private static float s_groundHeight = 34f;
     private static GameObject s_prefabRoot;
 
-    public static bool Started => ZNet.instance;
-
-    // The flat ground's height (before and after Start).
-    public static float GroundHeight
-    {
-        get => ZoneSystem.instance ? ZoneSystem.instance.m_baseHeight : s_groundHeight;
-        set
-        {
-            s_groundHeight = value;
-            if (ZoneSystem.instance) ZoneSystem.instance.m_baseHeight = value;
-        }
-    }
-
     public static void Start()
     {
         if (ZNet.instance) return;
@@ -94,19 +81,6 @@ public static class StandInWorld
         gameGo.SetActive(true);
     }
 
-    // Destroys everything and forgets the session (for a fresh Start).
-    public static void Reset()
-    {
-        EngineLoop.Reset();
-        ZDOMan.ClearInstance();
-        ZRoutedRpc.ClearInstance();
-        WorldGenerator.ClearInstance();
-        Terminal.commands.Clear();
-        Terminal.m_cheat = false;
-        Player.m_localPlayer = null;
-        s_prefabRoot = null;
-    }
-
     // The local player, made from the Player prefab at pos (on the ground when pos is below it).
     public static Player SpawnLocalPlayer(Vector3 pos, string name = "Viking")
     {
@@ -136,56 +110,10 @@ public static class StandInWorld
     // "" returns to the default environment
     public static void SetEnvironment(string name) => EnvMan.instance?.SetForceEnvironment(name);
     public static void SetBiome(Heightmap.Biome biome) => WorldGenerator.instance?.SetBiome(biome);
-    public static void AddBiomeArea(Vector3 center, float radius, Heightmap.Biome biome) => WorldGenerator.instance?.AddBiomeArea(center, radius, biome);
-    public static void AddHill(Vector3 center, float radius, float height) => ZoneSystem.instance?.AddHill(center, radius, height);
 
     public static void AimCamera(Vector3 lookAt) => GameCamera.instance?.AimAt(lookAt);
-    public static void AimCamera(float yaw, float pitch) => GameCamera.instance?.SetAim(yaw, pitch);
     public static void ReleaseCamera() => GameCamera.instance?.ReleaseAim();
 
     // A line typed into the game's console (echoed, then run).
     public static bool Type(string line) => Console.instance && Console.instance.Type(line);
-
-    // A remote player the server sees (no process plays it; routed calls to it are only counted).
-    public static ZNetPeer AddRemotePeer(string name, Vector3 refPos, long uid = 0L)
-    {
-        if (!ZNet.instance) return null;
-        if (uid == 0L) uid = new System.Random().NextInt64(1L, long.MaxValue);
-        GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab("Player") : null;
-        ZNetPeer peer = new ZNetPeer(uid, name) { m_refPos = refPos };
-        if (prefab)
-        {
-            // the remote player's character as this server holds it (its client owns it)
-            GameObject go = Object.Instantiate(prefab, refPos, Quaternion.identity);
-            Player player = go.GetComponent<Player>();
-            if (player) player.SetPlayerID(uid, name);
-            ZNetView nv = go.GetComponent<ZNetView>();
-            if (nv && nv.IsValid())
-            {
-                nv.GetZDO().SetOwner(uid);
-                peer.m_characterID = nv.GetZDO().m_uid;
-            }
-        }
-        ZNet.instance.AddPeer(peer);
-        return peer;
-    }
-
-    // A remote player walked: its reference position and its character (through its ZDO).
-    public static void MoveRemotePeer(ZNetPeer peer, Vector3 pos)
-    {
-        if (peer == null) return;
-        peer.m_refPos = pos;
-        ZDO zdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
-        if (zdo != null) zdo.SetPosition(pos);
-    }
-
-    public static void RemoveRemotePeer(ZNetPeer peer)
-    {
-        if (peer == null || !ZNet.instance) return;
-        ZNet.instance.RemovePeer(peer);
-        ZDO zdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
-        GameObject go = zdo != null && ZNetScene.instance ? ZNetScene.instance.FindInstance(zdo) : null;
-        if (go) Object.Destroy(go);
-        if (zdo != null) ZDOMan.instance.DestroyZDO(zdo);
-    }
 }

@@ -38,10 +38,4 @@ public static class Utils
     }
 
     public static string GetPrefabName(UnityEngine.GameObject go) => go ? GetPrefabName(go.name) : "";
-
-    public static float DistanceXZ(UnityEngine.Vector3 a, UnityEngine.Vector3 b)
-    {
-        float dx = a.x - b.x, dz = a.z - b.z;
-        return UnityEngine.Mathf.Sqrt(dx * dx + dz * dz);
-    }
 }

@@ -1,8 +1,8 @@
 // Stand-in for the game's world content: TreeBase, TreeLog, Pickable, MineRock, MineRock5 (markers
-// with health, found through their colliders), Piece (built things), Door (open/closed state in the
+// found through their colliders), Piece (built things), Door (open/closed state in the
 // ZDO "state", the panel swung to match), Fireplace (fuel in the ZDO burning down with the session
 // clock, the fire object shown while IsBurning), EffectArea (heat, fire, player base zones) and the
-// Hoverable and Interactable interfaces.
+// Hoverable interface.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -13,52 +13,33 @@ public interface Hoverable
     string GetHoverName();
 }
 
-public interface Interactable
-{
-    bool Interact(Humanoid user, bool hold, bool alt);
-}
-
 public class TreeBase : MonoBehaviour
 {
-    public float m_health = 100f;
-    public int m_minToolTier;
     public GameObject m_trunk;
 }
 
 public class TreeLog : MonoBehaviour
 {
-    public float m_health = 60f;
 }
 
 public class Pickable : MonoBehaviour
 {
-    public GameObject m_itemPrefab;
-    public int m_amount = 1;
-    public bool m_picked;
 }
 
 public class MineRock : MonoBehaviour
 {
-    public float m_health = 2f;
-    public int m_minToolTier;
 }
 
 public class MineRock5 : MonoBehaviour
 {
-    public float m_health = 2f;
-    public int m_minToolTier;
 }
 
 public class Piece : MonoBehaviour
 {
     public string m_name = "";
-    public string m_description = "";
-    public int m_comfort;
-    public bool m_groundPiece;
-    public bool m_allowedInDungeons;
 }
 
-public class Door : MonoBehaviour, Hoverable, Interactable
+public class Door : MonoBehaviour, Hoverable
 {
     public string m_name = "door";
     public ItemDrop m_keyItem;
@@ -93,11 +74,6 @@ public class Door : MonoBehaviour, Hoverable, Interactable
         m_nview.InvokeRPC("UseDoor", forward);
     }
 
-    public void Close()
-    {
-        if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_state, 0);
-    }
-
     // The owner decides: a closed door opens to the pushed side, an open one closes.
     private void RPC_UseDoor(long sender, bool forward)
     {
@@ -106,19 +82,11 @@ public class Door : MonoBehaviour, Hoverable, Interactable
         m_nview.GetZDO().Set(ZDOVars.s_state, state == 0 ? (forward ? 1 : -1) : 0);
     }
 
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (hold || !user) return false;
-        if (m_keyItem) return false;
-        Open(transform.position - user.transform.position);
-        return true;
-    }
-
     public string GetHoverName() => m_name;
     public string GetHoverText() => m_name + (IsOpen() ? " (open)" : " (closed)");
 }
 
-public class Fireplace : MonoBehaviour, Hoverable, Interactable
+public class Fireplace : MonoBehaviour, Hoverable
 {
     public string m_name = "Campfire";
     public float m_startFuel = 10f;
@@ -127,7 +95,6 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public float m_secPerFuel = 5000f;
     public bool m_infiniteFuel;
     public GameObject m_enabledObject;
-    public ItemDrop m_fuelItem;
 
     public ZNetView m_nview;
 
@@ -150,13 +117,6 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public void SetFuel(float fuel)
     {
         if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Clamp(fuel, 0f, m_maxFuel));
-    }
-
-    public bool AddFuel(float amount = 1f)
-    {
-        if (GetFuel() + amount > m_maxFuel + 0.001f) return false;
-        SetFuel(GetFuel() + amount);
-        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -185,8 +145,6 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         bool burning = IsBurning();
         if (m_enabledObject && m_enabledObject.activeSelf != burning) m_enabledObject.SetActive(burning);
     }
-
-    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && AddFuel(1f);
 
     public string GetHoverName() => m_name;
     public string GetHoverText() => m_name + " (" + Mathf.CeilToInt(GetFuel()) + "/" + (int)m_maxFuel + ")";
@@ -225,8 +183,6 @@ public class EffectArea : MonoBehaviour
     {
         s_allAreas.Remove(this);
     }
-
-    public static List<EffectArea> GetAllAreas() => s_allAreas;
 
     private bool Reaches(Vector3 point, float radius)
     {

@@ -18,15 +18,10 @@ public struct ZDOID : IEquatable<ZDOID>
         m_id = id;
     }
 
-    public long UserID => m_userID;
-    public uint ID => m_id;
-
     public bool IsNone() => m_userID == 0L && m_id == 0u;
     public bool Equals(ZDOID other) => m_userID == other.m_userID && m_id == other.m_id;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => m_userID.GetHashCode() ^ ((int)m_id * 486187739);
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => m_userID + ":" + m_id;
 }
 
@@ -53,14 +48,11 @@ public class ZDO
     private Dictionary<int, long> m_longs;
     private Dictionary<int, string> m_strings;
     private Dictionary<int, Vector3> m_vec3;
-    private Dictionary<int, Quaternion> m_quats;
-    private Dictionary<int, byte[]> m_bytes;
 
     public bool Persistent;
     public bool Distant;
     public ObjectType Type;
     public uint DataRevision { get; private set; }
-    public uint OwnerRevision { get; private set; }
 
     public ZDO(ZDOID id, Vector3 position)
     {
@@ -79,15 +71,7 @@ public class ZDO
     public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && m_owner == ZNet.GetUID();
-
-    public void SetOwner(long uid)
-    {
-        if (m_owner == uid) return;
-        m_owner = uid;
-        OwnerRevision++;
-    }
 
     public void SetOwnerInternal(long uid) => m_owner = uid;
 
@@ -133,42 +117,9 @@ public class ZDO
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, string value) => Write(ref m_strings, hash, value);
 
-    // vectors and rotations
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
+    // vectors
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Read(m_vec3, hash, defaultValue);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, Vector3 value) => Write(ref m_vec3, hash, value);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Read(m_quats, hash, defaultValue);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Quaternion value) => Write(ref m_quats, hash, value);
-
-    // byte arrays (copied in and out, as if sent over the wire)
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null)
-    {
-        byte[] v = Read(m_bytes, hash, null);
-        return v != null ? (byte[])v.Clone() : defaultValue;
-    }
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, byte[] value) => Write(ref m_bytes, hash, value != null ? (byte[])value.Clone() : null);
-
-    // ZDO ids, stored as the two halves under "<name>_u" and "<name>_i"
-    public ZDOID GetZDOID(string name)
-    {
-        long user = GetLong(name + "_u", 0L);
-        long id = GetLong(name + "_i", 0L);
-        return new ZDOID(user, (uint)id);
-    }
-    public void Set(string name, ZDOID id)
-    {
-        Set(name + "_u", id.UserID);
-        Set(name + "_i", (long)id.ID);
-    }
-
-    public bool RemoveInt(int hash) => m_ints != null && m_ints.Remove(hash);
-    public bool RemoveFloat(int hash) => m_floats != null && m_floats.Remove(hash);
-    public bool RemoveLong(int hash) => m_longs != null && m_longs.Remove(hash);
 
     public override string ToString() => "ZDO " + m_uid + " prefab " + m_prefab + " at " + m_position;
 }
@@ -190,12 +141,6 @@ public class ZDOMan
         m_sessionID = sessionID;
         s_instance = this;
     }
-
-    internal static void ClearInstance() => s_instance = null;
-
-    public static long GetSessionID() => s_instance != null ? s_instance.m_sessionID : ZNet.GetUID();
-
-    public int NrOfObjects() => m_objectsByID.Count;
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -220,8 +165,6 @@ public class ZDOMan
         zdo.m_valid = false;
         ZNetScene.instance?.OnZDODestroyed(zdo);
     }
-
-    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
 
     private static long SectorKey(Vector3 p)
     {
@@ -254,15 +197,6 @@ public class ZDOMan
         index++;
         return index >= sectors.Count;
     }
-
-    // Every ZDO of a prefab within a radius (the whole session when radius <= 0).
-    public void FindSectorObjects(string prefab, Vector3 center, float radius, List<ZDO> zdos)
-    {
-        int hash = prefab.GetStableHashCode();
-        foreach (ZDO zdo in m_objectsByID.Values)
-            if (zdo.GetPrefab() == hash && (radius <= 0f || Vector3.Distance(zdo.GetPosition(), center) <= radius))
-                zdos.Add(zdo);
-    }
 }
 
 // Hashes of the common ZDO keys. Partial, so other stand-in folders may add the keys they use.
@@ -271,7 +205,6 @@ public static partial class ZDOVars
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_maxHealth = "max_health".GetStableHashCode();
     public static readonly int s_stamina = "stamina".GetStableHashCode();
-    public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();

@@ -1,5 +1,5 @@
 // Stand-in for the game's network session: ZNet (a listen server hosting the local player, with
-// the session clock and optional remote peers), ZNetPeer (a remote peer as the server sees it) and
+// the session clock and no remote peers), ZNetPeer (a remote peer as the server sees it) and
 // ZRoutedRpc (named calls routed to a peer or to everybody; calls for this peer or for everybody
 // run here at once, calls for a remote peer have nobody to run them and are counted as sent).
 using System;
@@ -15,12 +15,6 @@ public class ZNetPeer
     public string m_playerName = "";
     public bool m_server;
     public bool m_ready = true;
-
-    public ZNetPeer(long uid, string playerName)
-    {
-        m_uid = uid;
-        m_playerName = playerName;
-    }
 
     public bool IsReady() => m_ready;
     public Vector3 GetRefPos() => m_refPos;
@@ -61,8 +55,6 @@ public class ZNet : MonoBehaviour
         return s_uid;
     }
 
-    internal static void SetUID(long uid) => s_uid = uid;
-
     private void Awake()
     {
         s_instance = this;
@@ -85,28 +77,10 @@ public class ZNet : MonoBehaviour
     public bool IsDedicated() => m_dedicated;
 
     public List<ZNetPeer> GetPeers() => m_peers;
-    public List<ZNetPeer> GetConnectedPeers() => new List<ZNetPeer>(m_peers);
-    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
-    public int GetNrOfPlayers() => m_players.Count;
-
-    // A remote player joining or leaving (the host's way to play with more than one peer).
-    public void AddPeer(ZNetPeer peer)
-    {
-        if (peer != null && !m_peers.Contains(peer)) m_peers.Add(peer);
-        UpdatePlayerList();
-    }
-
-    public void RemovePeer(ZNetPeer peer)
-    {
-        m_peers.Remove(peer);
-        UpdatePlayerList();
-    }
 
     public double GetTimeSeconds() => m_netTime;
-    public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
     public void SetNetTime(double time) => m_netTime = Math.Max(0.0, time);
 
-    public Vector3 GetReferencePosition() => m_referencePosition;
     public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
 
     public void SetCharacterID(ZDOID id)
@@ -115,15 +89,11 @@ public class ZNet : MonoBehaviour
         UpdatePlayerList();
     }
 
-    public ZDOID GetCharacterID() => m_characterID;
-
     public void SetLocalPlayerName(string name)
     {
         m_localPlayerName = name ?? "";
         UpdatePlayerList();
     }
-
-    public List<PlayerInfo> GetPlayerList() => m_players;
 
     // The host's own player is in the list (it is not a peer), then every ready remote peer.
     private void UpdatePlayerList()
@@ -184,8 +154,6 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    internal static void ClearInstance() => instance = null;
-
     public long GetServerPeerID()
     {
         if (m_server) return m_id;
@@ -198,20 +166,10 @@ public class ZRoutedRpc
 
     public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f, typeof(T));
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f, typeof(T), typeof(U));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
 
     private void Add(string name, Delegate handler, params Type[] argTypes)
     {
         m_functions[name.GetStableHashCode()] = new RoutedMethod { Name = name, ArgTypes = argTypes, Handler = handler };
-    }
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
-    // Without a target, the call goes to the server, as in the game.
-    public void InvokeRoutedRPC(string methodName, params object[] parameters)
-    {
-        InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
     }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)

@@ -50,23 +50,7 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-    public void ClaimOwnership()
-    {
-        if (IsValid() && !m_zdo.IsOwner()) m_zdo.SetOwner(ZNet.GetUID());
-    }
     public void ResetZDO() => m_zdo = null;
-    public void SetPersistent(bool persistent)
-    {
-        m_persistent = persistent;
-        if (m_zdo != null) m_zdo.Persistent = persistent;
-    }
-    public string GetPrefabName() => Utils.GetPrefabName(gameObject);
-    public void SetLocalScale(Vector3 scale)
-    {
-        transform.localScale = scale;
-        if (IsValid()) m_zdo.Set(ZDOVars.s_scale, scale);
-    }
 
     // Removes the object and its ZDO from the session.
     public void Destroy()
@@ -77,9 +61,6 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f, typeof(T));
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f, typeof(T), typeof(U));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     private void Add(string name, Delegate f, params Type[] types)
     {
@@ -175,16 +156,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-    public List<string> GetPrefabNames()
-    {
-        var names = new List<string>();
-        foreach (GameObject go in m_namedPrefabs.Values) if (go) names.Add(go.name);
-        return names;
-    }
-
-    // The world is loaded everywhere.
-    public bool IsAreaReady(Vector3 point) => true;
 
     internal void AddInstance(ZDO zdo, ZNetView view)
     {
@@ -203,8 +174,6 @@ public class ZNetScene : MonoBehaviour
     {
         return m_instances.TryGetValue(zdo, out var list) ? new List<ZNetView>(list) : new List<ZNetView>();
     }
-
-    public bool HaveInstance(ZDO zdo) => zdo != null && m_instances.ContainsKey(zdo);
 
     public GameObject FindInstance(ZDO zdo)
     {
