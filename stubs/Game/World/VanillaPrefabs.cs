@@ -166,12 +166,7 @@ internal static class VanillaPrefabs
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = new Vector3(0.6f, 1f, 0.3f);
         box.center = new Vector3(0f, 0.5f, 0f);
-        GameObject stone = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        Object.DestroyImmediate(stone.GetComponent<Collider>());
-        stone.name = "stone";
-        stone.transform.SetParent(go.transform, false);
-        stone.transform.localPosition = new Vector3(0f, 0.5f, 0f);
-        stone.transform.localScale = new Vector3(0.6f, 1f, 0.3f);
+        WorldContent.Visual(PrimitiveType.Cube, "stone", go.transform, new Vector3(0f, 0.5f, 0f), new Vector3(0.6f, 1f, 0.3f));
         go.AddComponent<TombStone>();
         return go;
     }
@@ -233,11 +228,7 @@ internal static class VanillaPrefabs
         go.AddComponent<Rigidbody>();
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = new Vector3(0.4f, 0.4f, 0.4f);
-        GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        Object.DestroyImmediate(cube.GetComponent<Collider>());
-        cube.name = "model";
-        cube.transform.SetParent(go.transform, false);
-        cube.transform.localScale = new Vector3(0.4f, 0.4f, 0.4f);
+        WorldContent.Visual(PrimitiveType.Cube, "model", go.transform, Vector3.zero, new Vector3(0.4f, 0.4f, 0.4f));
         ItemDrop drop = go.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = "$item_ice";
         drop.m_itemData.m_shared.m_description = "$item_ice_description";
@@ -254,12 +245,7 @@ internal static class VanillaPrefabs
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = new Vector3(3f, 4f, 3f);
         box.center = new Vector3(0f, 2f, 0f);
-        GameObject block = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        Object.DestroyImmediate(block.GetComponent<Collider>());
-        block.name = "ice";
-        block.transform.SetParent(go.transform, false);
-        block.transform.localPosition = new Vector3(0f, 2f, 0f);
-        block.transform.localScale = new Vector3(3f, 4f, 3f);
+        WorldContent.Visual(PrimitiveType.Cube, "ice", go.transform, new Vector3(0f, 2f, 0f), new Vector3(3f, 4f, 3f));
         Destructible d = go.AddComponent<Destructible>();
         d.m_health = 200f;
         d.m_minToolTier = 2;
