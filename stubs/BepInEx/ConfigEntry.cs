@@ -1,5 +1,5 @@
-// Stand-in for BepInEx's config entries and acceptable-value limits: one bound setting, its typed
-// value (clamped by its limits), its default and its text form in the file.
+// Stand-in for BepInEx's config entries: one bound setting, its typed value, its default and its
+// text form in the file (and the base type of acceptable-value limits, none of which the mod sets).
 using System;
 using System.IO;
 using BepInEx.Logging;
@@ -17,11 +17,6 @@ namespace BepInEx.Configuration
             SettingType = settingType;
             DefaultValue = defaultValue;
             Description = configDescription ?? new ConfigDescription("");
-            if (Description.AcceptableValues != null && !settingType.IsAssignableFrom(Description.AcceptableValues.ValueType))
-            {
-                throw new ArgumentException("Acceptable values of " + definition + " are for " + Description.AcceptableValues.ValueType.Name
-                    + ", not " + settingType.Name);
-            }
         }
 
         public ConfigFile ConfigFile { get; }
@@ -55,11 +50,6 @@ namespace BepInEx.Configuration
             BoxedValue = parsed;
         }
 
-        protected T ClampValue<T>(T value)
-        {
-            return Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
-        }
-
         internal void WriteDescription(TextWriter writer)
         {
             if (!string.IsNullOrEmpty(Description.Description))
@@ -68,11 +58,7 @@ namespace BepInEx.Configuration
             }
             writer.WriteLine("# Setting type: " + SettingType.Name);
             writer.WriteLine("# Default value: " + TomlTypeConverter.ConvertToString(DefaultValue, SettingType));
-            if (Description.AcceptableValues != null)
-            {
-                writer.WriteLine(Description.AcceptableValues.ToDescriptionString());
-            }
-            else if (SettingType.IsEnum)
+            if (SettingType.IsEnum)
             {
                 writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
                 if (SettingType.IsDefined(typeof(FlagsAttribute), false))
@@ -90,24 +76,19 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
             : base(configFile, definition, typeof(T), defaultValue, configDescription)
         {
-            typedValue = ClampValue(defaultValue);
+            typedValue = defaultValue;
         }
-
-        /// <summary>Raised after Value changed (by code or by a reload).</summary>
-        public event EventHandler SettingChanged;
 
         public T Value
         {
             get => typedValue;
             set
             {
-                value = ClampValue(value);
                 if (Equals(typedValue, value))
                 {
                     return;
                 }
                 typedValue = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.EntryChanged();
             }
         }
@@ -119,12 +100,8 @@ namespace BepInEx.Configuration
         }
     }
 
+    // The kind of limit a ConfigDescription may carry; the mod sets none, so no kind is written here.
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        public abstract object Clamp(object value);
-
-        public abstract string ToDescriptionString();
     }
 }

@@ -23,28 +23,23 @@ namespace Jotunn.Entities
 
     public class CustomCreature
     {
+        // fixReference asks for references to vanilla assets to be fixed up: here there is nothing to fix.
         public CustomCreature(GameObject creaturePrefab, bool fixReference)
         {
             Prefab = creaturePrefab;
-            FixReference = fixReference;
         }
 
         public GameObject Prefab { get; }
-
-        /// <summary>Whether references to vanilla assets are to be fixed up (nothing to fix here).</summary>
-        public bool FixReference { get; }
     }
 
     public class CustomStatusEffect
     {
+        // fixReference: as for CustomCreature, nothing to fix here.
         public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
         {
             StatusEffect = statusEffect;
-            FixReference = fixReference;
         }
 
         public StatusEffect StatusEffect { get; }
-
-        public bool FixReference { get; }
     }
 }

@@ -291,7 +291,6 @@ namespace UnityEngine
         [SerializeField] private float m_DopplerLevel = 1f;
 
         private bool m_Playing;
-        private bool m_Paused;
         private float m_Time;
         private readonly List<OneShot> m_OneShots = new List<OneShot>();
 
@@ -327,23 +326,21 @@ namespace UnityEngine
         public float maxDistance { get { return m_MaxDistance; } set { m_MaxDistance = Mathf.Max(m_MinDistance, value); } }
         public float dopplerLevel { get { return m_DopplerLevel; } set { m_DopplerLevel = Mathf.Clamp(value, 0f, 5f); } }
 
-        /// <summary>True while the clip or any one-shot is playing (not while paused).</summary>
-        public bool isPlaying => !m_Paused && (m_Playing || m_OneShots.Count > 0);
+        /// <summary>True while the clip or any one-shot is playing.</summary>
+        public bool isPlaying => m_Playing || m_OneShots.Count > 0;
 
         public void Play()
         {
             if (!CanPlay("Play")) return;
             if (m_Clip == null) return;
-            if (m_Playing || m_Paused) m_Time = 0f;   // playing again restarts the clip
+            if (m_Playing) m_Time = 0f;   // playing again restarts the clip
             m_Playing = true;
-            m_Paused = false;
             Record(m_Clip);
         }
 
         public void Stop()
         {
             m_Playing = false;
-            m_Paused = false;
             m_Time = 0f;
             m_OneShots.Clear();
         }
@@ -383,7 +380,6 @@ namespace UnityEngine
         private void OnDisable()
         {
             m_Playing = false;
-            m_Paused = false;
             m_Time = 0f;
             m_OneShots.Clear();
         }
@@ -399,7 +395,7 @@ namespace UnityEngine
             float dt = Time.deltaTime;
             foreach (AudioSource s in sources)
             {
-                if (s != null && s.isActiveAndEnabled && !s.m_Paused) s.Advance(dt);
+                if (s != null && s.isActiveAndEnabled) s.Advance(dt);
             }
         }
 

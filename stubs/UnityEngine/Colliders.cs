@@ -1,5 +1,5 @@
 // Stand-in for Unity's colliders (Collider, SphereCollider, CapsuleCollider, BoxCollider,
-// MeshCollider, TerrainCollider), Rigidbody (stored values only), Joint and Cloth. Each collider
+// MeshCollider, TerrainCollider), Rigidbody (stored values only), Joint and Cloth (markers). Each collider
 // knows its world shape from its transform (position, rotation, lossy scale) and answers the ray
 // and sphere tests that Physics runs; the terrain is a height field given by HeightAt(x, z).
 using System;
@@ -164,7 +164,6 @@ namespace UnityEngine
         [SerializeField] private Vector3 m_Center;
         [SerializeField] private float m_Radius = 0.5f;
         [SerializeField] private float m_Height = 2f;
-        [SerializeField] private int m_Direction = 1;
 
         public Vector3 center
         {
@@ -184,20 +183,14 @@ namespace UnityEngine
             set { m_Height = value; }
         }
 
-        /// <summary>World end points of the capsule's core segment and its world radius.</summary>
+        /// <summary>World end points of the capsule's core segment (along its local up) and its world radius.</summary>
         internal void WorldSegment(out Vector3 a, out Vector3 b, out float r)
         {
             Vector3 s = transform.lossyScale;
-            int axis = Mathf.Clamp(m_Direction, 0, 2);
-            float axisScale = Mathf.Abs(axis == 0 ? s.x : axis == 1 ? s.y : s.z);
-            float radiusScale = axis == 0 ? Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))
-                : axis == 1 ? Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z))
-                : Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y));
-            r = Mathf.Abs(m_Radius) * radiusScale;
-            float half = Mathf.Max(0f, Mathf.Abs(m_Height) * axisScale * 0.5f - r);
-            Vector3 localAxis = axis == 0 ? Vector3.right : axis == 1 ? Vector3.up : Vector3.forward;
+            r = Mathf.Abs(m_Radius) * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z));
+            float half = Mathf.Max(0f, Mathf.Abs(m_Height) * Mathf.Abs(s.y) * 0.5f - r);
             Vector3 c = transform.TransformPoint(m_Center);
-            Vector3 worldAxis = transform.rotation * localAxis;
+            Vector3 worldAxis = transform.rotation * Vector3.up;
             a = c - worldAxis * half;
             b = c + worldAxis * half;
         }
@@ -562,7 +555,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Base of Unity's joints: stored connection only.</summary>
+    /// <summary>Base of Unity's joints: present so it can be found and removed; not simulated.</summary>
     [RequireComponent(typeof(Rigidbody))]
     public class Joint : Component
     {

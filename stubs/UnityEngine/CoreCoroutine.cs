@@ -1,5 +1,4 @@
-// Stand-in for Unity's coroutine types (YieldInstruction, Coroutine, WaitForSeconds, CustomYieldInstruction,
-// AsyncOperation) and the stepping of running coroutines once per frame after Update.
+// Stand-in for Unity's coroutine types (YieldInstruction, Coroutine, WaitForSeconds, AsyncOperation) and the stepping of running coroutines once per frame after Update.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -38,19 +37,10 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_Seconds;
-    }
 
-    /// <summary>Yield one of these to wait while keepWaiting is true (checked once per frame).</summary>
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-
-        public object Current => null;
-
-        public bool MoveNext() => keepWaiting;
-
-        public virtual void Reset()
+        public WaitForSeconds(float seconds)
         {
+            m_Seconds = seconds;
         }
     }
 
@@ -130,10 +120,6 @@ namespace UnityEngine
                     return Time.s_time >= co.m_waitUntil - 1e-7;
                 case AsyncOperation op:
                     return op.isDone;
-                case CustomYieldInstruction custom:
-                    return !custom.keepWaiting;
-                case Coroutine other:
-                    return other.m_done;
                 default:
                     return true;
             }
@@ -171,7 +157,7 @@ namespace UnityEngine
                     continue;
                 }
                 object yielded = top.Current;
-                if (yielded is IEnumerator nested && !(yielded is CustomYieldInstruction))
+                if (yielded is IEnumerator nested)
                 {
                     co.m_stack.Push(nested);
                     continue;

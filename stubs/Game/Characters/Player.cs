@@ -1,8 +1,8 @@
 // Stand-in for the game's Humanoid (a character that carries items: default and random gear given
-// once when it first appears, attacks that last a moment) and Player (the players of the session:
-// the local one, id and name in the ZDO, stamina used and regenerated after a delay through the
-// status effects, drained while running, per-character custom data, death with a tombstone,
-// teleporting, beds and ship seats, shelter from the cover around them, who targets them).
+// once when it first appears) and Player (the players of the session: the local one, id and name in
+// the ZDO, stamina used and regenerated after a delay through the status effects, drained while
+// running, per-character custom data, death with a tombstone, the bed flag in the ZDO, shelter from
+// the cover around them, who targets them).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -35,7 +35,8 @@ public class Humanoid : Character
     public RandomItem[] m_randomItems = new RandomItem[0];
 
     [NonSerialized] protected readonly List<GameObject> m_items = new List<GameObject>();
-    private float m_attackTimer;
+    // nothing in this world makes a humanoid attack
+    private bool m_inAttack;
 
     protected virtual void Start()
     {
@@ -44,12 +45,6 @@ public class Humanoid : Character
         if (valid && m_nview.GetZDO().GetBool(s_addedDefaultItemsKey, false)) return;
         GiveDefaultItems();
         if (valid) m_nview.GetZDO().Set(s_addedDefaultItemsKey, true);
-    }
-
-    protected override void Update()
-    {
-        base.Update();
-        if (m_attackTimer > 0f) m_attackTimer -= Time.deltaTime;
     }
 
     public void GiveDefaultItems()
@@ -76,7 +71,7 @@ public class Humanoid : Character
         if (item) m_items.Add(item);
     }
 
-    public bool InAttack() => m_attackTimer > 0f;
+    public bool InAttack() => m_inAttack;
 }
 
 public class Player : Humanoid
@@ -99,14 +94,11 @@ public class Player : Humanoid
     private string m_playerName = "";
     private float m_stamina = -1f;
     private float m_staminaRegenTimer;
+    // teleporting, the intro, building and riding a ship: states this one-player world never enters
     private bool m_teleporting;
-    private float m_teleportTimeLeft;
     private bool m_intro;
     private bool m_placeMode;
-    private Transform m_attachPoint;
     private bool m_attachedToShip;
-    private bool m_inBedLocal;
-    private Vector3 m_detachOffset;
     private float m_coverTime = float.MinValue;
     private float m_coverPercentage;
     private bool m_underRoof;
@@ -165,11 +157,6 @@ public class Player : Humanoid
         base.Update();
         if (IsDead() || !IsOwner()) return;
         float dt = Time.deltaTime;
-        if (m_teleporting)
-        {
-            m_teleportTimeLeft -= dt;
-            if (m_teleportTimeLeft <= 0f) m_teleporting = false;
-        }
         if (m_staminaRegenTimer > 0f)
         {
             m_staminaRegenTimer -= dt;
@@ -180,24 +167,6 @@ public class Player : Humanoid
             m_seman.ModifyStaminaRegen(ref regen);
             SetStamina(m_stamina + regen * dt);
         }
-    }
-
-    protected override void FixedUpdate()
-    {
-        if (m_attachPoint && !IsDead())
-        {
-            // seated or lying down: held at the attach point
-            transform.position = m_attachPoint.position;
-            transform.rotation = m_attachPoint.rotation;
-            m_currentVel = Vector3.zero;
-            return;
-        }
-        if (m_teleporting)
-        {
-            m_currentVel = Vector3.zero;
-            return;
-        }
-        base.FixedUpdate();
     }
 
     // ---- stamina ----
@@ -231,7 +200,6 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnDeath()
     {
-        AttachStop();
         if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_dead, true);
         CreateTombStone();
         base.OnDeath();
@@ -258,24 +226,9 @@ public class Player : Humanoid
 
     public bool InPlaceMode() => m_placeMode;
 
-    public void AttachStop()
-    {
-        if (!m_attachPoint) return;
-        m_attachPoint = null;
-        m_attachedToShip = false;
-        SetInBed(false);
-        transform.position += m_detachOffset;
-    }
+    public bool IsAttachedToShip() => m_attachedToShip;
 
-    public bool IsAttachedToShip() => m_attachPoint && m_attachedToShip;
-
-    private void SetInBed(bool inBed)
-    {
-        m_inBedLocal = inBed;
-        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(s_inBedKey, inBed);
-    }
-
-    public bool InBed() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetBool(s_inBedKey, false) : m_inBedLocal;
+    public bool InBed() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(s_inBedKey, false);
 
     // Dungeons and other interiors are built far above the world.
     public bool InInterior() => transform.position.y > 3000f;
