@@ -48,7 +48,8 @@ public class MusicMan : MonoBehaviour
     public float m_fadeTime = 3f;
 
     private float m_currentVolume;
-    private float m_combatTimer;
+    // nothing in this world starts combat music
+    private bool m_inCombat;
 
     private void Awake()
     {
@@ -69,12 +70,10 @@ public class MusicMan : MonoBehaviour
 
     private void Update()
     {
-        float dt = Time.deltaTime;
-        if (m_combatTimer > 0f) m_combatTimer -= dt;
-        UpdateMusic(dt);
+        UpdateMusic(Time.deltaTime);
     }
 
-    public bool InCombat() => m_combatTimer > 0f;
+    public bool InCombat() => m_inCombat;
 
     // Starts a music clip (null keeps the source's clip) at its own volume.
     public void Play(AudioClip clip, float volume)
