@@ -42,6 +42,7 @@ namespace Hufsa
 
         public void PlacePatch(Vector3 at, float size, float yaw, float strength)
         {
+            EnsureAssets();
             Color tint = IsSnowy(at) ? new Color(0.66f, 0.77f, 0.91f) : Color.white;
             Place(at, new Vector3(size * (0.9f + Random.value * 0.2f), 1, size), yaw,
                 patchTextures?[Random.Range(0, patchTextures.Length)], tint, (0.6f + Random.value * 0.35f) * strength);
@@ -50,6 +51,7 @@ namespace Hufsa
         /// <summary>Prints are dark blue, a little lighter on snow. A left print is mirrored.</summary>
         public void PlaceFootprint(Vector3 at, float length, float yaw, bool left)
         {
+            EnsureAssets();
             Color tint = IsSnowy(at) ? new Color(0.23f, 0.29f, 0.4f) : new Color(0.086f, 0.125f, 0.227f);
             Place(at, new Vector3((left ? -1f : 1f) * length * 0.9f, 1, length), yaw, footTexture, tint, 0.85f);
         }

@@ -1,7 +1,7 @@
 /*
  * Keeps a capped list of frost decals and fades each one from its peak alpha to zero over the
  * trail lifetime. PlacePatch and PlaceFootprint choose tint, scale and peak, then share Place.
- * Place builds the quad and textures on first use, raycasts to the ground and spawns an object
+ * The quad and textures are built on first use; Place raycasts to the ground and spawns an object
  * with its own material. Update tints every decal by the ambient light and destroys expired or
  * lost ones, and the oldest is dropped when the list passes its cap.
  */
@@ -48,7 +48,7 @@ namespace Hufsa
         }
 
         /// <summary>
-        /// Runs on every Place but builds only once; the quad check stands for the textures too.
+        /// Runs on every placement but builds only once; the quad check stands for the textures too.
         /// </summary>
         private void EnsureAssets()
         {
@@ -76,6 +76,7 @@ namespace Hufsa
 
         public void PlacePatch(Vector3 at, float size, float yaw, float strength)
         {
+            EnsureAssets(); // before the texture is picked
             // On snow, a patch is just less white there — never an opaque pale slab on a
             // snowfield.
             var tint = IsSnowy(at) ? new Color(0.66f, 0.77f, 0.91f) : Color.white;
@@ -88,6 +89,7 @@ namespace Hufsa
 
         public void PlaceFootprint(Vector3 at, float length, float yaw, bool left)
         {
+            EnsureAssets();
             // A dark navy shadow pressed *into* the ground, not a pale second-foot shape:
             // over the biome ground it reads as frost in a depression, over snow it stays
             // dark against the white.

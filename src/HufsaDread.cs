@@ -212,7 +212,7 @@ internal class HufsaDread : MonoBehaviour
         // Nightfall is acted on the frame night begins; at daybreak an unfired hunt is dropped
         // along with tonight's flags.
         if (night && !wasNight) OnNightfall();
-        if (!night && wasNight) { HuntAt = -1f; NoticedTonight = bonusRolled = false; }
+        if (!night && wasNight) { HuntAt = -1f; warnedBreath = NoticedTonight = bonusRolled = false; }
         wasNight = night;
 
         if (HuntAt < 0f || !night) return;

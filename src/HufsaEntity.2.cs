@@ -462,6 +462,8 @@ namespace Hufsa
                     Material s = new Material(HufsaPrefabs.SpriteShader);
                     s.mainTexture = m.HasProperty("_MainTex") ? m.mainTexture : null;
                     s.color = m.HasProperty("_Color") ? m.color : Color.white;
+                    pupilMats.Remove(m);
+                    toothMats.Remove(m);
                     Destroy(m);
                     r.material = s;
                     m = s;

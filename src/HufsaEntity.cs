@@ -249,6 +249,7 @@ namespace Hufsa
             mainTexture = m.HasProperty("_MainTex") ? m.mainTexture : null,
             color = tinted
           };
+          pupilMats.Remove(m); toothMats.Remove(m); // the fade drives the copy from here
           Object.Destroy(m);
           rend.material = s;
           m = s;

@@ -46,6 +46,11 @@ namespace Hufsa
         /// </summary>
         private bool built;
         /// <summary>
+        /// Set once Glaze has swapped in per-statue copies; until then the renderers still hold
+        /// the Player prefab's shared materials, which OnDestroy must not destroy.
+        /// </summary>
+        private bool glazed;
+        /// <summary>
         /// Built lazily by the first AddSpikes call. OnDestroy leaves the material alone because
         /// every statue shares it.
         /// </summary>
@@ -324,6 +329,10 @@ namespace Hufsa
         {
             // The ice-tinted material copies are ours to clean up. (The spike mesh and material are
             // shared across all statues and never destroyed.)
+            if (!this.glazed)
+            {
+                return;
+            }
             foreach (Renderer renderer in this.GetComponentsInChildren<Renderer>(true))
             {
                 foreach (Material material in renderer.sharedMaterials)
@@ -409,6 +418,7 @@ namespace Hufsa
             }
 
             Glaze(human);
+            this.glazed = true;
             // Spikes go under the holder rather than the body. A missing seed reads as 0.
             AddSpikes(holder.transform, human.transform, this.nview.GetZDO().GetInt(SeedKey, 0));
         }

@@ -75,6 +75,8 @@ namespace Hufsa
             {
                 Meter = 0f;
                 Target = null;
+                WindingUp = null;
+                windUpEnds = -1f;
                 return;
             }
 

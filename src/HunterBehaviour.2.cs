@@ -653,6 +653,13 @@ namespace Hufsa
             {
                 lastFailedDoor = door;
             }
+            if (door && body)
+            {
+                foreach (Collider c in door.GetComponentsInChildren<Collider>())
+                {
+                    Physics.IgnoreCollision(body, c, ignore: false);
+                }
+            }
             door = null;
 
             CapsuleCollider capsule = body as CapsuleCollider;

@@ -1141,7 +1141,10 @@ namespace Hufsa
                         }
                         Collider[] doorColliders = door.GetComponentsInChildren<Collider>();
                         foreach (Collider dc in doorColliders)
+                        {
                             Physics.IgnoreCollision(body, dc, true);
+                            phased.Add(dc); // back on through RestorePhasedWalls once past it
+                        }
                         doorStep = DoorStep.Through;
                         doorStepTime = 0f;
                     }

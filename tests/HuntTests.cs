@@ -125,9 +125,25 @@ namespace Hufsa.Tests
         [Fact]
         public void ABuildingInTheWayIsGotThroughOrOver()
         {
+            // Passing through turned off: it tries the door, and once it is away from it the door
+            // is solid to it again.
             Player me = World.Fresh();
             me.transform.position = Hut + new Vector3(0f, 34f, 3.5f);
             int mark = World.Mark;
+            using (World.Set(HufsaConfig.PassThroughBuildingsAfter, 0f))
+            {
+                HufsaEntity hunter = World.Place(hunter: true, Hut - Vector3.forward * 30f);
+                World.Run(35f);
+                Assert.Contains("Hufsa is going for the door", World.LogSince(mark));
+                Door door = Object.FindObjectsOfType<Door>().Single();
+                Assert.True(Vector3.Distance(hunter.transform.position, door.transform.position) > 4f);
+                Collider body = hunter.GetComponent<Collider>();
+                Assert.DoesNotContain(door.GetComponentsInChildren<Collider>(), c => Physics.GetIgnoreCollision(body, c));
+            }
+
+            me = World.Fresh();
+            me.transform.position = Hut + new Vector3(0f, 34f, 3.5f);
+            mark = World.Mark;
             World.Place(hunter: true, Hut - Vector3.forward * 30f);
             for (int i = 0; i < 120 && !me.IsDead(); i++) World.Run(0.5f);
             Assert.Matches("Hufsa is (going for the door|passing through the building|going over what's in its way)", World.LogSince(mark));
