@@ -1009,12 +1009,12 @@ namespace Hufsa
                 moved.y = 0f;
                 // While pathfinding the route may bend, so any movement of 0.5 units (squared
                 // 0.25) counts as progress. Walking straight needs 0.6 units along the prey
-                // direction. going is set when the sample falls short of this.
-                bool going = Time.time < pathfindUntil
+                // direction. stalled is set when the sample falls short of this.
+                bool stalled = Time.time < pathfindUntil
                     ? moved.sqrMagnitude < 0.25f
                     : Vector3.Dot(moved, toTarget.normalized) < 0.6f;
                 // Within 3 units of the target no stall is counted.
-                if (going && dist > 3f)
+                if (stalled && dist > 3f)
                 {
                     // Stuck: with no building ahead it goes over the obstacle;
                     // otherwise it tries a door, then pathfinding.
