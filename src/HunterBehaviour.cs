@@ -533,10 +533,10 @@ namespace Hufsa
             if (minionTimer < MinionTick)
                 return;
             minionTimer = 0f;
-            float tick = HufsaConfig.MinionDamage.Value * MinionTick;
+            float tickDamage = HufsaConfig.MinionDamage.Value * MinionTick;
             float range = HufsaConfig.MinionDamageRange.Value;
             // Zero or negative damage, or a zero or negative range, turns the damage off.
-            if (tick <= 0f || range <= 0f)
+            if (tickDamage <= 0f || range <= 0f)
                 return;
 
             foreach (Character victim in Character.GetAllCharacters())
@@ -550,7 +550,7 @@ namespace Hufsa
                 // pushes horizontally away from Hufsa.
                 delta.y = 0f;
                 HitData hit = new HitData();
-                hit.m_damage.m_damage = tick;
+                hit.m_damage.m_damage = tickDamage;
                 hit.m_point = victim.GetCenterPoint();
                 // A victim at Hufsa's own position gets Hufsa's forward as the hit direction.
                 hit.m_dir = delta.sqrMagnitude > 0.01f ? delta.normalized : transform.forward;
