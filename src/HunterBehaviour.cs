@@ -511,7 +511,7 @@ namespace Hufsa
             // The step is the smallest of the per-step turn, what is left of this jerk and the
             // remaining angle, so it never overshoots. For example, speed 180, dt 0.02, 30 degrees
             // of jerk left and a 10 degree angle give a 3.6 degree step.
-            float step = Mathf.Min(new[] { HufsaConfig.RetargetTurnSpeed.Value * dt, retargetJerkLeft, angle });
+            float step = Mathf.Min(HufsaConfig.RetargetTurnSpeed.Value * dt, retargetJerkLeft, angle);
             Quaternion rot = Quaternion.RotateTowards(Quaternion.LookRotation(forward), Quaternion.LookRotation(toPrey), step);
             transform.rotation = rot;
             if (character.m_body)
