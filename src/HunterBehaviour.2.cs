@@ -428,9 +428,8 @@ namespace Hufsa
                 speed *= Mathf.Exp((dist - closeness) / Mathf.Max(HufsaConfig.HunterSpeedScale.Value, 1f));
             }
             speed = Mathf.Min(speed, HufsaConfig.HunterMaxSpeed.Value);
-            float chase = RushBlend(dist, speed, dt);
-            chaseSpeed = chase;
-            SetSpeed(chase);
+            chaseSpeed = RushBlend(dist, speed, dt);
+            SetSpeed(chaseSpeed);
 
             // Within arm's reach, or with open ocean ahead, it stops.
             if (toTarget.magnitude < 1.6f || OceanAhead(pos, toTarget.normalized))
