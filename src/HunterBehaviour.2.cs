@@ -486,8 +486,7 @@ namespace Hufsa
 
                 // Under pathfinding any movement counts as progress; walking straight, only
                 // movement towards the target does.
-                bool holding = Time.time < pathfindUntil;
-                bool stalled = holding
+                bool stalled = Time.time < pathfindUntil
                     ? moved.sqrMagnitude < 0.25f
                     : Vector3.Dot(moved, toTarget.normalized) < 0.6f;
 
