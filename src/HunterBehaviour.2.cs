@@ -547,14 +547,14 @@ namespace Hufsa
             }
 
             // Outside is whichever side the hunter is on now.
-            Vector3 door = best.transform.position;
+            Vector3 doorPos = best.transform.position;
             Vector3 normal = best.transform.forward;
             normal.y = 0;
             normal.Normalize();
-            float hunterSide = Vector3.Dot(pos - door, normal) >= 0f ? 1f : -1f;
-            doorOutside = door + normal * hunterSide * 1.8f;
-            doorInside = door - normal * hunterSide * 2.2f;
-            this.door = best;
+            float hunterSide = Vector3.Dot(pos - doorPos, normal) >= 0f ? 1f : -1f;
+            doorOutside = doorPos + normal * hunterSide * 1.8f;
+            doorInside = doorPos - normal * hunterSide * 2.2f;
+            door = best;
             doorStep = DoorStep.Approach;
             doorStepTime = 0f;
 
