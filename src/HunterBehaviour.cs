@@ -1139,8 +1139,7 @@ namespace Hufsa
                                 normalRadius = capsule.radius;
                             capsule.radius = 0.45f;
                         }
-                        Collider[] doorColliders = door.GetComponentsInChildren<Collider>();
-                        foreach (Collider dc in doorColliders)
+                        foreach (Collider dc in door.GetComponentsInChildren<Collider>())
                         {
                             Physics.IgnoreCollision(body, dc, true);
                             phased.Add(dc); // back on through RestorePhasedWalls once past it
