@@ -56,9 +56,9 @@ namespace Hufsa
                     Console.instance.Print($"A night hunt comes in {eta:0} s (only at night, outdoors).");
                     return;
                 }
-                else if (args.Length > 4 && int.TryParse(args[1], out int q) && int.TryParse(args[2], out int h)
-                    && int.TryParse(args[3], out int r) && int.TryParse(args[4], out int n))
-                    HufsaDread.Instance.SetState(q, h, r, n);
+                else if (args.Length > 4 && int.TryParse(args[1], out int hunts) && int.TryParse(args[2], out int quiet)
+                    && int.TryParse(args[3], out int rest) && int.TryParse(args[4], out int noticed))
+                    HufsaDread.Instance.SetState(hunts, quiet, rest, noticed);
                 // With neither "night" nor four integers, the current state is only printed.
                 Console.instance.Print(HufsaDebug.State());
                 return;
