@@ -778,10 +778,10 @@ namespace Hufsa
             for (int i = 0; i < 8; i++)
             {
                 Vector3 p = c + Quaternion.Euler(0f, i * 45f, 0f) * Vector3.forward * 12f;
-                float h2;
-                if (!ZoneSystem.instance.GetGroundHeight(p, out h2)) continue;
-                if (h2 > c.y + 0.5f) return false;
-                surround += h2;
+                float ground;
+                if (!ZoneSystem.instance.GetGroundHeight(p, out ground)) continue;
+                if (ground > c.y + 0.5f) return false;
+                surround += ground;
                 n++;
             }
             // Example: a spot at 50 m with a ring averaging 47 m stands 3 m above it and is a
