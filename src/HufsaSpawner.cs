@@ -719,7 +719,7 @@ namespace Hufsa
             if (Physics.Linecast(eye, c + Vector3.up * 2.3f, losMask, QueryTriggerInteraction.Ignore)) return false;
             if (Physics.Linecast(eye, c + Vector3.up * 1.2f, losMask, QueryTriggerInteraction.Ignore)) return false;
             // the canopy has its own check
-            if (HufsaSight.CanopyBlocks(eye, c + Vector3.up * 2.23f * 1.15f)) return false;
+            if (HufsaSight.CanopyBlocks(eye, c + Vector3.up * HufsaModel.EyeHeight * HufsaModel.Height)) return false;
             // the tree rule only applies in wooded biomes that are not too open
             if (!HufsaEntity.IsWoodedBiome(c) || HufsaEntity.Openness(c) > 0.6f) return true;
             spotTrees.Clear();
