@@ -559,11 +559,11 @@ namespace Hufsa
             if (ok.Count == 0) return;
             // No forcing during a hunt or while any Hunter exists anywhere.
             if (huntActive || AnyExists("Hufsa_Hunter", Vector3.zero, float.MaxValue)) return;
-            List<Target> hunted = ok.FindAll(Huntable);
-            if (HufsaConfig.HunterEnabled.Value && hunted.Count > 0)
+            List<Target> huntable = ok.FindAll(Huntable);
+            if (HufsaConfig.HunterEnabled.Value && huntable.Count > 0)
             {
                 // When a hunt starts, no one gets a forced Watcher this nightfall.
-                Target t = PickLoneliest(hunted);
+                Target t = PickLoneliest(huntable);
                 StartHunt(t.Uid, t.Pos);
                 return;
             }
