@@ -412,10 +412,10 @@ namespace Hufsa
                 float r = HufsaConfig.RetargetAfterDeathRadius.Value;
                 // With retargetNear false the radius is ignored and every huntable player other
                 // than the excluded one qualifies.
-                List<Target> near = targets.FindAll(t => t.Uid != retargetExclude && Huntable(t) &&
+                List<Target> candidates = targets.FindAll(t => t.Uid != retargetExclude && Huntable(t) &&
                     (!retargetNear || Vector3.Distance(t.Pos, retargetCentre) <= r));
-                if (near.Count == 0) { EndHunt(retargetNear ? "prey died, nobody else near" : "everyone is safe"); return; }
-                Target next = PickLoneliest(near); // the one with the fewest other players near
+                if (candidates.Count == 0) { EndHunt(retargetNear ? "prey died, nobody else near" : "everyone is safe"); return; }
+                Target next = PickLoneliest(candidates); // the one with the fewest other players near
                 // StartHunt clears the retarget, follow and kill state and requests a new Hunter.
                 StartHunt(next.Uid, next.Pos);
                 return;
