@@ -426,16 +426,16 @@ namespace Hufsa
         {
             // Nothing above 3000 m.
             if (t.Pos.y > 3000f) return;
-            bool hufsa = HufsaEntity.IsHufsaTime(t.Pos);
-            bool watcher = HufsaEntity.WatcherMayAppear(t.Pos);
-            if (!hufsa && !watcher) return;
+            bool hunterTime = HufsaEntity.IsHufsaTime(t.Pos);
+            bool watcherTime = HufsaEntity.WatcherMayAppear(t.Pos);
+            if (!hunterTime && !watcherTime) return;
 
             float now = Time.time;
             if (huntActive || AnyExists(HufsaEntity.Prefab, t.Pos, float.MaxValue)) return;
 
             int d = DreadOf(t.Uid);
 
-            if (hufsa && HufsaConfig.HunterEnabled.Value && now >= hunterCooldownUntil && Huntable(t))
+            if (hunterTime && HufsaConfig.HunterEnabled.Value && now >= hunterCooldownUntil && Huntable(t))
             {
                 if (d >= HufsaConfig.SightingsForHunt.Value && Random.value < 0.5f)
                 {
@@ -450,7 +450,7 @@ namespace Hufsa
                 }
             }
 
-            if (!watcher || !HufsaConfig.WatcherEnabled.Value) return;
+            if (!watcherTime || !HufsaConfig.WatcherEnabled.Value) return;
             if (AnyExists(HufsaEntity.WatcherPrefab, t.Pos, 250f)) return;
 
             // One Watcher each night at a random time within the guarantee window, the rest at the base chance.

@@ -607,9 +607,9 @@ namespace Hufsa
             // players high above the world are left alone
             if (t.Pos.y > 3000f) return;
             // the Hunter and the Watcher each have their own time; outside both nothing is sent
-            bool hunter = HufsaEntity.IsHufsaTime(t.Pos);
-            bool watcherT = HufsaEntity.WatcherMayAppear(t.Pos);
-            if (!hunter && !watcherT) return;
+            bool hunterTime = HufsaEntity.IsHufsaTime(t.Pos);
+            bool watcherTime = HufsaEntity.WatcherMayAppear(t.Pos);
+            if (!hunterTime && !watcherTime) return;
 
             float now = Time.time;
             // float.MaxValue makes the position irrelevant: any Hunter anywhere blocks all spawns.
@@ -619,7 +619,7 @@ namespace Hufsa
             // of 1 + 6 × 0.25 = 2.5.
             int d = Mathf.Min(DreadOf(t.Uid), 6); // capped so the rate stays sane
             // a huntable player also has a small chance of starting a hunt, with its own cooldown
-            if (hunter && HufsaConfig.HunterEnabled.Value && now >= hunterCooldownUntil && Huntable(t) &&
+            if (hunterTime && HufsaConfig.HunterEnabled.Value && now >= hunterCooldownUntil && Huntable(t) &&
                 UnityEngine.Random.value < HufsaConfig.HunterChance.Value)
             {
                 Target h = PickLoneliest(targets.FindAll(Huntable));
@@ -629,7 +629,7 @@ namespace Hufsa
 
             // Stops when it is not Watcher time here, Watchers are disabled, or one is already
             // within 250 m.
-            if (!watcherT || !HufsaConfig.WatcherEnabled.Value ||
+            if (!watcherTime || !HufsaConfig.WatcherEnabled.Value ||
                 AnyExists("Hufsa_Watcher", t.Pos, 250f)) return;
 
             // with "WatcherEveryNight", a player who has had no Watcher this night gets one at a random
