@@ -351,9 +351,9 @@ namespace Hufsa
 
             CollectTargets();
 
-            bool nightfall = EnvMan.IsNight();
-            bool justCame = nightfall && !wasNight;
-            wasNight = nightfall;
+            bool night = EnvMan.IsNight();
+            bool justCame = night && !wasNight;
+            wasNight = night;
             if (justCame)
             {
                 nightNumber++;
