@@ -612,8 +612,8 @@ namespace Hufsa
 
             // Mistlands is dark and low, so it gets a shallow distance range of its own. openness
             // is forced to 0 or the meadow rule would hide them at range in a clearing.
-            bool vis = !hunter && HufsaEntity.LowVisibility(origin);
-            float openness = hunter || vis ? 0f : HufsaEntity.Openness(origin);
+            bool lowVisibility = !hunter && HufsaEntity.LowVisibility(origin);
+            float openness = hunter || lowVisibility ? 0f : HufsaEntity.Openness(origin);
 
             Vector3 forward = GameCamera.instance ? GameCamera.instance.transform.forward : player.transform.forward;
             forward.y = 0f;
@@ -640,7 +640,7 @@ namespace Hufsa
                 float angle = hunter ? 180f + Random.Range(-70f, 70f)
                                      : (Random.value < 0.5f ? -1f : 1f) * Random.Range(halfHfov + 10f, 150f);
                 float dist = hunter ? Random.Range(HufsaConfig.HunterMinDistance.Value, HufsaConfig.HunterMaxDistance.Value)
-                           : vis    ? Random.Range(HufsaConfig.MistlandsMinDistance.Value, HufsaConfig.MistlandsMaxDistance.Value)
+                           : lowVisibility ? Random.Range(HufsaConfig.MistlandsMinDistance.Value, HufsaConfig.MistlandsMaxDistance.Value)
                            : Mathf.Lerp(Random.Range(HufsaConfig.WatcherMinDistance.Value, HufsaConfig.WatcherMaxDistance.Value),
                                         Random.Range(HufsaConfig.OpenSpawnMinDistance.Value, HufsaConfig.OpenSpawnMaxDistance.Value),
                                         openness);
