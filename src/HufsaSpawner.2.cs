@@ -628,8 +628,8 @@ namespace Hufsa
             var eyePos = GameCamera.instance ? GameCamera.instance.transform.position : origin + Vector3.up * 1.7f;
 
             // Fallback if no spot passes every test.
-            Vector3 best = Vector3.zero, visible = Vector3.zero;
-            bool found = false, anyVisible = false;
+            Vector3 best = Vector3.zero, highest = Vector3.zero;
+            bool found = false, haveHighest = false;
             float bestScore = -1f;
             int aimed = 0;
 
@@ -668,7 +668,7 @@ namespace Hufsa
                 if (hunter) { best = candidate; found = true; break; }
 
                 // the highest spot out of view, kept as a fallback for forced spawns
-                if (!found && !anyVisible || groundY > visible.y) { visible = candidate; anyVisible = true; }
+                if (!found && !haveHighest || groundY > highest.y) { highest = candidate; haveHighest = true; }
 
                 if (!IsGoodWatcherSpot(candidate, eyePos, out bool onHill)) continue;
                 aimed++;
@@ -700,8 +700,8 @@ namespace Hufsa
             if (!hunter && !found)
             {
                 // forced spawns fall back to the highest spot out of view; natural ones give up
-                if (!force || !anyVisible) { HufsaPlugin.Log.LogInfo("Watcher skipped: no visible spot (between trees or on a hilltop in wooded biomes)"); return null; }
-                best = visible;
+                if (!force || !haveHighest) { HufsaPlugin.Log.LogInfo("Watcher skipped: no visible spot (between trees or on a hilltop in wooded biomes)"); return null; }
+                best = highest;
                 found = true;
             }
             if (!found) return null;
