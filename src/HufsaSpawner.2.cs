@@ -631,7 +631,7 @@ namespace Hufsa
             Vector3 best = Vector3.zero, highest = Vector3.zero;
             bool found = false, haveHighest = false;
             float bestScore = -1f;
-            int aimed = 0;
+            int goodSpots = 0;
 
             for (int attempt = 0; attempt < (hunter ? 25 : 100); attempt++)
             {
@@ -671,7 +671,7 @@ namespace Hufsa
                 if (!found && !haveHighest || groundY > highest.y) { highest = candidate; haveHighest = true; }
 
                 if (!IsGoodWatcherSpot(candidate, eyePos, out bool onHill)) continue;
-                aimed++;
+                goodSpots++;
 
                 // things between the player's eye and the spot
                 int blockers = HufsaEntity.ObstaclesBetween(eyePos, candidate + Vector3.up * 1.2f);
@@ -694,7 +694,7 @@ namespace Hufsa
 
                 // good enough
                 if (across && onHill) break;
-                if (aimed >= 12) break;
+                if (goodSpots >= 12) break;
             }
 
             if (!hunter && !found)
