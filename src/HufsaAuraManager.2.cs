@@ -58,7 +58,7 @@ namespace Hufsa
 
             // The cold aura comes only from the hunter.
             float auraRadius = HufsaConfig.ColdRadius.Value;
-            float drain = Falloff(nearest, best, auraRadius);
+            float chill = Falloff(nearest, best, auraRadius);
 
             // The closer the player is to her, the slower they move.
             if (nearest && best < auraRadius)
@@ -67,7 +67,7 @@ namespace Hufsa
                 LocalSpeedFactor = 1f - HufsaConfig.MaxSlow.Value * c;
             }
 
-            if (drain > 0f)
+            if (chill > 0f)
             {
                 float stop = HufsaConfig.StaminaRegenStopRadius.Value;
 
@@ -77,7 +77,7 @@ namespace Hufsa
                 float drainStrength = Mathf.Clamp01(
                     1f - best / Mathf.Max(HufsaConfig.StaminaDrainRadius.Value, 0.1f));
 
-                ApplyChill(player, nearest, drain, regen, drainStrength);
+                ApplyChill(player, nearest, chill, regen, drainStrength);
             }
 
             // Only a hunter that is not mild and within range brings her storm.

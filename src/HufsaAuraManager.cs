@@ -58,7 +58,7 @@ namespace Hufsa
             }
 
             float cold = HufsaConfig.ColdRadius.Value;
-            float chillDist = Falloff(nearest, nearestDist, cold);
+            float chill = Falloff(nearest, nearestDist, cold);
             if (nearest && nearestDist < cold)
             {
                 // With ColdRadius 20, distance 10 and SlowCurve 2, curve is 0.25, so a MaxSlow of
@@ -67,9 +67,9 @@ namespace Hufsa
                 LocalSpeedFactor = 1f - HufsaConfig.MaxSlow.Value * curve;
             }
 
-            // chillDist is 0 at or beyond the cold radius, or with no Hunter, so no chill is
+            // chill is 0 at or beyond the cold radius, or with no Hunter, so no chill is
             // applied there.
-            if (chillDist > 0f)
+            if (chill > 0f)
             {
                 float stop = HufsaConfig.StaminaRegenStopRadius.Value;
                 // 0 inside the stop radius, rising to 1 at the cold radius: stop 5, cold 20 and
@@ -78,7 +78,7 @@ namespace Hufsa
                 // 1 at the Hunter and 0 from StaminaDrainRadius outward. The 0.1 floor avoids
                 // dividing by zero.
                 float drain = Mathf.Clamp01(1f - nearestDist / Mathf.Max(HufsaConfig.StaminaDrainRadius.Value, 0.1f));
-                ApplyChill(player, nearest, chillDist, regen, drain);
+                ApplyChill(player, nearest, chill, regen, drain);
             }
         }
 
