@@ -256,14 +256,14 @@ internal class HufsaDread : MonoBehaviour
             return;
         }
         TonightChance = Chance(false);
-        bool its = Random.value < TonightChance;
-        HufsaPlugin.Log.LogInfo($"Night {day}: {TonightChance:P0} it comes ({QuietNights} quiet nights): {(its ? "it will" : "not tonight")}");
+        bool comes = Random.value < TonightChance;
+        HufsaPlugin.Log.LogInfo($"Night {day}: {TonightChance:P0} it comes ({QuietNights} quiet nights): {(comes ? "it will" : "not tonight")}");
         // QuietNights grows after the roll whether or not a hunt was drawn; OnHunted sets it back
         // to zero.
         QuietNights++;
         // The hunt lands between 30 s and 60% of the estimated night after nightfall: with an 1800
         // s day the night is 540 s, so 30 to 324 s in.
-        if (its) HuntAt = Time.time + Random.Range(30f, NightSeconds() * 0.6f);
+        if (comes) HuntAt = Time.time + Random.Range(30f, NightSeconds() * 0.6f);
         Save();
     }
 
