@@ -118,8 +118,7 @@ internal class HufsaDread : MonoBehaviour
         p.m_customData.Remove("hufsa_dread_day");
         // Missing or unparsable values fall back to defaults; the count is capped at
         // FamiliarityCap and Encounters is raised to at least Count.
-        int banked = GetInt(p, CountKey, 0);
-        Count = Mathf.Min(banked, FamiliarityCap);
+        Count = Mathf.Min(GetInt(p, CountKey, 0), FamiliarityCap);
         Encounters = Mathf.Max(GetInt(p, EncountersKey, 0), Count); // recognition already counts as noticing it
         Hunts = GetInt(p, HuntsKey, 0);
         huntDay = GetInt(p, HuntDayKey, -1);
