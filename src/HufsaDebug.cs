@@ -209,8 +209,8 @@ internal class HufsaDebug : MonoBehaviour
         {
             // With no Watcher to describe, only the stare meter (if a stare tracker exists) and
             // the night state are shown.
-            string nf = HufsaStare.Instance ? $"stare {HufsaStare.Instance.Meter:0.0} s  (no Watcher out)" : "(no Watcher out)";
-            GUI.Label(new Rect(0f, 8f, Screen.width, 30f), "<color=#9FD4FF>" + nf + "</color>", readoutStyle);
+            string noWatcher = HufsaStare.Instance ? $"stare {HufsaStare.Instance.Meter:0.0} s  (no Watcher out)" : "(no Watcher out)";
+            GUI.Label(new Rect(0f, 8f, Screen.width, 30f), "<color=#9FD4FF>" + noWatcher + "</color>", readoutStyle);
             GUI.Label(new Rect(0f, 32f, Screen.width, 30f), "<color=#9FD4FF>" + State() + "</color>", readoutStyle);
             return;
         }
