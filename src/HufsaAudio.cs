@@ -98,11 +98,11 @@ namespace Hufsa
 
             // The loop's level as a fraction of its configured maximum, or zero when that maximum
             // is zero.
-            float hallThreshold = HufsaConfig.AudioVolume.Value > 0f ? volume / HufsaConfig.AudioVolume.Value : 0f;
+            float loopFraction = HufsaConfig.AudioVolume.Value > 0f ? volume / HufsaConfig.AudioVolume.Value : 0f;
             // Game music reaches zero once the loop passes a third of its maximum; at a fraction
             // of 0.2 it sits at 0.4.
             float gameTarget = playAsMusic && HufsaConfig.OverrideGameMusic.Value
-                ? 1f - Mathf.Clamp01(hallThreshold * 3f) : 1f;
+                ? 1f - Mathf.Clamp01(loopFraction * 3f) : 1f;
             if (volume <= 0.001f) gameTarget = 1f; // out of range: the game's own music comes back
             GameMusicFactor = Mathf.MoveTowards(GameMusicFactor, gameTarget, Time.deltaTime / 2f);
 
