@@ -90,9 +90,9 @@ namespace Hufsa
             // Power 0.6 lifts quiet levels: a target of 0.25 gives about 0.435 of AudioVolume.
             float want = HufsaConfig.AudioVolume.Value * Mathf.Pow(target, 0.6f);
             // Fades out more slowly than it fades in.
-            float speed = want > volume ? 2f : 3f;
+            float fadeTime = want > volume ? 2f : 3f;
             // Volume rises by up to 0.5 per second and falls by about 0.33 per second.
-            volume = Mathf.MoveTowards(volume, want, Time.deltaTime / speed);
+            volume = Mathf.MoveTowards(volume, want, Time.deltaTime / fadeTime);
             // When routed as music, the loop also follows the game's master music volume.
             source.volume = volume * (playAsMusic ? MusicMan.m_masterMusicVolume : 1f);
 
