@@ -270,11 +270,11 @@ namespace Hufsa
             Transform cam = GameCamera.instance ? GameCamera.instance.transform : null;
             if (!p || p.IsDead() || !cam) return;
 
-            Vector3 toCam = cam.forward;
+            Vector3 camForward = cam.forward;
             Vector3 toWatcher = transform.position - cam.position;
-            toCam.y = 0f;
+            camForward.y = 0f;
             toWatcher.y = 0f;
-            bool behindYou = toWatcher.sqrMagnitude > 1f && Vector3.Angle(toCam, toWatcher) > BehindAngle;
+            bool behindYou = toWatcher.sqrMagnitude > 1f && Vector3.Angle(camForward, toWatcher) > BehindAngle;
 
             if (!announced)
             {
