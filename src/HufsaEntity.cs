@@ -542,7 +542,7 @@ namespace Hufsa
       UpdateFade();
       // The shrink ends at 0.35 s, so the object stays invisible until the owner removes it at one
       // second; other clients only hide it.
-      if (vanishTime >= 1f && NView.IsOwner())
+      if (vanishTime >= VanishDuration && NView.IsOwner())
         ZNetScene.instance.Destroy(gameObject);
     }
 
@@ -863,7 +863,7 @@ namespace Hufsa
     /// Both alphas start at 1 and are only lowered by UpdateFade.
     /// </summary>
     public float GlowAlpha { get; private set; } = 1f;
-    float FadeDuration = .5f;
+    float FadeDuration = NormalFadeDuration;
 
     void UpdateReveal()
     {
