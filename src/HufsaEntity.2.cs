@@ -763,7 +763,7 @@ namespace Hufsa
             {
                 return;
             }
-            Vector3 face = transform.position + Vector3.up * 2.23f * 1.15f * visualBaseScale.y;
+            Vector3 face = transform.position + Vector3.up * HufsaModel.EyeHeight * HufsaModel.Height * visualBaseScale.y;
             float d = Vector3.Distance(cam.position, face);
             float pupilAlpha = Reveal(d, HufsaConfig.FaceRevealNear.Value, HufsaConfig.FaceRevealFar.Value);
             float smileAlpha = IsHunter

@@ -607,7 +607,7 @@ namespace Hufsa
       float s = visualBaseScale.y;
       // 2.23 × 1.15 ≈ 2.56 m per unit of visual scale above the feet; UpdateReveal measures from
       // the same point.
-      Vector3 watcher = transform.position + Vector3.up * 2.23f * 1.15f * s;    // head highlight
+      Vector3 watcher = transform.position + Vector3.up * HufsaModel.EyeHeight * HufsaModel.Height * s;    // head highlight
       // The effective range is the smaller of the configured range and the fog range.
       SightRangeNow = Mathf.Min(HufsaConfig.SightRange.Value, HufsaSight.FogRange());
       bool inRange = Vector3.Distance(cam.transform.position, watcher) < SightRangeNow;
@@ -872,7 +872,7 @@ namespace Hufsa
       if (!cam) return;
 
       // Same head point the sighting measures from
-      Vector3 headCenter = transform.position + Vector3.up * 2.23f * 1.15f * visualBaseScale.y;
+      Vector3 headCenter = transform.position + Vector3.up * HufsaModel.EyeHeight * HufsaModel.Height * visualBaseScale.y;
       float dist = Vector3.Distance(cam.position, headCenter);
 
       // The smile uses separate near and far settings for the hunter.
