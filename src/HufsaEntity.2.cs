@@ -719,7 +719,7 @@ namespace Hufsa
             groundChanged = false;
         }
 
-        private readonly float[] groundOffset = new float[49];
+        private readonly float[] groundOffset = new float[HufsaModel.Segments + 1];
         private float groundTimer;
         private bool groundChanged;
         private bool onSlope;
@@ -733,7 +733,7 @@ namespace Hufsa
             float scale = Mathf.Max(visual.lossyScale.y, 0.01f);
             bool changed = false;
             bool sloping = false;
-            for (int i = 0; i <= 48; i++)
+            for (int i = 0; i <= HufsaModel.Segments; i++)
             {
                 Vector3 ring = visual.TransformPoint(HufsaModel.BodyRest[i]);
                 float offset = 0f;

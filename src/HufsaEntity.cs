@@ -775,7 +775,7 @@ namespace Hufsa
 
     // ---------- hem: the side ring of the body swings about the underside, but only while a hunter
     //            is actually moving. Below a small threshold the hem settles back. ----------
-    readonly float[] groundOffset = new float[49];   // vertical correction per ring point
+    readonly float[] groundOffset = new float[HufsaModel.Segments + 1];   // vertical correction per ring point
     bool onSlope;
     float groundTimer;
     bool groundChanged;
@@ -835,7 +835,7 @@ namespace Hufsa
       // avoids dividing by zero.
       float k = Mathf.Max(visual.lossyScale.y, .01f);
       bool changed = false, slope = false;
-      for (int i = 0; i <= 48; i++)
+      for (int i = 0; i <= HufsaModel.Segments; i++)
       {
         Vector3 w = visual.TransformPoint(HufsaModel.BodyRest[i]);
         float off = 0f;
