@@ -891,7 +891,7 @@ namespace Hufsa
       if (noseFader != null && noseFader.Lit && noseFader.Lit.HasProperty("_Color"))
       {
         float nc = Mathf.Lerp(1f, .15f, revealFace);
-        noseFader.Lit.color = new Color(nc, nc, nc * 1f, 1f);
+        noseFader.Lit.color = new Color(nc, nc, nc, 1f);
       }
       // Nose, arms, fingers and arm glow all follow the face reveal, not the smile.
       noseFader?.Set(revealFace);
@@ -927,7 +927,7 @@ namespace Hufsa
     /// Null once the hem has settled flat; otherwise this shares the scratch array that UpdateHem
     /// rewrites every frame.
     /// </summary>
-    public UnityEngine.Vector3[] MovingBodyVertices => hemDirty ? hemWork : null;
+    public Vector3[] MovingBodyVertices => hemDirty ? hemWork : null;
     const float VanishDuration = 1f;
     const float ShrinkDuration = 0.35f;
     const string FadeKey = "hufsa_fade";
