@@ -125,7 +125,7 @@ namespace Hufsa
             // the player's position.
             Vector3 watchers = HufsaEntity.PhotoHold && GameCamera.instance
                 ? GameCamera.instance.transform.position
-                : (player ? player.transform.position + Vector3.up * 1.3f : Vector3.zero);
+                : (player ? player.transform.position + Vector3.up * HufsaModel.AimHeight : Vector3.zero);
             float target = 0f;
             if (lookingAtWatchers)
             {
@@ -133,10 +133,10 @@ namespace Hufsa
                 toWatchers.y = 0f;
                 // Only horizontal distance counts. It goes through HufsaModel.Smooth with bounds 4
                 // and 6, and the result is inverted.
-                target = 1f - HufsaModel.Smooth(4f, 6f, toWatchers.magnitude);
+                target = 1f - HufsaModel.Smooth(HufsaModel.RaiseNear, HufsaModel.RaiseFar, toWatchers.magnitude);
             }
             // Raise changes by at most 0.6 per second, so a full raise takes about 1.7 s.
-            raise = Mathf.MoveTowards(raise, target, dt * 0.6f);
+            raise = Mathf.MoveTowards(raise, target, dt * HufsaModel.RaiseSpeed);
             // Smoothstep of raise, which eases motion at both ends: 0.5 gives 0.5, and 0.25 gives
             // 0.15625.
             float t = raise * raise * (3f - 2f * raise);
@@ -152,14 +152,14 @@ namespace Hufsa
             foreach (Arm a in arms)
             {
                 HufsaModel.ArmRig r = a.Rig;
-                Quaternion neutral = Quaternion.AngleAxis(16f, Vector3.right) * Quaternion.AngleAxis(r.Side * 20.5f, Vector3.forward);
+                Quaternion neutral = Quaternion.AngleAxis(HufsaModel.RestTuck, Vector3.right) * Quaternion.AngleAxis(r.Side * HufsaModel.RestSpread, Vector3.forward);
                 if (lookingAtWatchers)
                 {
                     // Direction from the shoulder to the watcher, in the visual's local space.
                     Vector3 dir = (localWatchers - r.Shoulder).normalized;
                     float turn = Mathf.Atan2(dir.x, dir.z);
                     float amp = Mathf.Sqrt(dir.x * dir.x + dir.z * dir.z);
-                    float cap = 25f * Mathf.Deg2Rad;
+                    float cap = HufsaModel.AimMaxYaw * Mathf.Deg2Rad;
                     // The horizontal turn is clamped to ±25° while keeping dir's height and
                     // horizontal length. A watcher 60° to the side is aimed at as if they stood at
                     // 25°.
@@ -177,8 +177,8 @@ namespace Hufsa
                 // watcher. The stored aim outlives the watcher and is reused on the next raise.
                 a.Pivot.localRotation = a.HasAim ? Quaternion.Slerp(neutral, a.Aim, t) : neutral;
                 // Twist grows with t to 59° at full raise, with its sign set by Side.
-                a.Twist.localRotation = Quaternion.AngleAxis(r.Side * t * 59f, Vector3.up);
-                a.Reach.localPosition = new Vector3(0, (-t * 0f + rest * 0.15f) * r.Len, 0);
+                a.Twist.localRotation = Quaternion.AngleAxis(r.Side * t * HufsaModel.RaiseTwist, Vector3.up);
+                a.Reach.localPosition = new Vector3(0, (-t * HufsaModel.RaiseExtend + rest * HufsaModel.RestShorten) * r.Len, 0);
                 if (!update) continue;
                 for (int i = 0; i < a.Verts.Length; i++)
                 {
@@ -197,7 +197,7 @@ namespace Hufsa
                 if (a.Fingers.Length == 0) continue;
                 // Fingers turn about Y by up to 47° as the arm rests, signed by Side. At rest 0.5
                 // on Side 1 this is 23.5°.
-                float yaw = r.Side * rest * 47f;
+                float yaw = r.Side * rest * HufsaModel.RestTwist;
                 float cos = Mathf.Cos(yaw * Mathf.Deg2Rad), sin = Mathf.Sin(yaw * Mathf.Deg2Rad);
                 for (int i = 0; i < a.Fingers.Length; i++)
                 {

@@ -90,7 +90,7 @@ namespace Hufsa
             bool local = player && !player.IsDead() && (!entity || !entity.Vanishing);
             Vector3 point = HufsaEntity.PhotoHold && GameCamera.instance
                 ? GameCamera.instance.transform.position
-                : player ? player.transform.position + Vector3.up * 1.3f : Vector3.zero;
+                : player ? player.transform.position + Vector3.up * HufsaModel.AimHeight : Vector3.zero;
 
             // The arms come up as the player gets within a few metres of her.
             float want = 0f;
@@ -98,9 +98,9 @@ namespace Hufsa
             {
                 Vector3 d = point - transform.position;
                 d.y = 0f;
-                want = 1f - HufsaModel.Smooth(4f, 6f, d.magnitude);
+                want = 1f - HufsaModel.Smooth(HufsaModel.RaiseNear, HufsaModel.RaiseFar, d.magnitude);
             }
-            raise = Mathf.MoveTowards(raise, want, dt * 0.6f);
+            raise = Mathf.MoveTowards(raise, want, dt * HufsaModel.RaiseSpeed);
             // Smoothstep so the motion eases in and out.
             float ease = raise * raise * (3f - 2f * raise);
             float rest = 1f - ease;
@@ -116,15 +116,15 @@ namespace Hufsa
             {
                 HufsaModel.ArmRig rig = a.Rig;
                 // Relaxed pose: tilted forward and angled out from the body.
-                Quaternion relaxed = Quaternion.AngleAxis(16f, Vector3.right)
-                                   * Quaternion.AngleAxis(rig.Side * 20.5f, Vector3.forward);
+                Quaternion relaxed = Quaternion.AngleAxis(HufsaModel.RestTuck, Vector3.right)
+                                   * Quaternion.AngleAxis(rig.Side * HufsaModel.RestSpread, Vector3.forward);
                 if (local)
                 {
                     Vector3 t = (target - rig.Shoulder).normalized;
                     // Limit how far the arm swings sideways from straight ahead.
                     float yaw = Mathf.Atan2(t.x, t.z);
                     float reach = Mathf.Sqrt(t.x * t.x + t.z * t.z);
-                    const float maxTurnIn = 25f * Mathf.Deg2Rad;
+                    const float maxTurnIn = HufsaModel.AimMaxYaw * Mathf.Deg2Rad;
                     if (Mathf.Abs(yaw) > maxTurnIn)
                     {
                         float clamped = Mathf.Sign(yaw) * maxTurnIn;
@@ -136,11 +136,11 @@ namespace Hufsa
                 }
                 a.Pivot.localRotation = a.HasAim ? Quaternion.Slerp(relaxed, a.Aim, ease) : relaxed;
                 // The shoulders twist outward as the arms rise.
-                a.Twist.localRotation = Quaternion.AngleAxis(rig.Side * ease * 59f,
+                a.Twist.localRotation = Quaternion.AngleAxis(rig.Side * ease * HufsaModel.RaiseTwist,
                                                              Vector3.up);
                 // At rest the hand drops slightly.
                 a.Reach.localPosition = new Vector3(0f,
-                    (rest * 0.15f) * rig.Len, 0f);
+                    (rest * HufsaModel.RestShorten) * rig.Len, 0f);
 
                 if (moving)
                 {
@@ -155,7 +155,7 @@ namespace Hufsa
                     if (a.Glow) a.Glow.SetShape(a.Verts, a.Normals);
 
                     // The fingers swing about the up axis as the arm relaxes.
-                    float twist = rig.Side * rest * 47f;
+                    float twist = rig.Side * rest * HufsaModel.RestTwist;
                     float c = Mathf.Cos(twist * Mathf.Deg2Rad), sn = Mathf.Sin(twist * Mathf.Deg2Rad);
                     for (int i = 0; i < a.Fingers.Length; i++)
                     {
