@@ -290,7 +290,7 @@ namespace Hufsa
                 shoulder.z += push;
                 wrist.z += push;
 
-                Vector2 inset = new Vector2(shoulder.x, shoulder.z - LeanAt(shoulderY)).normalized * (thick * 1.05f);
+                Vector2 inset = new Vector2(shoulder.x, shoulder.z - LeanAt(shoulderY)).normalized * (thick * ShoulderSink);
                 shoulder.x -= inset.x;
                 shoulder.z -= inset.y;
 
@@ -320,7 +320,7 @@ namespace Hufsa
                 rig.GlowFade = new float[rig.RaisedVertices.Length];
                 for (int i = 0; i < rig.GlowFade.Length; i++)
                 {
-                    float along = Smooth(1.05f * len * 0.5f, 1.05f * len, -rig.RaisedVertices[i].y);
+                    float along = Smooth(ArmGlowBlend * len * 0.5f, ArmGlowBlend * len, -rig.RaisedVertices[i].y);
                     rig.GlowFade[i] = along * (0.25f + 0.75f * Smooth(-0.6f, 0.5f, rig.RaisedNormals[i].z));
                 }
 
@@ -331,8 +331,8 @@ namespace Hufsa
 
                 float palm = len + capLen * 0.2f;
                 float tilt = Mathf.Atan(CurlSlope(raised, palm)) * Mathf.Rad2Deg;
-                rig.Fingers = new FingerPlace[5];
-                for (int f = 0; f < 5; f++)
+                rig.Fingers = new FingerPlace[Fingers];
+                for (int f = 0; f < Fingers; f++)
                 {
                     float spread = f / 4f - 0.5f;
                     rig.Fingers[f] = new FingerPlace
