@@ -19,7 +19,7 @@ namespace Hufsa
     internal static class HufsaSight
     {
         /// <summary>Heights on the body are stretched by this, as in BuildVisual.</summary>
-        private const float Stretch = 1.15f;
+        private const float Stretch = HufsaModel.Height;
         /// <summary>The upper body runs from the hem's top to the crown; the face from the grin to above the eyes.</summary>
         private const float FaceBottom = 1.82f, FaceTop = 2.34f;
         /// <summary>A full body-and-face measurement every this many seconds.</summary>
