@@ -135,7 +135,7 @@ namespace Hufsa
             statue.AddComponent<HufsaFrozenVictim>();
 
             // Registering the prefab is what lets Spawn find it later with ZNetScene.GetPrefab.
-            Jotunn.Managers.PrefabManager.Instance.AddPrefab(statue);
+            PrefabManager.Instance.AddPrefab(statue);
         }
 
         private static Destructible FindIceDestructible()
@@ -144,7 +144,7 @@ namespace Hufsa
             // its hierarchy, inactive children included, is used. Returns null when none has one.
             foreach (string candidate in new[] { "IceBlocker", "ice_rock1", "ice1" })
             {
-                GameObject p = Jotunn.Managers.PrefabManager.Instance.GetPrefab(candidate);
+                GameObject p = PrefabManager.Instance.GetPrefab(candidate);
                 Destructible d = p != null ? p.GetComponentInChildren<Destructible>(true) : null;
                 if (d != null)
                 {
@@ -363,7 +363,7 @@ namespace Hufsa
 
             // Parented without keeping world position, then zeroed, so the copy sits exactly on
             // the statue.
-            GameObject human = UnityEngine.Object.Instantiate(playerPrefab, holder.transform, false);
+            GameObject human = Instantiate(playerPrefab, holder.transform, false);
             human.transform.localPosition = Vector3.zero;
             human.transform.localRotation = Quaternion.identity;
             // The first pass keeps VisEquipment so it can dress the copy.
