@@ -547,9 +547,9 @@ namespace Hufsa
                 new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
                 new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0.7f, 0.5f), new GradientAlphaKey(0f, 1f) });
             col.color = grad;
-            var size_ = ps.sizeOverLifetime;
-            size_.enabled = true;
-            size_.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, growTo));
+            var sizeOverLifetime = ps.sizeOverLifetime;
+            sizeOverLifetime.enabled = true;
+            sizeOverLifetime.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, growTo));
             go.GetComponent<ParticleSystemRenderer>().sharedMaterial = particleMaterial;
             ps.Play();
         }
