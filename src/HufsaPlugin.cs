@@ -244,7 +244,7 @@ namespace Hufsa
             pivot.SetParent(parent, false);
 
             // Heights on the body are stretched by this factor.
-            float s = 1.15f;
+            float s = HufsaModel.Height;
             var body = new GameObject(BodyName);
             body.transform.SetParent(pivot, false);
             body.AddComponent<MeshFilter>().sharedMesh = bodyMesh;
@@ -253,8 +253,8 @@ namespace Hufsa
             // Eyeballs set into the face, pupils sunk into their front.
             foreach (float side in new[] { -1f, 1f })
             {
-                float eyeY = 2.23f;
-                float eX = 0.125f * side;
+                float eyeY = HufsaModel.EyeHeight;
+                float eX = HufsaModel.EyeSpacing * side;
                 float eyeR = 0.0767f;
                 float eZ = HufsaModel.SurfaceZ(eyeY, eX) - eyeR * 0.4f;
                 Primitive(PrimitiveType.Sphere, "Eye", pivot,
@@ -268,29 +268,29 @@ namespace Hufsa
                     Vector3.one * 2f * pupilR, pupilMaterial);
             }
 
-            float noseY = 2.11f;
+            float noseY = HufsaModel.NoseHeight;
             // The nose is sunk into the face by its own bump plus a little,
             // and lengthened by the same amount.
             float noseSink = HufsaModel.SurfaceZ(noseY, 0f) - HufsaModel.SurfaceZ(noseY, 0.325f) + 0.02f;
             var nose = new GameObject(NoseName);
             nose.transform.SetParent(pivot, false);
             nose.transform.localPosition = new Vector3(0f, noseY * s, HufsaModel.SurfaceZ(noseY, 0f) - noseSink);
-            nose.transform.localScale = new Vector3(0.65f, 0.31f, 0.38f + noseSink);
-            nose.transform.localRotation = Quaternion.Euler(-2.5f, 0f, 0f);
+            nose.transform.localScale = new Vector3(HufsaModel.NoseWidth, HufsaModel.NoseTall, HufsaModel.NoseLength + noseSink);
+            nose.transform.localRotation = Quaternion.Euler(-HufsaModel.NoseTilt, 0f, 0f);
             nose.AddComponent<MeshFilter>().sharedMesh = noseMesh;
             nose.AddComponent<MeshRenderer>().sharedMaterial = bodyMaterial;
 
             // Teeth along the mouth, each placed radially on the surface and
             // turned to face outwards.
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < HufsaModel.Teeth; i++)
             {
-                float t = Mathf.Lerp(-30f, 30f, i / 8f);               // degrees across the mouth
-                float tx = t / 30f;
-                float hy = 1.88f * s + 0.005f * tx * tx;               // mouth corners curve up
-                float rr = Mathf.Sin(t * Mathf.Deg2Rad) * HufsaModel.RadiusAt(1.88f);
-                Vector3 tp = new Vector3(rr, hy, HufsaModel.SurfaceZ(1.88f, rr) + 0.004f);
+                float t = Mathf.Lerp(-HufsaModel.GrinWidth, HufsaModel.GrinWidth, i / (HufsaModel.Teeth - 1f)); // degrees across the mouth
+                float tx = t / HufsaModel.GrinWidth;
+                float hy = HufsaModel.GrinHeight * s + HufsaModel.GrinCurve * tx * tx; // mouth corners curve up
+                float rr = Mathf.Sin(t * Mathf.Deg2Rad) * HufsaModel.RadiusAt(HufsaModel.GrinHeight);
+                Vector3 tp = new Vector3(rr, hy, HufsaModel.SurfaceZ(HufsaModel.GrinHeight, rr) + 0.004f);
                 var tooth = Primitive(PrimitiveType.Cube, ToothName, pivot,
-                    tp, new Vector3(0.035f, 0.05f, 0.022f) * 1.27f, whiteMaterial);
+                    tp, new Vector3(0.035f, 0.05f, 0.022f) * HufsaModel.ToothSize, whiteMaterial);
                 tooth.localRotation = Quaternion.Euler(0f, t, 0f);
             }
 
