@@ -260,8 +260,7 @@ namespace Hufsa
                 Primitive(PrimitiveType.Sphere, "Eye", pivot,
                     new Vector3(eX, eyeY * s, eZ), Vector3.one * 2f * eyeR, whiteMaterial);
                 float pupilR = 0.0166144f;
-                const float pupilDrop = 0f;
-                float n = pupilDrop * Mathf.Max(eyeR - pupilR, 0f) * 0.8f;
+                float n = HufsaModel.PupilLook * Mathf.Max(eyeR - pupilR, 0f) * 0.8f;
                 Primitive(PrimitiveType.Sphere, PupilName, pivot,
                     new Vector3(eX, eyeY * s + n,
                         eZ + Mathf.Sqrt(Mathf.Max(eyeR * eyeR - n * n, 0f)) - pupilR * 0.5f),
