@@ -30,7 +30,7 @@ internal static class HufsaConfig
     public static ConfigEntry<float> WatcherLookAwaySeconds;
     public static ConfigEntry<bool> WatcherHidesBehindCover;
     public static ConfigEntry<string> WatcherDayBiomes, WatcherBadWeatherBiomes, BadWeatherKeywords;
-    public static ConfigEntry<float> MistlandsMinDistance, MistlandsMaxDistance, MistlandsVanishDistance;
+    public static ConfigEntry<float> LowVisibilityMinDistance, LowVisibilityMaxDistance, LowVisibilityVanishDistance;
     public static ConfigEntry<float> LookAwayVanishChance;
 
     public static ConfigEntry<string> WoodedBiomes;
@@ -44,7 +44,7 @@ internal static class HufsaConfig
     public static ConfigEntry<float> HunterCloseDistance;
     public static ConfigEntry<float> HunterSpeedScale;
     public static ConfigEntry<float> HunterMaxSpeed;
-    public static ConfigEntry<float> EscapeDistance;
+    public static ConfigEntry<float> WarningDistance;
     public static ConfigEntry<float> ClimbSpeed;
     public static ConfigEntry<float> WaterSpeedFactor;
     public static ConfigEntry<float> LungeSpeed;
@@ -154,9 +154,9 @@ internal static class HufsaConfig
             "Biomes where the Watcher may appear by day only in storm or fog.");
         BadWeatherKeywords = Synced(cfg, "2 - Watcher", "BadWeatherKeywords", "storm,thunder,mist,fog",
             "A weather counts as storm or fog when its name contains one of these (console: 'hufsa weather' shows the current one).");
-        MistlandsMinDistance = Synced(cfg, "2 - Watcher", "LowVisibilityMinDistance", 40f, "In low visibility (the Mistlands, or daytime storm/fog anywhere) it stands a bit closer than usual.");
-        MistlandsMaxDistance = Synced(cfg, "2 - Watcher", "LowVisibilityMaxDistance", 60f, "");
-        MistlandsVanishDistance = Synced(cfg, "2 - Watcher", "LowVisibilityVanishDistance", 18f, "In low visibility you can get this close before it leaves.");
+        LowVisibilityMinDistance = Synced(cfg, "2 - Watcher", "LowVisibilityMinDistance", 40f, "In low visibility (the Mistlands, or daytime storm/fog anywhere) it stands a bit closer than usual.");
+        LowVisibilityMaxDistance = Synced(cfg, "2 - Watcher", "LowVisibilityMaxDistance", 60f, "");
+        LowVisibilityVanishDistance = Synced(cfg, "2 - Watcher", "LowVisibilityVanishDistance", 18f, "In low visibility you can get this close before it leaves.");
         WoodedBiomes = Synced(cfg, "2 - Watcher", "WoodedBiomes", "Meadows,BlackForest,Swamp,Mistlands",
             "Biomes where the Watcher only stands between trees or on a hilltop. Elsewhere any spot you can see it from will do.");
         DenseBiomes = Synced(cfg, "2 - Watcher", "DenseBiomes", "Swamp,Mistlands",
@@ -172,7 +172,7 @@ internal static class HufsaConfig
         HunterCloseDistance = Synced(cfg, "3 - Hunter", "CloseDistance", 15f, "Within this distance (m) it glides at the slow Speed.");
         HunterSpeedScale = Synced(cfg, "3 - Hunter", "SpeedScale", 40f, "Beyond CloseDistance its speed grows exponentially: Speed x e^((distance - CloseDistance) / SpeedScale). Lower = faster catch-up.");
         HunterMaxSpeed = Synced(cfg, "3 - Hunter", "MaxSpeed", 5.5f, "Top speed (m/s). A fresh player runs ~7, so you can pull away while your stamina lasts, but not by walking.");
-        EscapeDistance = Synced(cfg, "3 - Hunter", "WarningDistance", 110f,
+        WarningDistance = Synced(cfg, "3 - Hunter", "WarningDistance", 110f,
             "Players within this distance (m) of a Hunter when it appears get the \"Someone is hunting you!\" warning. Distance never ends a hunt: if you outrun it, it comes after you again (FollowDelaySeconds).");
         LungeSpeed = Synced(cfg, "3 - Hunter", "RushSpeed", 11f, "When the Watcher you kept seeing turns on you, it bursts at you this fast (m/s; a running player does ~7).");
         LungeSeconds = Synced(cfg, "3 - Hunter", "RushSeconds", 1.2f, "How long the burst lasts at full speed.");

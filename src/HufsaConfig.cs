@@ -100,12 +100,11 @@ internal static class HufsaConfig
     public static ConfigEntry<string> WatcherBadWeatherBiomes;
     public static ConfigEntry<string> BadWeatherKeywords;
     /// <summary>
-    /// Stored under LowVisibility* keys. They cover daytime storm or fog in any biome, not only the
-    /// Mistlands, in spite of the field names.
+    /// They cover daytime storm or fog in any biome, not only the Mistlands.
     /// </summary>
-    public static ConfigEntry<float> MistlandsMinDistance;
-    public static ConfigEntry<float> MistlandsMaxDistance;
-    public static ConfigEntry<float> MistlandsVanishDistance;
+    public static ConfigEntry<float> LowVisibilityMinDistance;
+    public static ConfigEntry<float> LowVisibilityMaxDistance;
+    public static ConfigEntry<float> LowVisibilityVanishDistance;
     /// <summary>
     /// A probability from 0 to 1, rolled per look-away.
     /// </summary>
@@ -131,10 +130,10 @@ internal static class HufsaConfig
     public static ConfigEntry<float> HunterSpeedScale;
     public static ConfigEntry<float> HunterMaxSpeed;
     /// <summary>
-    /// Stored as WarningDistance; per its description it only decides who gets the warning and
+    /// Per its description it only decides who gets the warning and
     /// never ends a hunt.
     /// </summary>
-    public static ConfigEntry<float> EscapeDistance;
+    public static ConfigEntry<float> WarningDistance;
     public static ConfigEntry<float> ClimbSpeed;
     /// <summary>
     /// A fraction of the chase speed, so 0.6 turns 5.5 m/s into 3.3 m/s on water.
@@ -448,11 +447,10 @@ internal static class HufsaConfig
         BadWeatherKeywords = Synced(cfg, "2 - Watcher", "BadWeatherKeywords", "storm,thunder,mist,fog",
             "A weather counts as storm or fog when its name contains one of these " +
             "(console: 'hufsa weather' shows the current one).");
-        // Stored as LowVisibility* keys even though the fields are named after the Mistlands.
-        MistlandsMinDistance = Synced(cfg, "2 - Watcher", "LowVisibilityMinDistance", 40f,
+        LowVisibilityMinDistance = Synced(cfg, "2 - Watcher", "LowVisibilityMinDistance", 40f,
             "In low visibility (the Mistlands, or daytime storm/fog anywhere) it stands a bit closer than usual.");
-        MistlandsMaxDistance = Synced(cfg, "2 - Watcher", "LowVisibilityMaxDistance", 60f, "");
-        MistlandsVanishDistance = Synced(cfg, "2 - Watcher", "LowVisibilityVanishDistance", 18f,
+        LowVisibilityMaxDistance = Synced(cfg, "2 - Watcher", "LowVisibilityMaxDistance", 60f, "");
+        LowVisibilityVanishDistance = Synced(cfg, "2 - Watcher", "LowVisibilityVanishDistance", 18f,
             "In low visibility you can get this close before it leaves.");
         WoodedBiomes = Synced(cfg, "2 - Watcher", "WoodedBiomes", "Meadows,BlackForest,Swamp,Mistlands",
             "Biomes where the Watcher only stands between trees or on a hilltop. Elsewhere any spot you can see it from will do.");
@@ -479,8 +477,7 @@ internal static class HufsaConfig
             "Beyond CloseDistance its speed grows exponentially: Speed x e^((distance - CloseDistance) / SpeedScale). Lower = faster catch-up.");
         HunterMaxSpeed = Synced(cfg, "3 - Hunter", "MaxSpeed", 5.5f,
             "Top speed (m/s). A fresh player runs ~7, so you can pull away while your stamina lasts, but not by walking.");
-        // Stored as WarningDistance; bound to the EscapeDistance field.
-        EscapeDistance = Synced(cfg, "3 - Hunter", "WarningDistance", 110f,
+        WarningDistance = Synced(cfg, "3 - Hunter", "WarningDistance", 110f,
             "Players within this distance (m) of a Hunter when it appears get the \"Someone is hunting you!\" warning. " +
             "Distance never ends a hunt: if you outrun it, it comes after you again (FollowDelaySeconds).");
         StartEaseSeconds = Synced(cfg, "3 - Hunter", "StartEaseSeconds", 3f,

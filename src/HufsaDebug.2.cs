@@ -130,8 +130,8 @@ internal class HufsaDebug : MonoBehaviour
         Vector3 from = cam.transform.position;
         bool low = HufsaEntity.LowVisibility(playerPos);
         float open = low ? 0f : HufsaEntity.Openness(playerPos);
-        float minDist = low ? HufsaConfig.MistlandsMinDistance.Value : Mathf.Lerp(HufsaConfig.WatcherMinDistance.Value, HufsaConfig.OpenSpawnMinDistance.Value, open);
-        float maxDist = low ? HufsaConfig.MistlandsMaxDistance.Value : Mathf.Lerp(HufsaConfig.WatcherMaxDistance.Value, HufsaConfig.OpenSpawnMaxDistance.Value, open);
+        float minDist = low ? HufsaConfig.LowVisibilityMinDistance.Value : Mathf.Lerp(HufsaConfig.WatcherMinDistance.Value, HufsaConfig.OpenSpawnMinDistance.Value, open);
+        float maxDist = low ? HufsaConfig.LowVisibilityMaxDistance.Value : Mathf.Lerp(HufsaConfig.WatcherMaxDistance.Value, HufsaConfig.OpenSpawnMaxDistance.Value, open);
         int checks = 0;
         for (float dist = minDist; dist <= maxDist + 0.01f && previews.Count < MaxPreviews; dist += PreviewStep)
         {

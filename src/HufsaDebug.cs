@@ -101,11 +101,11 @@ internal class HufsaDebug : MonoBehaviour
         // Low visibility uses the fixed Mistlands band; elsewhere the band blends from the
         // ordinary to the open-ground distances by openness, so minimums of 40 and 80 at openness
         // 0.5 give an inner radius of 60 m.
-        bool mistlands = HufsaEntity.LowVisibility(center);
-        float openness = mistlands ? 0f : HufsaEntity.Openness(center);
-        float minDist = mistlands ? HufsaConfig.MistlandsMinDistance.Value
+        bool lowVisibility = HufsaEntity.LowVisibility(center);
+        float openness = lowVisibility ? 0f : HufsaEntity.Openness(center);
+        float minDist = lowVisibility ? HufsaConfig.LowVisibilityMinDistance.Value
             : Mathf.Lerp(HufsaConfig.WatcherMinDistance.Value, HufsaConfig.OpenSpawnMinDistance.Value, openness);
-        float maxDist = mistlands ? HufsaConfig.MistlandsMaxDistance.Value
+        float maxDist = lowVisibility ? HufsaConfig.LowVisibilityMaxDistance.Value
             : Mathf.Lerp(HufsaConfig.WatcherMaxDistance.Value, HufsaConfig.OpenSpawnMaxDistance.Value, openness);
         int tested = 0;
         // Rings step outward by SpotSpacing; the 0.01 slack keeps the outermost ring when repeated

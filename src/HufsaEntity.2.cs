@@ -204,7 +204,7 @@ namespace Hufsa
                 HufsaConfig.WatcherVanishDense.Value, Mathf.Clamp01(obstacles / 4f));
             if (LowVisibility(watcherPos))
             {
-                max = Mathf.Min(max, HufsaConfig.MistlandsVanishDistance.Value);
+                max = Mathf.Min(max, HufsaConfig.LowVisibilityVanishDistance.Value);
             }
             return max;
         }
@@ -232,7 +232,7 @@ namespace Hufsa
         public static float WatcherVanishDistanceAt(Vector3 pos)
         {
             return LowVisibility(pos)
-                ? HufsaConfig.MistlandsVanishDistance.Value
+                ? HufsaConfig.LowVisibilityVanishDistance.Value
                 : HufsaConfig.WatcherVanishDistance.Value;
         }
 
@@ -377,7 +377,7 @@ namespace Hufsa
                     return;
                 }
                 if (Vector3.Distance(Player.m_localPlayer.transform.position, transform.position)
-                    > HufsaConfig.EscapeDistance.Value)
+                    > HufsaConfig.WarningDistance.Value)
                 {
                     return;
                 }

@@ -164,7 +164,7 @@ namespace Hufsa
       if (!IsHunter || !Player.m_localPlayer || !MessageHud.instance) return;
       // A hunter that is already vanishing stays silent.
       if (NView && NView.IsValid() && NView.GetZDO().GetBool(VanishKey)) return;
-      if (Vector3.Distance(Player.m_localPlayer.transform.position, transform.position) > HufsaConfig.EscapeDistance.Value) return;
+      if (Vector3.Distance(Player.m_localPlayer.transform.position, transform.position) > HufsaConfig.WarningDistance.Value) return;
       MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, "<color=#E0301E>Someone is hunting you!</color>", 0, null, false, true);
     }
 
@@ -436,8 +436,8 @@ namespace Hufsa
       // or more obstacles give the full 20 m.
       float d = Mathf.Lerp(HufsaConfig.WatcherVanishDistance.Value, HufsaConfig.WatcherVanishDense.Value,
         Mathf.Clamp01(blocked / 4f));
-      // Low visibility (mist, bad weather) caps it at the Mistlands distance
-      if (LowVisibility(watcherPos)) d = Mathf.Min(d, HufsaConfig.MistlandsVanishDistance.Value);
+      // Low visibility (mist, bad weather) caps it at the low-visibility distance
+      if (LowVisibility(watcherPos)) d = Mathf.Min(d, HufsaConfig.LowVisibilityVanishDistance.Value);
       return d;
     }
 
@@ -465,7 +465,7 @@ namespace Hufsa
       // Unlike WatcherVanishDistance, obstacles are ignored: only the two configured distances are
       // chosen between.
       if (!LowVisibility(pos)) return HufsaConfig.WatcherVanishDistance.Value;
-      return HufsaConfig.MistlandsVanishDistance.Value;
+      return HufsaConfig.LowVisibilityVanishDistance.Value;
     }
 
     /// <summary>Whether a hunter that isn't vanishing is within the radius.</summary>

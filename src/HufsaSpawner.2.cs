@@ -640,7 +640,7 @@ namespace Hufsa
                 float angle = hunter ? 180f + Random.Range(-70f, 70f)
                                      : (Random.value < 0.5f ? -1f : 1f) * Random.Range(halfHfov + 10f, 150f);
                 float dist = hunter ? Random.Range(HufsaConfig.HunterMinDistance.Value, HufsaConfig.HunterMaxDistance.Value)
-                           : lowVisibility ? Random.Range(HufsaConfig.MistlandsMinDistance.Value, HufsaConfig.MistlandsMaxDistance.Value)
+                           : lowVisibility ? Random.Range(HufsaConfig.LowVisibilityMinDistance.Value, HufsaConfig.LowVisibilityMaxDistance.Value)
                            : Mathf.Lerp(Random.Range(HufsaConfig.WatcherMinDistance.Value, HufsaConfig.WatcherMaxDistance.Value),
                                         Random.Range(HufsaConfig.OpenSpawnMinDistance.Value, HufsaConfig.OpenSpawnMaxDistance.Value),
                                         openness);

@@ -841,7 +841,7 @@ namespace Hufsa
                 float distance = hunter
                     ? UnityEngine.Random.Range(HufsaConfig.HunterMinDistance.Value, HufsaConfig.HunterMaxDistance.Value)
                     : lowVisibility
-                        ? UnityEngine.Random.Range(HufsaConfig.MistlandsMinDistance.Value, HufsaConfig.MistlandsMaxDistance.Value)
+                        ? UnityEngine.Random.Range(HufsaConfig.LowVisibilityMinDistance.Value, HufsaConfig.LowVisibilityMaxDistance.Value)
                         : Mathf.Lerp(UnityEngine.Random.Range(HufsaConfig.WatcherMinDistance.Value, HufsaConfig.WatcherMaxDistance.Value),
                                      UnityEngine.Random.Range(HufsaConfig.OpenSpawnMinDistance.Value, HufsaConfig.OpenSpawnMaxDistance.Value),
                                      openness);

@@ -349,12 +349,12 @@ namespace Hufsa
         }
 
         /// <summary>
-        /// True if any hunter that is not vanishing stands strictly within EscapeDistance; squared
+        /// True if any hunter that is not vanishing stands strictly within WarningDistance; squared
         /// distances save a square root.
         /// </summary>
         private static bool HuntingNearby(Player me)
         {
-            float r = HufsaConfig.EscapeDistance.Value;
+            float r = HufsaConfig.WarningDistance.Value;
             foreach (var e in HufsaEntity.Instances)
                 if (e.IsHunter && !e.Vanishing
                     && (e.transform.position - me.transform.position).sqrMagnitude < r * r) return true;
